@@ -1,0 +1,16 @@
+using Microsoft.Xrm.Sdk;
+using Solralia.Attach2Dynamics.SharePoint.BusinessEntity;
+using System.ServiceModel;
+using Microsoft.Xrm.Sdk.Client;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Query;
+using System.ServiceModel.Configuration;
+
+namespace Solralia.Attach2Dynamics.SharePoint.Helper
+{
+    public class TenantData
+    {
+        public string tenantid { get; set; }
+        public string status { get; set; }
+    }
+}

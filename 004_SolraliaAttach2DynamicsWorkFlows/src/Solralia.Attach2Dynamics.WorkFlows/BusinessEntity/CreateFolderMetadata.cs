@@ -1,0 +1,13 @@
+namespace Solralia.Attach2Dynamics.WorkFlows.BusinessEntity
+{
+    public class CreateFolderMetadata
+    {
+        public Metadata1 __metadata { get; set; }
+        public string ServerRelativeUrl { get; set; }
+    }
+
+    public class Metadata1
+    {
+        public string type { get; set; }
+    }
+}

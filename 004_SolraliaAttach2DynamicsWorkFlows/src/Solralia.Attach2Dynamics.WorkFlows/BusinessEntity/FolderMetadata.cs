@@ -1,0 +1,19 @@
+namespace Solralia.Attach2Dynamics.WorkFlows.BusinessEntity
+{
+    public class Metadata
+    {
+        public string uri { get; set; }
+        public string type { get; set; }
+    }
+
+    public class D
+    {
+        public Metadata __metadata { get; set; }
+        public string UniqueId { get; set; }
+    }
+
+    public class FolderMetadata
+    {
+        public D d { get; set; }
+    }
+}

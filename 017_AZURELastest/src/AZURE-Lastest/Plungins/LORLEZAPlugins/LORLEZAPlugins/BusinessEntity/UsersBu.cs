@@ -1,0 +1,7 @@
+namespace Solralia.SharePointSecuritySync.Plugins.BusinessEntity
+{
+    public class Users
+    {
+        public string Id { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+namespace Solralia.SharePointSecuritySync.Plugins.BusinessEntity
+{
+    public enum MessageType
+    {
+        Create,
+        Update,
+        Delete,
+        ModifyAccess,
+        Associate,
+        Disassociate,
+        ReplacePrivilege,
+        Assign,
+        GrantAccess,
+        AddMembers,
+        RemoveMembers,
+        RevokeAccess
+    };
+}
