@@ -1,0 +1,296 @@
+// Stand-in for the Dynamics CRM server: an in-memory organization on FakeXrmEasy, seeded from a JSON file of
+// entity metadata and records. FakeXrmEasy is used under its RPL-1.5 licence (FakeXrmEasyLicense.RPL_1_5).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using FakeXrmEasy;
+using FakeXrmEasy.Abstractions;
+using FakeXrmEasy.Abstractions.Enums;
+using FakeXrmEasy.Extensions;
+using FakeXrmEasy.Integrity;
+using FakeXrmEasy.Middleware;
+using FakeXrmEasy.Middleware.Crud;
+using FakeXrmEasy.Middleware.Messages;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Metadata;
+
+namespace Solralia.Stubs.Crm
+{
+    /// <summary>An in-memory organization: records, entity metadata, and the executors for messages FakeXrmEasy lacks.</summary>
+    public class Organization
+    {
+        public XrmFakedContext Context { get; private set; }
+        public IOrganizationService Service { get; private set; }
+        public string Name { get; set; } = "solralia";
+
+        /// <summary>What the metadata executors changed, in order.</summary>
+        public List<string> MetadataLog { get; } = new List<string>();
+
+        public Organization()
+        {
+            var builder = MiddlewareBuilder.New()
+                .AddCrud(new IntegrityOptions { ValidateEntityReferences = false })
+                .AddFakeMessageExecutors(typeof(FakeXrmEasy.FakeMessageExecutors.WhoAmIRequestExecutor).Assembly)
+                .AddFakeMessageExecutors(typeof(Organization).Assembly)
+                .AddGenericFakeMessageExecutors(typeof(Organization).Assembly)
+                .UseCrud()
+                .UseMessages()
+                .SetLicense(FakeXrmEasyLicense.RPL_1_5);
+            Context = (XrmFakedContext)builder.Build();
+            Context.SetProperty(this);
+            Service = Context.GetOrganizationService();
+        }
+
+        public static Organization Load(string seedPath)
+        {
+            var organization = new Organization();
+            if (seedPath != null)
+                organization.Seed(JsonNode.Parse(File.ReadAllText(seedPath)), Path.GetDirectoryName(Path.GetFullPath(seedPath)));
+            return organization;
+        }
+
+        public static Organization Of(IXrmFakedContext context)
+        {
+            return ((XrmFakedContext)context).GetProperty<Organization>();
+        }
+
+        /// <summary>Seed: { "include": [other seed files], "entities": [metadata], "records": [records] }.</summary>
+        public void Seed(JsonNode seed, string folder)
+        {
+            foreach (var include in (seed["include"] as JsonArray) ?? new JsonArray())
+            {
+                string path = Path.Combine(folder, (string)include);
+                Seed(JsonNode.Parse(File.ReadAllText(path)), Path.GetDirectoryName(path));
+            }
+            var metadata = new List<EntityMetadata>();
+            foreach (var node in (seed["entities"] as JsonArray) ?? new JsonArray())
+                metadata.Add(ToMetadata(node));
+            foreach (var entity in metadata)
+                SetMetadata(entity);
+            foreach (var node in (seed["entities"] as JsonArray) ?? new JsonArray())
+                foreach (var relationship in (node["manyToMany"] as JsonArray) ?? new JsonArray())
+                    AddManyToMany(relationship);
+
+            var records = new List<Entity>();
+            foreach (var node in (seed["records"] as JsonArray) ?? new JsonArray())
+                records.Add(ToEntity(node));
+            foreach (var record in records)
+                Context.AddEntityWithDefaults(record, true);
+        }
+
+        #region Metadata
+
+        public EntityMetadata GetMetadata(string logicalName)
+        {
+            return Context.CreateMetadataQuery().FirstOrDefault(m => m.LogicalName == logicalName);
+        }
+
+        public IEnumerable<EntityMetadata> AllMetadata()
+        {
+            return Context.CreateMetadataQuery().ToList();
+        }
+
+        public void SetMetadata(EntityMetadata metadata)
+        {
+            if (GetMetadata(metadata.LogicalName) == null)
+                Context.InitializeMetadata(metadata);
+            else
+                Context.SetEntityMetadata(metadata);
+        }
+
+        private EntityMetadata ToMetadata(JsonNode node)
+        {
+            string logicalName = (string)node["logicalName"];
+            var metadata = new EntityMetadata { LogicalName = logicalName, SchemaName = (string)node["schemaName"] ?? logicalName };
+            string display = (string)node["displayName"] ?? logicalName;
+            metadata.DisplayName = new Label(display, 1033);
+            metadata.DisplayCollectionName = new Label((string)node["displayCollectionName"] ?? display + "s", 1033);
+            metadata.SetSealedPropertyValue("PrimaryIdAttribute", (string)node["primaryId"] ?? logicalName + "id");
+            metadata.SetSealedPropertyValue("PrimaryNameAttribute", (string)node["primaryName"] ?? "name");
+            metadata.SetSealedPropertyValue("ObjectTypeCode", (int?)node["objectTypeCode"] ?? 10000 + Math.Abs(logicalName.GetHashCode() % 10000));
+            metadata.SetSealedPropertyValue("IsCustomEntity", logicalName.Contains("_"));
+            metadata.SetSealedPropertyValue("MetadataId", (Guid?)Guid.NewGuid());
+
+            var attributes = new List<AttributeMetadata>();
+            attributes.Add(NewAttribute(logicalName, metadata.PrimaryIdAttribute, "Uniqueidentifier", metadata.PrimaryIdAttribute));
+            foreach (var pair in (node["attributes"] as JsonObject) ?? new JsonObject())
+            {
+                string type = pair.Value is JsonObject described ? (string)described["type"] : (string)pair.Value;
+                string displayName = pair.Value is JsonObject named ? (string)named["displayName"] : null;
+                attributes.Add(NewAttribute(logicalName, pair.Key, type, displayName ?? pair.Key));
+            }
+            metadata.SetAttributeCollection(attributes);
+
+            var oneToMany = new List<OneToManyRelationshipMetadata>();
+            var manyToOne = new List<OneToManyRelationshipMetadata>();
+            foreach (var relationship in (node["relationships"] as JsonArray) ?? new JsonArray())
+            {
+                var item = new OneToManyRelationshipMetadata
+                {
+                    SchemaName = (string)relationship["schemaName"],
+                    ReferencedEntity = (string)relationship["referencedEntity"],
+                    ReferencingEntity = (string)relationship["referencingEntity"],
+                    ReferencedAttribute = (string)relationship["referencedAttribute"],
+                    ReferencingAttribute = (string)relationship["referencingAttribute"]
+                };
+                (item.ReferencingEntity == logicalName ? manyToOne : oneToMany).Add(item);
+            }
+            metadata.SetSealedPropertyValue("OneToManyRelationships", oneToMany.ToArray());
+            metadata.SetSealedPropertyValue("ManyToOneRelationships", manyToOne.ToArray());
+
+            var manyToMany = new List<ManyToManyRelationshipMetadata>();
+            foreach (var relationship in (node["manyToMany"] as JsonArray) ?? new JsonArray())
+                manyToMany.Add(ToManyToMany(relationship));
+            metadata.SetSealedPropertyValue("ManyToManyRelationships", manyToMany.ToArray());
+            return metadata;
+        }
+
+        private static ManyToManyRelationshipMetadata ToManyToMany(JsonNode relationship)
+        {
+            return new ManyToManyRelationshipMetadata
+            {
+                SchemaName = (string)relationship["schemaName"],
+                Entity1LogicalName = (string)relationship["entity1"],
+                Entity2LogicalName = (string)relationship["entity2"],
+                IntersectEntityName = (string)relationship["intersect"] ?? (string)relationship["schemaName"],
+                Entity1IntersectAttribute = (string)relationship["entity1Attribute"] ?? (string)relationship["entity1"] + "id",
+                Entity2IntersectAttribute = (string)relationship["entity2Attribute"] ?? (string)relationship["entity2"] + "id"
+            };
+        }
+
+        private void AddManyToMany(JsonNode node)
+        {
+            var relationship = ToManyToMany(node);
+            Context.AddRelationship(relationship.SchemaName, new XrmFakedRelationship(relationship.IntersectEntityName,
+                relationship.Entity1IntersectAttribute, relationship.Entity2IntersectAttribute,
+                relationship.Entity1LogicalName, relationship.Entity2LogicalName));
+        }
+
+        public static AttributeMetadata NewAttribute(string entityName, string logicalName, string type, string displayName)
+        {
+            string[] parts = (type ?? "String").Split(':');
+            AttributeMetadata attribute;
+            switch (parts[0])
+            {
+                case "Memo": attribute = new MemoAttributeMetadata(); break;
+                case "Integer": attribute = new IntegerAttributeMetadata(); break;
+                case "BigInt": attribute = new BigIntAttributeMetadata(); break;
+                case "Decimal": attribute = new DecimalAttributeMetadata(); break;
+                case "Double": attribute = new DoubleAttributeMetadata(); break;
+                case "Money": attribute = new MoneyAttributeMetadata(); break;
+                case "Boolean": attribute = new BooleanAttributeMetadata(); break;
+                case "DateTime": attribute = new DateTimeAttributeMetadata(); break;
+                case "Picklist": attribute = new PicklistAttributeMetadata(); break;
+                case "MultiSelectPicklist": attribute = new MultiSelectPicklistAttributeMetadata(); break;
+                case "State": attribute = new StateAttributeMetadata(); break;
+                case "Status": attribute = new StatusAttributeMetadata(); break;
+                case "Uniqueidentifier": attribute = new UniqueIdentifierAttributeMetadata(); break;
+                case "Lookup":
+                case "Customer":
+                case "Owner":
+                    attribute = new LookupAttributeMetadata { Targets = parts.Length > 1 ? parts[1].Split(',') : new string[0] };
+                    break;
+                default: attribute = new StringAttributeMetadata(); break;
+            }
+            attribute.LogicalName = logicalName;
+            attribute.SchemaName = logicalName;
+            attribute.DisplayName = new Label(displayName, 1033);
+            attribute.SetSealedPropertyValue("EntityLogicalName", entityName);
+            attribute.SetSealedPropertyValue("MetadataId", (Guid?)Guid.NewGuid());
+            attribute.SetSealedPropertyValue("AttributeType", (AttributeTypeCode?)Enum.Parse(typeof(AttributeTypeCode), parts[0] == "MultiSelectPicklist" ? "Virtual" : parts[0]));
+            attribute.SetSealedPropertyValue("IsCustomAttribute", logicalName.Contains("_"));
+            return attribute;
+        }
+
+        #endregion
+
+        #region Records and values
+
+        /// <summary>A record: { "logicalName", "id", attribute: value, ... }.</summary>
+        public Entity ToEntity(JsonNode node)
+        {
+            var entity = new Entity((string)node["logicalName"]);
+            if (node["id"] != null)
+                entity.Id = Guid.Parse((string)node["id"]);
+            var metadata = GetMetadata(entity.LogicalName);
+            foreach (var pair in node.AsObject())
+            {
+                if (pair.Key == "logicalName" || pair.Key == "id")
+                    continue;
+                var attribute = metadata?.Attributes?.FirstOrDefault(a => a.LogicalName == pair.Key);
+                entity[pair.Key] = ToValue(pair.Value, attribute?.AttributeType);
+            }
+            return entity;
+        }
+
+        /// <summary>
+        /// A value: a string, bool or number, coerced to the attribute's type where the metadata gives one, or a tagged
+        /// object: {"ref":entity,"id":..,"name":..}, {"option":n}, {"options":[..]}, {"money":n}, {"decimal":n},
+        /// {"double":n}, {"long":n}, {"date":".."}, {"guid":".."}, {"entity":{record}}, {"entities":[records]}.
+        /// </summary>
+        public object ToValue(JsonNode node, AttributeTypeCode? type = null)
+        {
+            if (node == null)
+                return null;
+            if (node is JsonObject tagged)
+            {
+                if (tagged["ref"] != null)
+                    return new EntityReference((string)tagged["ref"], Guid.Parse((string)tagged["id"])) { Name = (string)tagged["name"] };
+                if (tagged["option"] != null) return new OptionSetValue((int)tagged["option"]);
+                if (tagged["options"] != null) return new OptionSetValueCollection(tagged["options"].AsArray().Select(o => new OptionSetValue((int)o)).ToList());
+                if (tagged["money"] != null) return new Money((decimal)tagged["money"]);
+                if (tagged["decimal"] != null) return (decimal)tagged["decimal"];
+                if (tagged["double"] != null) return (double)tagged["double"];
+                if (tagged["long"] != null) return (long)tagged["long"];
+                if (tagged["date"] != null) return DateTime.Parse((string)tagged["date"], null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
+                if (tagged["guid"] != null) return Guid.Parse((string)tagged["guid"]);
+                if (tagged["entity"] != null) return ToEntity(tagged["entity"]);
+                if (tagged["entities"] != null) return new EntityCollection(tagged["entities"].AsArray().Select(ToEntity).ToList());
+                throw new InvalidDataException("Unknown value: " + node.ToJsonString());
+            }
+            var value = node.AsValue();
+            switch (type)
+            {
+                case AttributeTypeCode.Picklist:
+                case AttributeTypeCode.State:
+                case AttributeTypeCode.Status:
+                    return new OptionSetValue((int)value);
+                case AttributeTypeCode.Money: return new Money((decimal)value);
+                case AttributeTypeCode.Decimal: return (decimal)value;
+                case AttributeTypeCode.Double: return (double)value;
+                case AttributeTypeCode.BigInt: return (long)value;
+                case AttributeTypeCode.Integer: return (int)value;
+                case AttributeTypeCode.DateTime: return DateTime.Parse((string)value, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
+                case AttributeTypeCode.Uniqueidentifier: return Guid.Parse((string)value);
+            }
+            switch (value.GetValueKind())
+            {
+                case JsonValueKind.True: return true;
+                case JsonValueKind.False: return false;
+                case JsonValueKind.Number:
+                    int integer;
+                    if (value.TryGetValue(out integer)) return integer;
+                    return (double)value;
+                default: return (string)value;
+            }
+        }
+
+        /// <summary>Every record in the organization, by logical name and id.</summary>
+        public Dictionary<(string, Guid), Entity> Snapshot()
+        {
+            var db = typeof(XrmFakedContext).GetProperty("Db", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(Context);
+            var tables = (System.Collections.IDictionary)db.GetType().GetField("_tables", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(db);
+            var records = new Dictionary<(string, Guid), Entity>();
+            foreach (string name in tables.Keys.Cast<string>().ToList())
+                foreach (var entity in Context.CreateQuery(name))
+                    records[(name, entity.Id)] = entity;
+            return records;
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,302 @@
+// Part of the CRM stand-in: the plug-in and workflow host. It runs one IPlugin or CodeActivity type of the built
+// Solralia assembly on the in-memory organization, the way CRM calls it, and reports what came back.
+using System;
+using System.Activities;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.ServiceModel;
+using System.Text;
+using System.Text.Json.Nodes;
+using FakeXrmEasy;
+using FakeXrmEasy.Plugins;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Workflow;
+
+namespace Solralia.Stubs.Crm
+{
+    /// <summary>The workflow context CRM hands an activity as an extension.</summary>
+    public class WorkflowContext : XrmFakedPluginExecutionContext, IWorkflowContext
+    {
+        public WorkflowContext()
+        {
+            InputParameters = new ParameterCollection();
+            OutputParameters = new ParameterCollection();
+            SharedVariables = new ParameterCollection();
+            PreEntityImages = new EntityImageCollection();
+            PostEntityImages = new EntityImageCollection();
+        }
+    }
+
+    /// <summary>The trace CRM keeps for a plug-in or activity run.</summary>
+    public class TracingService : FakeXrmEasy.Abstractions.IXrmFakedTracingService
+    {
+        private readonly StringBuilder trace = new StringBuilder();
+
+        public void Trace(string format, params object[] args)
+        {
+            trace.AppendLine(args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args));
+        }
+
+        public string DumpTrace()
+        {
+            return trace.ToString();
+        }
+    }
+
+    public class ScenarioResult
+    {
+        public Organization Organization;
+        public IDictionary<string, object> Outputs = new Dictionary<string, object>();
+        public string Trace = "";
+        public Exception Error;
+        public List<Entity> Created = new List<Entity>();
+        public List<Tuple<Entity, Entity>> Updated = new List<Tuple<Entity, Entity>>();
+        public List<Entity> Deleted = new List<Entity>();
+    }
+
+    /// <summary>
+    /// A scenario: { "seed": file, "type": full type name, "organizationName", "userId", "initiatingUserId",
+    /// "businessUnitId", "depth", plus for a plug-in "message", "stage", "mode", "primaryEntity", "target",
+    /// "preImages", "postImages" (a record, or "*" for the stored record), "inputParameters", "sharedVariables",
+    /// and for a workflow activity "inputs" and "primaryEntity" ({"ref","id"}).
+    /// </summary>
+    public static class Scenario
+    {
+        public static ScenarioResult Run(string path)
+        {
+            var scenario = JsonNode.Parse(File.ReadAllText(path));
+            string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            var organization = Organization.Load(scenario["seed"] == null ? null : Path.Combine(folder, (string)scenario["seed"]));
+            if (scenario["records"] != null)
+                organization.Seed(new JsonObject { ["records"] = scenario["records"].DeepClone() }, folder);
+            return Run(organization, scenario);
+        }
+
+        public static ScenarioResult Run(Organization organization, JsonNode scenario)
+        {
+            string typeName = (string)scenario["type"];
+            Type type = System.Reflection.Assembly.Load("Solralia").GetType(typeName, true);
+            var context = new WorkflowContext();
+            context.OrganizationName = (string)scenario["organizationName"] ?? organization.Name;
+            context.OrganizationId = Guid.NewGuid();
+            context.UserId = scenario["userId"] == null ? Guid.NewGuid() : Guid.Parse((string)scenario["userId"]);
+            context.InitiatingUserId = scenario["initiatingUserId"] == null ? context.UserId : Guid.Parse((string)scenario["initiatingUserId"]);
+            context.BusinessUnitId = scenario["businessUnitId"] == null ? Guid.NewGuid() : Guid.Parse((string)scenario["businessUnitId"]);
+            context.Depth = (int?)scenario["depth"] ?? 1;
+            context.MessageName = (string)scenario["message"] ?? "Update";
+            context.Stage = (int?)scenario["stage"] ?? 40;
+            context.Mode = (int?)scenario["mode"] ?? 0;
+            context.CorrelationId = Guid.NewGuid();
+            context.OperationCreatedOn = DateTime.UtcNow;
+            organization.Context.CallerProperties.CallerId = new EntityReference("systemuser", context.UserId);
+
+            var result = new ScenarioResult { Organization = organization };
+            var tracing = new TracingService();
+            var before = organization.Snapshot();
+            try
+            {
+                if (typeof(IPlugin).IsAssignableFrom(type))
+                    RunPlugin(organization, scenario, context, (IPlugin)Activator.CreateInstance(type), tracing, result);
+                else
+                    RunActivity(organization, scenario, context, (CodeActivity)Activator.CreateInstance(type), tracing, result);
+            }
+            catch (Exception ex)
+            {
+                while ((ex is System.Reflection.TargetInvocationException || ex is AggregateException) && ex.InnerException != null)
+                    ex = ex.InnerException;
+                result.Error = ex;
+                if (Environment.GetEnvironmentVariable("CRM_STACK") != null) Console.Error.WriteLine(ex);
+            }
+            result.Trace = tracing.DumpTrace();
+
+            var after = organization.Snapshot();
+            foreach (var pair in after)
+            {
+                Entity old;
+                if (!before.TryGetValue(pair.Key, out old))
+                    result.Created.Add(pair.Value);
+                else if (Changes(old, pair.Value).Any())
+                    result.Updated.Add(Tuple.Create(old, pair.Value));
+            }
+            result.Deleted.AddRange(before.Where(pair => !after.ContainsKey(pair.Key)).Select(pair => pair.Value));
+            return result;
+        }
+
+        private static void RunPlugin(Organization organization, JsonNode scenario, WorkflowContext context, IPlugin plugin, TracingService tracing, ScenarioResult result)
+        {
+            object target = scenario["target"] == null ? null : scenario["target"]["ref"] != null ? organization.ToValue(scenario["target"]) : organization.ToEntity(scenario["target"]);
+            if (target != null)
+                context.InputParameters["Target"] = target;
+            foreach (var pair in (scenario["inputParameters"] as JsonObject) ?? new JsonObject())
+                context.InputParameters[pair.Key] = organization.ToValue(pair.Value);
+            foreach (var pair in (scenario["sharedVariables"] as JsonObject) ?? new JsonObject())
+                context.SharedVariables[pair.Key] = organization.ToValue(pair.Value);
+
+            var reference = scenario["primaryEntity"] != null ? (EntityReference)organization.ToValue(scenario["primaryEntity"])
+                : target is Entity entity ? entity.ToEntityReference() : target as EntityReference;
+            if (reference != null)
+            {
+                context.PrimaryEntityName = reference.LogicalName;
+                context.PrimaryEntityId = reference.Id;
+            }
+            else
+                context.PrimaryEntityName = (string)scenario["primaryEntityName"] ?? "none";
+
+            // The core operation of Create, Update and Delete runs before a post-operation step, and after the others.
+            bool core = scenario["core"] == null ? true : (bool)scenario["core"];
+            string message = context.MessageName;
+            AddImages(organization, scenario["preImages"], context.PreEntityImages, reference);
+            if (core && context.Stage >= 40)
+                CoreOperation(organization, message, target, context);
+            AddImages(organization, scenario["postImages"], context.PostEntityImages, reference);
+
+            var provider = new XrmFakedPluginContextProperties(organization.Context, organization.Service, tracing).GetServiceProvider(context);
+            plugin.Execute(provider);
+            if (core && context.Stage < 40)
+                CoreOperation(organization, message, context.InputParameters.Contains("Target") ? context.InputParameters["Target"] : null, context);
+            foreach (var pair in context.OutputParameters)
+                result.Outputs[pair.Key] = pair.Value;
+        }
+
+        private static void AddImages(Organization organization, JsonNode images, EntityImageCollection collection, EntityReference reference)
+        {
+            foreach (var pair in (images as JsonObject) ?? new JsonObject())
+            {
+                if (pair.Value is JsonValue && (string)pair.Value == "*")
+                {
+                    if (organization.Context.ContainsEntity(reference.LogicalName, reference.Id))
+                        collection[pair.Key] = organization.Context.GetEntityById(reference.LogicalName, reference.Id);
+                }
+                else
+                    collection[pair.Key] = organization.ToEntity(pair.Value);
+            }
+        }
+
+        private static void CoreOperation(Organization organization, string message, object target, WorkflowContext context)
+        {
+            var service = organization.Service;
+            if (message == "Create" && target is Entity created)
+            {
+                if (created.Id == Guid.Empty)
+                    created.Id = Guid.NewGuid();
+                context.PrimaryEntityId = created.Id;
+                if (!organization.Context.ContainsEntity(created.LogicalName, created.Id))
+                    service.Create(created);
+                context.OutputParameters["id"] = created.Id;
+            }
+            else if (message == "Update" && target is Entity updated)
+                service.Update(updated);
+            else if (message == "Delete" && target is EntityReference deleted && organization.Context.ContainsEntity(deleted.LogicalName, deleted.Id))
+                service.Delete(deleted.LogicalName, deleted.Id);
+        }
+
+        private static void RunActivity(Organization organization, JsonNode scenario, WorkflowContext context, CodeActivity activity, TracingService tracing, ScenarioResult result)
+        {
+            if (scenario["primaryEntity"] != null)
+            {
+                var reference = (EntityReference)organization.ToValue(scenario["primaryEntity"]);
+                context.PrimaryEntityName = reference.LogicalName;
+                context.PrimaryEntityId = reference.Id;
+            }
+            var inputs = new Dictionary<string, object>();
+            foreach (var pair in (scenario["inputs"] as JsonObject) ?? new JsonObject())
+            {
+                var property = activity.GetType().GetProperty(pair.Key);
+                if (property == null)
+                    throw new InvalidDataException(activity.GetType().Name + " has no argument " + pair.Key);
+                inputs[pair.Key] = Convert(organization.ToValue(pair.Value), property.PropertyType.GetGenericArguments()[0]);
+            }
+            var outputs = WorkflowInvoker.Invoke(activity, inputs, tracing, context, organization.Context.GetOrganizationServiceFactory());
+            foreach (var pair in outputs)
+                result.Outputs[pair.Key] = pair.Value;
+        }
+
+        private static object Convert(object value, Type type)
+        {
+            if (value == null || type.IsInstanceOfType(value))
+                return value;
+            if (type == typeof(OptionSetValue))
+                return new OptionSetValue(System.Convert.ToInt32(value));
+            if (type == typeof(Money))
+                return new Money(System.Convert.ToDecimal(value));
+            if (type == typeof(DateTime))
+                return DateTime.Parse(value.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+            return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+        }
+
+        #region Report
+
+        public static IEnumerable<string> Changes(Entity before, Entity after)
+        {
+            foreach (var name in after.Attributes.Keys.Union(before.Attributes.Keys))
+            {
+                if (name == "modifiedon" || name == "modifiedby" || name == "versionnumber")
+                    continue;
+                string old = before.Contains(name) ? Format(before[name]) : "(none)";
+                string now = after.Contains(name) ? Format(after[name]) : "(none)";
+                if (old != now)
+                    yield return name + ": " + old + " -> " + now;
+            }
+        }
+
+        public static string Format(object value)
+        {
+            switch (value)
+            {
+                case null: return "null";
+                case EntityReference reference: return reference.LogicalName + "(" + reference.Id + ")" + (reference.Name == null ? "" : " " + reference.Name);
+                case OptionSetValue option: return option.Value.ToString();
+                case OptionSetValueCollection options: return "[" + string.Join(",", options.Select(o => o.Value)) + "]";
+                case Money money: return money.Value.ToString(CultureInfo.InvariantCulture);
+                case DateTime date: return date.ToString("o");
+                case Entity entity: return "{" + entity.LogicalName + ": " + string.Join(", ", entity.Attributes.Select(a => a.Key + "=" + Format(a.Value))) + "}";
+                case EntityCollection collection: return "[" + string.Join(", ", collection.Entities.Select(Format)) + "]";
+                case IFormattable formattable: return formattable.ToString(null, CultureInfo.InvariantCulture);
+                default: return value.ToString();
+            }
+        }
+
+        public static string Report(ScenarioResult result)
+        {
+            var text = new StringBuilder();
+            text.AppendLine("== Outputs");
+            foreach (var pair in result.Outputs)
+                text.AppendLine("  " + pair.Key + " = " + Format(pair.Value));
+            text.AppendLine("== Trace");
+            foreach (var line in result.Trace.Split('\n').Where(l => l.Trim().Length > 0))
+                text.AppendLine("  " + line.TrimEnd());
+            if (result.Error != null)
+            {
+                text.AppendLine("== Error shown to the user");
+                text.AppendLine("  " + result.Error.GetType().Name + ": " + result.Error.Message);
+            }
+            text.AppendLine("== Records");
+            var skip = new HashSet<string> { "createdon", "modifiedon", "createdby", "modifiedby", "versionnumber", "ownerid", "owningbusinessunit", "owninguser", "statecode", "statuscode", "overriddencreatedon", "importsequencenumber", "timezoneruleversionnumber", "utcconversiontimezonecode" };
+            foreach (var entity in result.Created)
+            {
+                text.AppendLine("  + " + entity.LogicalName + " " + entity.Id);
+                foreach (var attribute in entity.Attributes.Where(a => !skip.Contains(a.Key) && a.Key != entity.LogicalName + "id"))
+                    text.AppendLine("      " + attribute.Key + " = " + Format(attribute.Value));
+            }
+            foreach (var pair in result.Updated)
+            {
+                text.AppendLine("  ~ " + pair.Item2.LogicalName + " " + pair.Item2.Id);
+                foreach (var change in Changes(pair.Item1, pair.Item2))
+                    text.AppendLine("      " + change);
+            }
+            foreach (var entity in result.Deleted)
+                text.AppendLine("  - " + entity.LogicalName + " " + entity.Id);
+            if (result.Organization.MetadataLog.Count > 0)
+            {
+                text.AppendLine("== Metadata");
+                foreach (var line in result.Organization.MetadataLog)
+                    text.AppendLine("  " + line);
+            }
+            return text.ToString();
+        }
+
+        #endregion
+    }
+}
