@@ -9,6 +9,7 @@ using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Metadata.Query;
 using Solralia.SharePointSecuritySync.Plugins.Helper;
 using Solralia.SharePointSecuritySync.Plugins.BusinessEntity;
+using UserDetails = Solralia.SharePointSecuritySync.Plugins.BusinessEntity.UserDetails;
 
 namespace Solralia.SharePointSecuritySync.Plugins
 {

@@ -1,6 +1,7 @@
 namespace Solralia.SharePointSecuritySync.Plugins.Helper
 {
     using Solralia.SharePointSecuritySync.Plugins;
+    using Solralia.SharePointSecuritySync.Workflows.Helper;
     using Microsoft.Crm.Sdk.Messages;
     using Microsoft.Xrm.Sdk;
     using Microsoft.Xrm.Sdk.Query;

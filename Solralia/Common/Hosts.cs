@@ -1,0 +1,22 @@
+using System;
+
+namespace Solralia
+{
+    /// <summary>
+    /// The outside hosts the products call. Each base address comes from one environment variable whose default
+    /// is the real host, so that a run can point it at a stand-in.
+    /// </summary>
+    public static class Hosts
+    {
+        public static string Login
+        {
+            get { return Get("SOLRALIA_LOGIN_URL", "https://login.microsoftonline.com"); }
+        }
+
+        private static string Get(string variable, string defaultValue)
+        {
+            string value = Environment.GetEnvironmentVariable(variable);
+            return string.IsNullOrEmpty(value) ? defaultValue : value.TrimEnd('/');
+        }
+    }
+}
