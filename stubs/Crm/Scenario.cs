@@ -153,7 +153,10 @@ namespace Solralia.Stubs.Crm
             AddImages(organization, scenario["postImages"], context.PostEntityImages, reference);
 
             var provider = new XrmFakedPluginContextProperties(organization.Context, organization.Service, tracing).GetServiceProvider(context);
-            plugin.Execute(provider);
+            if (scenario["entry"] == null)
+                plugin.Execute(provider);
+            else
+                Enter(organization, scenario, plugin, provider, context, tracing, null);
             if (core && context.Stage < 40)
                 CoreOperation(organization, message, context.InputParameters.Contains("Target") ? context.InputParameters["Target"] : null, context);
             foreach (var pair in context.OutputParameters)
@@ -208,9 +211,41 @@ namespace Solralia.Stubs.Crm
                     throw new InvalidDataException(activity.GetType().Name + " has no argument " + pair.Key);
                 inputs[pair.Key] = Convert(organization.ToValue(pair.Value), property.PropertyType.GetGenericArguments()[0]);
             }
-            var outputs = WorkflowInvoker.Invoke(activity, inputs, tracing, context, organization.Context.GetOrganizationServiceFactory());
+            Action<CodeActivityContext> entry = null;
+            if (scenario["entry"] != null)
+                entry = activityContext => Enter(organization, scenario, activity, null, context, tracing, activityContext);
+            var outputs = WorkflowInvoker.Invoke(activity, inputs, entry, tracing, context, organization.Context.GetOrganizationServiceFactory());
             foreach (var pair in outputs)
                 result.Outputs[pair.Key] = pair.Value;
+        }
+
+        /// <summary>
+        /// Starts at the method named by "entry" (the first call after a licence check) instead of at Execute. Its
+        /// parameters get what CRM hands the plug-in or activity, a config built from it, or "entryArgs" by name.
+        /// </summary>
+        private static void Enter(Organization organization, JsonNode scenario, object instance, IServiceProvider provider, WorkflowContext context, TracingService tracing, CodeActivityContext activityContext)
+        {
+            string name = (string)scenario["entry"];
+            var method = instance.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+                .FirstOrDefault(m => m.Name == name) ?? throw new InvalidDataException(instance.GetType().Name + " has no method " + name);
+            var named = (scenario["entryArgs"] as JsonObject) ?? new JsonObject();
+            var arguments = method.GetParameters().Select(parameter =>
+            {
+                Type type = parameter.ParameterType.IsByRef ? parameter.ParameterType.GetElementType() : parameter.ParameterType;
+                if (named.ContainsKey(parameter.Name))
+                    return Convert(organization.ToValue(named[parameter.Name]), type);
+                if (type.IsInstanceOfType(context)) return context;
+                if (type == typeof(ITracingService)) return tracing;
+                if (type == typeof(IOrganizationService)) return organization.Service;
+                if (type == typeof(IOrganizationServiceFactory)) return organization.Context.GetOrganizationServiceFactory();
+                if (type == typeof(IServiceProvider)) return provider;
+                if (type == typeof(CodeActivityContext)) return activityContext;
+                if (type == typeof(StringBuilder)) return new StringBuilder();
+                if (provider != null && type.GetConstructor(new[] { typeof(IServiceProvider) }) != null) return Activator.CreateInstance(type, provider);
+                if (activityContext != null && type.GetConstructor(new[] { typeof(CodeActivityContext) }) != null) return Activator.CreateInstance(type, activityContext);
+                return type.IsValueType ? Activator.CreateInstance(type) : null;
+            }).ToArray();
+            method.Invoke(method.IsStatic ? null : instance, arguments);
         }
 
         private static object Convert(object value, Type type)

@@ -83,6 +83,12 @@ namespace System.Activities
     {
         public static IDictionary<string, object> Invoke(CodeActivity activity, IDictionary<string, object> inputs, params object[] extensions)
         {
+            return Invoke(activity, inputs, null, extensions);
+        }
+
+        /// <summary>Runs body in place of the activity's Execute, with the same arguments and extensions.</summary>
+        public static IDictionary<string, object> Invoke(CodeActivity activity, IDictionary<string, object> inputs, Action<CodeActivityContext> body, params object[] extensions)
+        {
             CodeActivityContext context = new CodeActivityContext();
             context.Extensions.AddRange(extensions);
             foreach (var property in activity.GetType().GetProperties())
@@ -106,7 +112,7 @@ namespace System.Activities
                 }
             }
 
-            activity.Run(context);
+            (body ?? activity.Run)(context);
 
             var outputs = new Dictionary<string, object>();
             foreach (var property in activity.GetType().GetProperties())
