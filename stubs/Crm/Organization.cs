@@ -70,7 +70,12 @@ namespace Solralia.Stubs.Crm
             foreach (var node in (seed["entities"] as JsonArray) ?? new JsonArray())
                 metadata.Add(ToMetadata(node));
             foreach (var entity in metadata)
+            {
                 SetMetadata(entity);
+                foreach (var privilege in entity.Privileges ?? new SecurityPrivilegeMetadata[0])
+                    if (!Context.ContainsEntity("privilege", privilege.PrivilegeId))
+                        Context.AddEntity(new Entity("privilege", privilege.PrivilegeId) { ["name"] = privilege.Name, ["accessright"] = (int)privilege.PrivilegeType });
+            }
             foreach (var node in (seed["entities"] as JsonArray) ?? new JsonArray())
                 foreach (var relationship in (node["manyToMany"] as JsonArray) ?? new JsonArray())
                     AddManyToMany(relationship);
@@ -79,7 +84,11 @@ namespace Solralia.Stubs.Crm
             foreach (var node in (seed["records"] as JsonArray) ?? new JsonArray())
                 records.Add(ToEntity(node));
             foreach (var record in records)
+            {
+                if (record.Id == Guid.Empty)
+                    record.Id = Guid.NewGuid();
                 Context.AddEntityWithDefaults(record, true);
+            }
         }
 
         #region Metadata
@@ -114,6 +123,12 @@ namespace Solralia.Stubs.Crm
             metadata.SetSealedPropertyValue("ObjectTypeCode", (int?)node["objectTypeCode"] ?? 10000 + Math.Abs(logicalName.GetHashCode() % 10000));
             metadata.SetSealedPropertyValue("IsCustomEntity", logicalName.Contains("_"));
             metadata.SetSealedPropertyValue("MetadataId", (Guid?)Guid.NewGuid());
+            metadata.SetSealedPropertyValue("IsActivity", (bool?)((bool?)node["isActivity"] ?? false));
+            var ownership = (OwnershipTypes)Enum.Parse(typeof(OwnershipTypes), (string)node["ownershipType"] ?? "UserOwned");
+            metadata.SetSealedPropertyValue("OwnershipType", (OwnershipTypes?)ownership);
+            if (ownership == OwnershipTypes.UserOwned || ownership == OwnershipTypes.TeamOwned)
+                metadata.SetSealedPropertyValue("Privileges", new[] { PrivilegeType.Create, PrivilegeType.Read, PrivilegeType.Write, PrivilegeType.Delete, PrivilegeType.Assign, PrivilegeType.Share, PrivilegeType.Append, PrivilegeType.AppendTo }
+                    .Select(type => NewPrivilege(type, "prv" + type + metadata.SchemaName)).ToArray());
 
             var attributes = new List<AttributeMetadata>();
             attributes.Add(NewAttribute(logicalName, metadata.PrimaryIdAttribute, "Uniqueidentifier", metadata.PrimaryIdAttribute));
@@ -147,6 +162,21 @@ namespace Solralia.Stubs.Crm
                 manyToMany.Add(ToManyToMany(relationship));
             metadata.SetSealedPropertyValue("ManyToManyRelationships", manyToMany.ToArray());
             return metadata;
+        }
+
+        private static SecurityPrivilegeMetadata NewPrivilege(PrivilegeType type, string name)
+        {
+            var privilege = (SecurityPrivilegeMetadata)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(SecurityPrivilegeMetadata));
+            foreach (var pair in new Dictionary<string, object> { ["PrivilegeType"] = type, ["Name"] = name, ["PrivilegeId"] = PrivilegeId(name), ["CanBeLocal"] = true, ["CanBeBasic"] = true, ["CanBeDeep"] = true, ["CanBeGlobal"] = true })
+                typeof(SecurityPrivilegeMetadata).GetProperty(pair.Key).SetValue(privilege, pair.Value);
+            return privilege;
+        }
+
+        /// <summary>The id of a privilege, the same in every run.</summary>
+        public static Guid PrivilegeId(string name)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+                return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(name)));
         }
 
         private static ManyToManyRelationshipMetadata ToManyToMany(JsonNode relationship)

@@ -45,6 +45,28 @@ namespace Solralia.Stubs.Crm
         }
     }
 
+    /// <summary>What CRM hands a plug-in: its context and this run's trace, and the organization's other services.</summary>
+    public class ServiceProvider : IServiceProvider
+    {
+        private readonly IServiceProvider services;
+        private readonly IPluginExecutionContext context;
+        private readonly ITracingService tracing;
+
+        public ServiceProvider(IServiceProvider services, IPluginExecutionContext context, ITracingService tracing)
+        {
+            this.services = services;
+            this.context = context;
+            this.tracing = tracing;
+        }
+
+        public object GetService(Type serviceType)
+        {
+            if (serviceType == typeof(ITracingService)) return tracing;
+            if (serviceType == typeof(IPluginExecutionContext) || serviceType == typeof(IExecutionContext)) return context;
+            return services.GetService(serviceType);
+        }
+    }
+
     public class ScenarioResult
     {
         public Organization Organization;
@@ -152,7 +174,7 @@ namespace Solralia.Stubs.Crm
                 CoreOperation(organization, message, target, context);
             AddImages(organization, scenario["postImages"], context.PostEntityImages, reference);
 
-            var provider = new XrmFakedPluginContextProperties(organization.Context, organization.Service, tracing).GetServiceProvider(context);
+            var provider = new ServiceProvider(new XrmFakedPluginContextProperties(organization.Context, organization.Service, tracing).GetServiceProvider(context), context, tracing);
             if (scenario["entry"] == null)
                 plugin.Execute(provider);
             else
@@ -281,6 +303,7 @@ namespace Solralia.Stubs.Crm
             switch (value)
             {
                 case null: return "null";
+                case AliasedValue aliased: return Format(aliased.Value);
                 case EntityReference reference: return reference.LogicalName + "(" + reference.Id + ")" + (reference.Name == null ? "" : " " + reference.Name);
                 case OptionSetValue option: return option.Value.ToString();
                 case OptionSetValueCollection options: return "[" + string.Join(",", options.Select(o => o.Value)) + "]";
