@@ -37,6 +37,7 @@ namespace Solralia.Stubs.Crm
                 .AddFakeMessageExecutors(typeof(FakeXrmEasy.FakeMessageExecutors.WhoAmIRequestExecutor).Assembly)
                 .AddFakeMessageExecutors(typeof(Organization).Assembly)
                 .AddGenericFakeMessageExecutors(typeof(Organization).Assembly)
+                .Use(next => (context, request) => FormattedValues(next(context, request)))
                 .UseCrud()
                 .UseMessages()
                 .SetLicense(FakeXrmEasyLicense.RPL_1_5);
@@ -122,6 +123,8 @@ namespace Solralia.Stubs.Crm
                 string type = pair.Value is JsonObject described ? (string)described["type"] : (string)pair.Value;
                 string displayName = pair.Value is JsonObject named ? (string)named["displayName"] : null;
                 attributes.Add(NewAttribute(logicalName, pair.Key, type, displayName ?? pair.Key));
+                if (pair.Value is JsonObject listed && listed["options"] is JsonObject options && attributes.Last() is EnumAttributeMetadata list)
+                    list.OptionSet = new OptionSetMetadata(new OptionMetadataCollection(options.Select(o => new OptionMetadata(new Label((string)o.Value, 1033), int.Parse(o.Key))).ToList()));
             }
             metadata.SetAttributeCollection(attributes);
 
@@ -204,6 +207,21 @@ namespace Solralia.Stubs.Crm
             attribute.SetSealedPropertyValue("AttributeType", (AttributeTypeCode?)Enum.Parse(typeof(AttributeTypeCode), parts[0] == "MultiSelectPicklist" ? "Virtual" : parts[0]));
             attribute.SetSealedPropertyValue("IsCustomAttribute", logicalName.Contains("_"));
             return attribute;
+        }
+
+        /// <summary>The option labels CRM returns with the records it retrieves, from the option sets of the seed's metadata.</summary>
+        private OrganizationResponse FormattedValues(OrganizationResponse response)
+        {
+            var records = response.Results.Values.OfType<Entity>().Concat(response.Results.Values.OfType<EntityCollection>().SelectMany(c => c.Entities));
+            foreach (var record in records)
+                foreach (var pair in record.Attributes.Where(a => a.Value is OptionSetValue && !record.FormattedValues.Contains(a.Key)).ToList())
+                {
+                    var list = GetMetadata(record.LogicalName)?.Attributes?.FirstOrDefault(a => a.LogicalName == pair.Key) as EnumAttributeMetadata;
+                    var option = list?.OptionSet?.Options.FirstOrDefault(o => o.Value == ((OptionSetValue)pair.Value).Value);
+                    if (option != null)
+                        record.FormattedValues[pair.Key] = option.Label.LocalizedLabels[0].Label;
+                }
+            return response;
         }
 
         #endregion

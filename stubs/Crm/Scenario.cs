@@ -253,6 +253,7 @@ namespace Solralia.Stubs.Crm
                 case DateTime date: return date.ToString("o");
                 case Entity entity: return "{" + entity.LogicalName + ": " + string.Join(", ", entity.Attributes.Select(a => a.Key + "=" + Format(a.Value))) + "}";
                 case EntityCollection collection: return "[" + string.Join(", ", collection.Entities.Select(Format)) + "]";
+                case Entity[] entities: return "[" + string.Join(", ", entities.Select(Format)) + "]";
                 case IFormattable formattable: return formattable.ToString(null, CultureInfo.InvariantCulture);
                 default: return value.ToString();
             }
@@ -277,7 +278,9 @@ namespace Solralia.Stubs.Crm
             foreach (var entity in result.Created)
             {
                 text.AppendLine("  + " + entity.LogicalName + " " + entity.Id);
-                foreach (var attribute in entity.Attributes.Where(a => !skip.Contains(a.Key) && a.Key != entity.LogicalName + "id"))
+                // A record created and already moved on from its first state (an e-mail sent) shows its state.
+                bool moved = entity.Contains("statecode") && Format(entity["statecode"]) != "0";
+                foreach (var attribute in entity.Attributes.Where(a => (!skip.Contains(a.Key) || moved && (a.Key == "statecode" || a.Key == "statuscode")) && a.Key != entity.LogicalName + "id"))
                     text.AppendLine("      " + attribute.Key + " = " + Format(attribute.Value));
             }
             foreach (var pair in result.Updated)
