@@ -92,7 +92,7 @@ namespace Solralia.Click2Export.ExportWord
 
                             }
 
-                            if (tempValue.ToLower() == "customerid")
+                            else if (tempValue.ToLower() == "customerid")
                             {
 
                                 customeridPartyID = allAttributesColl.Entities[0].Contains(tempValue.ToLower()) && allAttributesColl.Entities[0][tempValue.ToLower()] != null ? (((EntityReference)allAttributesColl.Entities[0][tempValue.ToLower()]).Id) : Guid.Empty;

@@ -33,7 +33,7 @@ namespace Solralia.Click2Export.ExportWord
                 objAttachment["body"] = base64Doc;
                 if (fileFormat.ToLower() == "word")
                 {
-                    objAttachment["mimetype"] = "application/docx";
+                    objAttachment["mimetype"] = "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
                     objAttachment["filename"] = strFileName + ".docx";
                 }
                 else

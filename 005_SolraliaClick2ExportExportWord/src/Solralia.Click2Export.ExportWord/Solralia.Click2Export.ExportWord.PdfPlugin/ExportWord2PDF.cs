@@ -104,7 +104,7 @@ namespace Solralia.Click2Export.ExportWord
                                 }
                             }
 
-                            if (dynamicValueField.ToLower() == "customerid")
+                            else if (dynamicValueField.ToLower() == "customerid")
                             {
                                 systemUser = allAttributesColl.Entities[0].Contains(dynamicValueField.ToLower()) && allAttributesColl.Entities[0][dynamicValueField.ToLower()] != null ? ((EntityReference)allAttributesColl.Entities[0][dynamicValueField.ToLower()]).Id : Guid.Empty;
                                 EntityLogicalName = allAttributesColl.Entities[0].Contains(dynamicValueField.ToLower()) && allAttributesColl.Entities[0][dynamicValueField.ToLower()] != null ? ((EntityReference)allAttributesColl.Entities[0][dynamicValueField.ToLower()]).LogicalName : string.Empty;

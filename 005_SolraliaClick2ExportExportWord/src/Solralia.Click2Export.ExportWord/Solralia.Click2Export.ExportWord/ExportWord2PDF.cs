@@ -98,7 +98,7 @@ namespace Solralia.Click2Export.ExportWord
                 email["regardingobjectid"] = new EntityReference(entityName, recordId);
 
                 Guid emailId = service.Create(email);
-                addattachments(emailId, service, email["subject"], attachName, base64Doc, active);
+                addattachments(emailId, service, email.GetAttributeValue<string>("subject"), attachName, base64Doc, active);
 
                 bool check_sendemail =(bool) click2ExportTemplateColl.Entities[0]["lorleza_autosend"];
                 if(check_sendemail){

@@ -83,7 +83,7 @@ namespace Solralia.Click2Export.ExportWord
                                     partyColl.Entities.Add(activityParty);
                                 }
                             }
-                            if (key.ToLower() == "customerid")
+                            else if (key.ToLower() == "customerid")
                             {
                                 toRecId = allAttributesColl.Entities[0].Contains(key.ToLower()) && allAttributesColl.Entities[0][key.ToLower()] != null ? ((EntityReference)allAttributesColl.Entities[0][key.ToLower()]).Id : Guid.Empty;
                                 targetEntityName = allAttributesColl.Entities[0].Contains(key.ToLower()) && allAttributesColl.Entities[0][key.ToLower()] != null ? ((EntityReference)allAttributesColl.Entities[0][key.ToLower()]).LogicalName : string.Empty;
