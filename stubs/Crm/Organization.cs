@@ -75,7 +75,7 @@ namespace Solralia.Stubs.Crm
                 SetMetadata(entity);
                 foreach (var privilege in entity.Privileges ?? new SecurityPrivilegeMetadata[0])
                     if (!Context.ContainsEntity("privilege", privilege.PrivilegeId))
-                        Context.AddEntity(new Entity("privilege", privilege.PrivilegeId) { ["name"] = privilege.Name, ["accessright"] = (int)privilege.PrivilegeType });
+                        Context.AddEntity(new Entity("privilege", privilege.PrivilegeId) { ["privilegeid"] = privilege.PrivilegeId, ["name"] = privilege.Name, ["accessright"] = (int)privilege.PrivilegeType });
             }
             foreach (var node in (seed["entities"] as JsonArray) ?? new JsonArray())
                 foreach (var relationship in (node["manyToMany"] as JsonArray) ?? new JsonArray())
@@ -141,6 +141,10 @@ namespace Solralia.Stubs.Crm
                 if (pair.Value is JsonObject listed && listed["options"] is JsonObject options && attributes.Last() is EnumAttributeMetadata list)
                     list.OptionSet = new OptionSetMetadata(new OptionMetadataCollection(options.Select(o => new OptionMetadata(new Label((string)o.Value, 1033), int.Parse(o.Key))).ToList()));
             }
+            // Every table has CRM's own columns.
+            foreach (var standard in new Dictionary<string, string> { ["createdon"] = "DateTime", ["modifiedon"] = "DateTime", ["createdby"] = "Lookup:systemuser", ["modifiedby"] = "Lookup:systemuser", ["ownerid"] = "Owner:systemuser,team", ["owninguser"] = "Lookup:systemuser", ["owningteam"] = "Lookup:team", ["owningbusinessunit"] = "Lookup:businessunit", ["statecode"] = "State", ["statuscode"] = "Status", ["versionnumber"] = "BigInt" })
+                if (!attributes.Any(a => a.LogicalName == standard.Key))
+                    attributes.Add(NewAttribute(logicalName, standard.Key, standard.Value, standard.Key));
             metadata.SetAttributeCollection(attributes);
 
             var oneToMany = new List<OneToManyRelationshipMetadata>();
@@ -278,7 +282,7 @@ namespace Solralia.Stubs.Crm
         /// <summary>
         /// A value: a string, bool or number, coerced to the attribute's type where the metadata gives one, or a tagged
         /// object: {"ref":entity,"id":..,"name":..}, {"option":n}, {"options":[..]}, {"money":n}, {"decimal":n},
-        /// {"double":n}, {"long":n}, {"date":".."}, {"guid":".."}, {"entity":{record}}, {"entities":[records]}.
+        /// {"double":n}, {"long":n}, {"date":".."}, {"guid":".."}, {"guids":[..]}, {"privilege":name} (its id), {"entity":{record}}, {"entities":[records]}.
         /// </summary>
         public object ToValue(JsonNode node, AttributeTypeCode? type = null)
         {
@@ -296,6 +300,8 @@ namespace Solralia.Stubs.Crm
                 if (tagged["long"] != null) return (long)tagged["long"];
                 if (tagged["date"] != null) return DateTime.Parse((string)tagged["date"], null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
                 if (tagged["guid"] != null) return Guid.Parse((string)tagged["guid"]);
+                if (tagged["privilege"] != null) return PrivilegeId((string)tagged["privilege"]);
+                if (tagged["guids"] != null) return tagged["guids"].AsArray().Select(g => Guid.Parse((string)g)).ToArray();
                 if (tagged["entity"] != null) return ToEntity(tagged["entity"]);
                 if (tagged["entities"] != null) return new EntityCollection(tagged["entities"].AsArray().Select(ToEntity).ToList());
                 throw new InvalidDataException("Unknown value: " + node.ToJsonString());

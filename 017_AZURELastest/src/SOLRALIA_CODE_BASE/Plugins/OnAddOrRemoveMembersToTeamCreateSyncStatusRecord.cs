@@ -133,10 +133,10 @@ namespace Solralia.SharePointSecuritySync.Plugins
                     case "ReplacePrivileges":
                         message = Convert.ToInt32(MessageType.ReplacePrivilege);
                         break;
-                    case "AddMembers":
+                    case "AddMembersTeam":
                         message = Convert.ToInt32(MessageType.AddMembers);
                         break;
-                    case "RemoveMembers":
+                    case "RemoveMembersTeam":
                         message = Convert.ToInt32(MessageType.RemoveMembers);
                         break;
                     default:

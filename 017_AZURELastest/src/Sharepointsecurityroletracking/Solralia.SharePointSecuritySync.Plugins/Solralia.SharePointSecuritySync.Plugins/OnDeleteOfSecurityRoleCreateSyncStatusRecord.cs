@@ -542,6 +542,7 @@ namespace Solralia.SharePointSecuritySync.Plugins
                                     <attribute name='name' />
                                     <attribute name='businessunitid' />
                                     <attribute name='roleid' />
+                                    <filter type='and' ><condition attribute='roleid' operator='eq' value='" + roleid + @"' /></filter>
                                             <link-entity name='systemuserroles' from='roleid' to='roleid' visible='false' >
                                         <link-entity name='systemuser' from='systemuserid' to='systemuserid' alias='User' >
                                             <attribute name='fullname' />
