@@ -78,8 +78,12 @@ namespace Solralia.Stubs.Crm
                         Context.AddEntity(new Entity("privilege", privilege.PrivilegeId) { ["privilegeid"] = privilege.PrivilegeId, ["name"] = privilege.Name, ["accessright"] = (int)privilege.PrivilegeType });
             }
             foreach (var node in (seed["entities"] as JsonArray) ?? new JsonArray())
+            {
                 foreach (var relationship in (node["manyToMany"] as JsonArray) ?? new JsonArray())
                     AddManyToMany(relationship);
+                foreach (var relationship in ((node["relationships"] as JsonArray) ?? new JsonArray()).Where(r => Context.GetRelationship((string)r["schemaName"]) == null))
+                    Context.AddRelationship((string)relationship["schemaName"], new XrmFakedRelationship((string)relationship["referencingAttribute"], (string)relationship["referencedAttribute"], (string)relationship["referencingEntity"], (string)relationship["referencedEntity"]));
+            }
 
             var records = new List<Entity>();
             foreach (var node in (seed["records"] as JsonArray) ?? new JsonArray())
@@ -159,6 +163,7 @@ namespace Solralia.Stubs.Crm
                     ReferencedAttribute = (string)relationship["referencedAttribute"],
                     ReferencingAttribute = (string)relationship["referencingAttribute"]
                 };
+                item.CascadeConfiguration = new CascadeConfiguration { Share = CascadeType.Cascade, Assign = CascadeType.Cascade, Delete = CascadeType.RemoveLink, Reparent = CascadeType.Cascade, Unshare = CascadeType.Cascade };
                 (item.ReferencingEntity == logicalName ? manyToOne : oneToMany).Add(item);
             }
             metadata.SetSealedPropertyValue("OneToManyRelationships", oneToMany.ToArray());

@@ -88,8 +88,12 @@ namespace Solralia.Stubs.Crm
     {
         public static ScenarioResult Run(string path)
         {
-            var scenario = JsonNode.Parse(File.ReadAllText(path));
-            string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            return Run(JsonNode.Parse(File.ReadAllText(path)), Path.GetDirectoryName(Path.GetFullPath(path)));
+        }
+
+        /// <summary>Runs a scenario whose seed and other files are named relative to folder.</summary>
+        public static ScenarioResult Run(JsonNode scenario, string folder)
+        {
             var organization = Organization.Load(scenario["seed"] == null ? null : Path.Combine(folder, (string)scenario["seed"]));
             if (scenario["records"] != null)
                 organization.Seed(new JsonObject { ["records"] = scenario["records"].DeepClone() }, folder);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using Microsoft.Xrm.Sdk;
 using Solralia.Stubs.Crm;
 
@@ -22,6 +23,15 @@ namespace Solralia.Tests
         public static ScenarioResult Run(string name)
         {
             return Scenario.Run(Path.Combine(Root, "stubs", "Crm", "scenarios", name));
+        }
+
+        /// <summary>Runs a scenario with some of its keys changed.</summary>
+        public static ScenarioResult Run(string name, Action<JsonNode> change)
+        {
+            string path = Path.Combine(Root, "stubs", "Crm", "scenarios", name);
+            var scenario = JsonNode.Parse(File.ReadAllText(path));
+            change(scenario);
+            return Scenario.Run(scenario, Path.GetDirectoryName(path));
         }
 
         public static Entity Record(this ScenarioResult result, string logicalName, Guid id)
