@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Text;
 
 namespace Solralia
 {
@@ -24,6 +25,11 @@ namespace Solralia
         public static byte[] SendODataJsonRequestForTokens(Uri uri, string method, byte[] requestContent, HttpWebRequest request, SpoAuthUtility authUtility, PluginConfig config, Dictionary<string, string> headers, string mode)
         {
             return Send(uri, method, requestContent, request, authUtility, headers, false);
+        }
+
+        public static string SendHttpRequestUsingToken(HttpWebRequest request, byte[] requestContent)
+        {
+            return Encoding.UTF8.GetString(Send(request.RequestUri, request.Method, requestContent, request, null, null, false));
         }
 
         private static byte[] Send(Uri uri, string method, byte[] requestContent, HttpWebRequest request, SpoAuthUtility authUtility, Dictionary<string, string> headers, bool odata)

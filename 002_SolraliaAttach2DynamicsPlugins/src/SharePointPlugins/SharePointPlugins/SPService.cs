@@ -1,5 +1,5 @@
 using Solralia.Attach2Dynamics.Plugins.BusinessEntity;
-using Solralia.Attach2Dynamics.Plugins.BusinessEntity.SP;
+using Solralia;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using System;

@@ -18,7 +18,7 @@ namespace Solralia.Attach2Dynamics.Plugins
             {
                 #region Getting the base plugin configuration 
 
-                config = new Solralia.Attach2Dynamics.Plugins.Helper.PluginConfig(serviceProvider);
+                config = new PluginConfig(serviceProvider);
 
                 config.Tracing.Trace(string.Format("Inside {0}", _functionName));
                 #endregion

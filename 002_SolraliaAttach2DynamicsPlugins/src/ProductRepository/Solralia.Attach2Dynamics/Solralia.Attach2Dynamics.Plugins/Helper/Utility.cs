@@ -6,7 +6,7 @@ using System.ServiceModel;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-using Solralia.Attach2Dynamics.Plugins.Common;
+using Solralia.SharePointSecuritySync.Workflows.Helper;
 
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
