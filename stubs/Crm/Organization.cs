@@ -30,6 +30,9 @@ namespace Solralia.Stubs.Crm
         /// <summary>What the metadata executors changed, in order.</summary>
         public List<string> MetadataLog { get; } = new List<string>();
 
+        /// <summary>The folder of the seed whose records are being read: {"file"} values are relative to it.</summary>
+        private string seedFolder;
+
         public Organization()
         {
             var builder = MiddlewareBuilder.New()
@@ -76,6 +79,7 @@ namespace Solralia.Stubs.Crm
                     AddManyToMany(relationship);
 
             var records = new List<Entity>();
+            seedFolder = folder;
             foreach (var node in (seed["records"] as JsonArray) ?? new JsonArray())
                 records.Add(ToEntity(node));
             foreach (var record in records)
@@ -250,6 +254,8 @@ namespace Solralia.Stubs.Crm
                 if (tagged["guid"] != null) return Guid.Parse((string)tagged["guid"]);
                 if (tagged["entity"] != null) return ToEntity(tagged["entity"]);
                 if (tagged["entities"] != null) return new EntityCollection(tagged["entities"].AsArray().Select(ToEntity).ToList());
+                // {"file":path}: the base64 of a file, its path relative to the seed (a web resource's content).
+                if (tagged["file"] != null) return Convert.ToBase64String(File.ReadAllBytes(Path.Combine(seedFolder ?? "", (string)tagged["file"])));
                 throw new InvalidDataException("Unknown value: " + node.ToJsonString());
             }
             var value = node.AsValue();
