@@ -155,14 +155,14 @@ namespace Solralia.Attach2Dynamics.Plugins
                         {
                             case (int)lorleza_Connector_lorleza_ConnectorType.SharePoint:
                                 config.Tracing.Trace("Connector Type : SharePoint");
-                                if (connectorRecords.Entities.Where(s => s.Attributes.Contains("lorleza_sharepointsite") ? s.GetAttributeValue<EntityReference>("lorleza_sharepointsite").Id == sharepointSite.Id : false).Count() > 0)
+                                if (connectorRecords.Entities.Where(s => s.GetAttributeValue<Guid>("lorleza_connectorid") != config.PluginContext.PrimaryEntityId && s.Attributes.Contains("lorleza_sharepointsite") ? s.GetAttributeValue<EntityReference>("lorleza_sharepointsite").Id == sharepointSite.Id : false).Count() > 0)
                                 {
                                     throw new InvalidPluginExecutionException(languageLabelCollection["errorexistsharepointsite"]);
                                 }
                                 break;
                             case (int)lorleza_Connector_lorleza_ConnectorType.DropBox:
                                 config.Tracing.Trace("Connector Type : Dropbox");
-                                if (connectorRecords.Entities.Where(s => s.GetAttributeValue<string>("lorleza_id") == userId).Count() > 0)
+                                if (connectorRecords.Entities.Where(s => s.GetAttributeValue<string>("lorleza_id") == userId && s.GetAttributeValue<Guid>("lorleza_connectorid") != config.PluginContext.PrimaryEntityId).Count() > 0)
                                 {
                                     throw new InvalidPluginExecutionException(languageLabelCollection["errorexistappid"]);
                                 }
@@ -170,7 +170,7 @@ namespace Solralia.Attach2Dynamics.Plugins
                             case (int)lorleza_Connector_lorleza_ConnectorType.Azure:
                             case (int)lorleza_Connector_lorleza_ConnectorType.NoCode:
                                 config.Tracing.Trace("Connector Type : Azure");
-                                if (connectorRecords.Entities.Where(s => s.GetAttributeValue<string>("lorleza_storagename") == storageName).Count() > 0)
+                                if (connectorRecords.Entities.Where(s => s.GetAttributeValue<string>("lorleza_storagename") == storageName && s.GetAttributeValue<Guid>("lorleza_connectorid") != config.PluginContext.PrimaryEntityId).Count() > 0)
                                 {
                                     throw new InvalidPluginExecutionException(languageLabelCollection["errorexiststoragename"]);
                                 }
