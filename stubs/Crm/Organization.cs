@@ -27,6 +27,9 @@ namespace Solralia.Stubs.Crm
         public IOrganizationService Service { get; private set; }
         public string Name { get; set; } = "solralia";
 
+        /// <summary>The client id and secret, or user and password, that `serve` issues tokens to.</summary>
+        public JsonNode SignIn { get; set; }
+
         /// <summary>What the metadata executors changed, in order.</summary>
         public List<string> MetadataLog { get; } = new List<string>();
 
@@ -70,6 +73,8 @@ namespace Solralia.Stubs.Crm
                 string path = Path.Combine(folder, (string)include);
                 Seed(JsonNode.Parse(File.ReadAllText(path)), Path.GetDirectoryName(path));
             }
+            if (seed["signIn"] != null)
+                SignIn = seed["signIn"].DeepClone();
             var metadata = new List<EntityMetadata>();
             foreach (var node in (seed["entities"] as JsonArray) ?? new JsonArray())
                 metadata.Add(ToMetadata(node));

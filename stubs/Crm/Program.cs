@@ -13,7 +13,12 @@ namespace Solralia.Stubs.Crm
                 Console.Write(Scenario.Report(result));
                 return result.Error == null ? 0 : 1;
             }
-            Console.Error.WriteLine("usage: Crm run SCENARIO.json");
+            if (args.Length == 3 && args[0] == "serve")
+            {
+                new Server(Organization.Load(args[2]), int.Parse(args[1])).Serve();
+                return 0;
+            }
+            Console.Error.WriteLine("usage: Crm run SCENARIO.json | Crm serve PORT SEED.json");
             return 2;
         }
     }
