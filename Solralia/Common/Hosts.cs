@@ -13,6 +13,16 @@ namespace Solralia
             get { return Get("SOLRALIA_LOGIN_URL", "https://login.microsoftonline.com"); }
         }
 
+        public static string Bing
+        {
+            get { return Get("SOLRALIA_BING_URL", "https://dev.virtualearth.net"); }
+        }
+
+        public static string BingSpatial
+        {
+            get { return Get("SOLRALIA_BING_SPATIAL_URL", "https://platform.bing.com"); }
+        }
+
         private static string Get(string variable, string defaultValue)
         {
             string value = Environment.GetEnvironmentVariable(variable);

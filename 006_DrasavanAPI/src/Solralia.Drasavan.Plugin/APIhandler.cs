@@ -9,6 +9,9 @@ namespace Solralia.Drasavan.API
         #region "Filter Condition"
         private sealed partial class FilterCondition
         {
+            internal string field;
+            internal string operatorValue;
+
             internal bool IsMoneyAttribute(Entity entity)
             {
                 return entity.Attributes.Contains(field) && entity.Attributes[field].GetType().Name.ToLower() == "money";

@@ -37,7 +37,7 @@ namespace Solralia.Drasavan
 
             try
             {
-                URL = "http://dev.virtualearth.net/REST/v1/Locations";
+                URL = Hosts.Bing + "/REST/v1/Locations";
                 requestUri = new Uri(string.Format(URL + "?q={0}&key={1}", Uri.EscapeDataString(formattedAddress), bingMapKey));
 
                 GetResponse(requestUri, (x) =>
@@ -197,7 +197,7 @@ namespace Solralia.Drasavan
             string regionNotFound = string.Empty;
             try
             {
-                string BaseUrl = "https://platform.bing.com/geo/spatial/v1/public/geodata?SpatialFilter=GetBoundary("; //Default Base URL for every request
+                string BaseUrl = Hosts.BingSpatial + "/geo/spatial/v1/public/geodata?SpatialFilter=GetBoundary("; //Default Base URL for every request
 
                 foreach (var item in array)//getting boundaries for each region one by one.
         {
@@ -633,7 +633,7 @@ namespace Solralia.Drasavan
             decimal minutes = 0;
            
 
-            URL = "https://dev.virtualearth.net/REST/V1/Routes/";
+            URL = Hosts.Bing + "/REST/V1/Routes/";
 
             try
             {
@@ -752,7 +752,7 @@ namespace Solralia.Drasavan
             TimeZoneInfo t = new TimeZoneInfo();
             try
             {                
-                URL = "https://dev.virtualearth.net/REST/v1/timezone/?query=" + address + "&key=" + bingmapKey ?? "";
+                URL = Hosts.Bing + "/REST/v1/timezone/?query=" + address + "&key=" + bingmapKey ?? "";
                 var request = WebRequest.Create(URL);
                 var response = (HttpWebResponse)request.GetResponse();
                 var stream = response.GetResponseStream();
@@ -785,7 +785,7 @@ namespace Solralia.Drasavan
             decimal miles = 0;
             try
             {
-                URL = "https://dev.virtualearth.net/REST/V1/Routes/Driving?";
+                URL = Hosts.Bing + "/REST/V1/Routes/Driving?";
 
                 var requestUri = URL + "wp.0=" + latTo + "," + longTo + "&wp.1=" + latFROM + "," + longFROM + "&travelMode=Driving&distanceUnit=" + distanceUnit + "&optmz=timeWithTraffic&routeAttributes=excludeItinerary&timeType=Departure&" + new DateTime() + "&key=" + bingmapKey;
                 var request = WebRequest.Create(requestUri);

@@ -8,7 +8,7 @@ using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Crm.Sdk.Messages;
 using System.Linq;
 using System.Security;
-using Solralia.Drasavan.Geocoding;
+using Solralia.Drasavan.AssignTerritoryWorkflow;
 
 namespace Solralia
 {

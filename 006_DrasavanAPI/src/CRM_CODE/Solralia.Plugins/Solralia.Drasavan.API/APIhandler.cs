@@ -49,7 +49,7 @@ namespace Solralia.Drasavan.API
                 _bingMapHandler = new BingmapHandler();
                 objLV = new LicenseValidations();
                 Dictionary<string, string> licenseDic = new Dictionary<string, string>();
-                LicenseValidationInfo = objLV.LicenseValidation(organizationService, ref licenseDic);
+                LicenseValidationInfo = objLV.LicenseValidation(organizationService, context.OrganizationName, tracer, "Drasavan", ref licenseDic);
 
                 if (LicenseValidationInfo.Count > 0)
                 {
