@@ -153,14 +153,21 @@ namespace Solralia.Stubs.Crm
             AddImages(organization, scenario["postImages"], context.PostEntityImages, reference);
 
             var provider = new XrmFakedPluginContextProperties(organization.Context, organization.Service, tracing).GetServiceProvider(context);
-            if (scenario["entry"] == null)
-                plugin.Execute(provider);
-            else
-                Enter(organization, scenario, plugin, provider, context, tracing, null);
-            if (core && context.Stage < 40)
-                CoreOperation(organization, message, context.InputParameters.Contains("Target") ? context.InputParameters["Target"] : null, context);
-            foreach (var pair in context.OutputParameters)
-                result.Outputs[pair.Key] = pair.Value;
+            try
+            {
+                if (scenario["entry"] == null)
+                    plugin.Execute(provider);
+                else
+                    Enter(organization, scenario, plugin, provider, context, tracing, null, result);
+                if (core && context.Stage < 40)
+                    CoreOperation(organization, message, context.InputParameters.Contains("Target") ? context.InputParameters["Target"] : null, context);
+            }
+            finally
+            {
+                // What the plug-in set before it threw is shown too (CRM itself returns only the error then).
+                foreach (var pair in context.OutputParameters)
+                    result.Outputs[pair.Key] = pair.Value;
+            }
         }
 
         private static void AddImages(Organization organization, JsonNode images, EntityImageCollection collection, EntityReference reference)
@@ -213,7 +220,7 @@ namespace Solralia.Stubs.Crm
             }
             Action<CodeActivityContext> entry = null;
             if (scenario["entry"] != null)
-                entry = activityContext => Enter(organization, scenario, activity, null, context, tracing, activityContext);
+                entry = activityContext => Enter(organization, scenario, activity, null, context, tracing, activityContext, result);
             var outputs = WorkflowInvoker.Invoke(activity, inputs, entry, tracing, context, organization.Context.GetOrganizationServiceFactory());
             foreach (var pair in outputs)
                 result.Outputs[pair.Key] = pair.Value;
@@ -222,30 +229,79 @@ namespace Solralia.Stubs.Crm
         /// <summary>
         /// Starts at the method named by "entry" (the first call after a licence check) instead of at Execute. Its
         /// parameters get what CRM hands the plug-in or activity, a config built from it, or "entryArgs" by name.
+        /// "entry" may also be a list of steps run in turn, as the plug-in runs them after its checks: "Method", or
+        /// "name = field.Method" to keep what a field's method returns under that name. Arguments, by-ref parameters
+        /// and kept values pass on by name to the next steps; returns and by-ref parameters are reported; a step that
+        /// returns false ends the run. "entryFields" are instance fields that first get a new object, as Execute sets them.
         /// </summary>
-        private static void Enter(Organization organization, JsonNode scenario, object instance, IServiceProvider provider, WorkflowContext context, TracingService tracing, CodeActivityContext activityContext)
+        private static void Enter(Organization organization, JsonNode scenario, object instance, IServiceProvider provider, WorkflowContext context, TracingService tracing, CodeActivityContext activityContext, ScenarioResult result)
         {
-            string name = (string)scenario["entry"];
-            var method = instance.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
-                .FirstOrDefault(m => m.Name == name) ?? throw new InvalidDataException(instance.GetType().Name + " has no method " + name);
-            var named = (scenario["entryArgs"] as JsonObject) ?? new JsonObject();
-            var arguments = method.GetParameters().Select(parameter =>
+            const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            foreach (string name in (scenario["entryFields"] as JsonArray) ?? new JsonArray())
             {
-                Type type = parameter.ParameterType.IsByRef ? parameter.ParameterType.GetElementType() : parameter.ParameterType;
-                if (named.ContainsKey(parameter.Name))
-                    return Convert(organization.ToValue(named[parameter.Name]), type);
-                if (type.IsInstanceOfType(context)) return context;
-                if (type == typeof(ITracingService)) return tracing;
-                if (type == typeof(IOrganizationService)) return organization.Service;
-                if (type == typeof(IOrganizationServiceFactory)) return organization.Context.GetOrganizationServiceFactory();
-                if (type == typeof(IServiceProvider)) return provider;
-                if (type == typeof(CodeActivityContext)) return activityContext;
-                if (type == typeof(StringBuilder)) return new StringBuilder();
-                if (provider != null && type.GetConstructor(new[] { typeof(IServiceProvider) }) != null) return Activator.CreateInstance(type, provider);
-                if (activityContext != null && type.GetConstructor(new[] { typeof(CodeActivityContext) }) != null) return Activator.CreateInstance(type, activityContext);
-                return type.IsValueType ? Activator.CreateInstance(type) : null;
-            }).ToArray();
-            method.Invoke(method.IsStatic ? null : instance, arguments);
+                var field = instance.GetType().GetField(name, all) ?? throw new InvalidDataException(instance.GetType().Name + " has no field " + name);
+                field.SetValue(instance, Activator.CreateInstance(field.FieldType));
+            }
+            var named = (scenario["entryArgs"] as JsonObject) ?? new JsonObject();
+            var kept = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            var steps = scenario["entry"] is JsonArray list ? list.Select(step => (string)step).ToList() : new List<string> { (string)scenario["entry"] };
+            foreach (string step in steps)
+            {
+                string keep = step.Contains('=') ? step.Split('=')[0].Trim() : null, name = step.Substring(step.IndexOf('=') + 1).Trim();
+                object target = instance;
+                if (name.Contains('.'))
+                {
+                    target = (instance.GetType().GetField(name.Split('.')[0], all) ?? throw new InvalidDataException(instance.GetType().Name + " has no field " + name)).GetValue(instance);
+                    name = name.Split('.')[1];
+                }
+                var method = target.GetType().GetMethods(all).FirstOrDefault(m => m.Name == name) ?? throw new InvalidDataException(target.GetType().Name + " has no method " + name);
+                var parameters = method.GetParameters();
+                var arguments = parameters.Select(parameter =>
+                {
+                    Type type = parameter.ParameterType.IsByRef ? parameter.ParameterType.GetElementType() : parameter.ParameterType;
+                    object value;
+                    if (!kept.TryGetValue(parameter.Name, out value) || value != null && !type.IsInstanceOfType(value))
+                        kept[parameter.Name] = value = Argument(organization, named, parameter, type, provider, context, tracing, activityContext);
+                    return value;
+                }).ToArray();
+                object returned = method.Invoke(method.IsStatic ? null : target, arguments);
+                for (int i = 0; i < parameters.Length; i++)
+                    if (parameters[i].ParameterType.IsByRef)
+                        result.Outputs[parameters[i].Name] = kept[parameters[i].Name] = arguments[i];
+                if (keep != null)
+                    kept[keep] = returned;
+                else if (method.ReturnType != typeof(void))
+                    result.Outputs[name] = returned;
+                if (returned is bool passed && !passed)
+                    break;
+            }
+        }
+
+        private static object Argument(Organization organization, JsonObject named, System.Reflection.ParameterInfo parameter, Type type, IServiceProvider provider, WorkflowContext context, TracingService tracing, CodeActivityContext activityContext)
+        {
+            if (named.ContainsKey(parameter.Name))
+            {
+                if (named[parameter.Name] is JsonObject fields && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<,>) && type.GetGenericArguments()[0] == typeof(string))
+                {
+                    var dictionary = (System.Collections.IDictionary)Activator.CreateInstance(type);
+                    foreach (var pair in fields)
+                        dictionary[pair.Key] = Convert(organization.ToValue(pair.Value), type.GetGenericArguments()[1]);
+                    return dictionary;
+                }
+                return Convert(organization.ToValue(named[parameter.Name]), type);
+            }
+            if (type.IsInstanceOfType(context)) return context;
+            if (type == typeof(ITracingService)) return tracing;
+            if (type == typeof(IOrganizationService)) return organization.Service;
+            if (type == typeof(IOrganizationServiceFactory)) return organization.Context.GetOrganizationServiceFactory();
+            if (type == typeof(IServiceProvider)) return provider;
+            if (type == typeof(CodeActivityContext)) return activityContext;
+            if (type == typeof(StringBuilder)) return new StringBuilder();
+            if (provider != null && type.GetConstructor(new[] { typeof(IServiceProvider) }) != null) return Activator.CreateInstance(type, provider);
+            if (activityContext != null && type.GetConstructor(new[] { typeof(CodeActivityContext) }) != null) return Activator.CreateInstance(type, activityContext);
+            // A helper the plug-in makes for itself (a handler, a dictionary) is a new one; a by-ref slot starts empty.
+            if (!parameter.ParameterType.IsByRef && (type.Assembly == parameter.Member.DeclaringType.Assembly || type.IsGenericType) && type.IsClass && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null) return Activator.CreateInstance(type);
+            return type.IsValueType ? Activator.CreateInstance(type) : null;
         }
 
         private static object Convert(object value, Type type)
@@ -289,6 +345,8 @@ namespace Solralia.Stubs.Crm
                 case Entity entity: return "{" + entity.LogicalName + ": " + string.Join(", ", entity.Attributes.Select(a => a.Key + "=" + Format(a.Value))) + "}";
                 case EntityCollection collection: return "[" + string.Join(", ", collection.Entities.Select(Format)) + "]";
                 case IFormattable formattable: return formattable.ToString(null, CultureInfo.InvariantCulture);
+                case object plain when plain.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType == typeof(object):
+                    return "{" + string.Join(", ", plain.GetType().GetProperties().Select(p => p.Name + "=" + Format(p.GetValue(plain)))) + "}";
                 default: return value.ToString();
             }
         }
