@@ -254,7 +254,7 @@ namespace Solralia.Drasavan.API
                                             records = FilterRecords(parameterColl, records);
 
                                             // Processing records to calculate the distance between each record and the territory geography
-                                            finalCollection = bingMapHandler.ProcessTerritories(geographyEntity, records, entityMap, service, ref tracing);
+                                            finalCollection.Entities.AddRange(bingMapHandler.ProcessTerritories(geographyEntity, records, entityMap, service, ref tracing).Entities);
                                         }
                                         else if (parameterColl.ContainsKey("templateTerritories") && !string.IsNullOrEmpty(parameterColl["templateTerritories"].ToString()))
                                         {

@@ -266,7 +266,7 @@ namespace Solralia.Drasavan.API
 
         private DateTime extendSchedulingDate(DateTime nextdate, bool fromstartorend, List<string> lstHolidays, int totalscheduledays, double period)
         {
-            if (lstHolidays.IndexOf(nextdate.Day.ToString()) > -1)
+            if (lstHolidays.IndexOf(((int)nextdate.DayOfWeek).ToString()) > -1)
             {
                 nextdate = nextdate.AddDays(1);
 

@@ -641,7 +641,7 @@ namespace Solralia.Drasavan
                 for (int i = 0; i < addressList.Count; i++)
                 {
                     //bind address to the waypoints
-                    waypoints = waypoints + "wp." + i + "=" + addressList[i] + "&";
+                    waypoints = waypoints + "wp." + i + "=" + Uri.EscapeDataString(addressList[i]) + "&";
                 }
                 
                 //set if distanceUnit is null
@@ -720,9 +720,9 @@ namespace Solralia.Drasavan
 
                                         drivingInstructionString = drivingInstructionString + item.Instruction.Text + Environment.NewLine;
                                     }
-
-                                    drivingInstructionHTML = drivingInstructionHTML + "</table>";
                                 }
+
+                                drivingInstructionHTML = drivingInstructionHTML + "</table>";
                             }
                         }
                     }

@@ -156,6 +156,8 @@ namespace Solralia.Drasavan.API
                             endTimeCalcResult = (Convert.ToDouble(endTimeCalc[0]) * 60) + Convert.ToDouble(endTimeCalc[1]);
                         }
                         scheduleParam["workingHours"] = (endTimeCalcResult - startTimeCalcResult) - Convert.ToInt16(parameterColl["BreakDuration"]);
+                        scheduleParam["dayWorkingHours"] = scheduleParam["workingHours"];
+                        scheduleParam["dayStartTime"] = Convert.ToDouble(parameterColl["StartTime"]);
 
 
                         scheduleParam["breakDuration"] = Convert.ToInt16(parameterColl["BreakDuration"]);
@@ -275,31 +277,31 @@ namespace Solralia.Drasavan.API
             try
             {
                 string[] workingDaysCollection = workingDays.ToString().ToLowerInvariant().Split(',');
-                if (!workingDaysCollection.Any("su".Contains))
+                if (!workingDaysCollection.Any(day => day.Contains("su")))
                 {
                     holidays.Add("0");
                 }
-                if (!workingDaysCollection.Any("mo".Contains))
+                if (!workingDaysCollection.Any(day => day.Contains("mo")))
                 {
                     holidays.Add("1");
                 }
-                if (!workingDaysCollection.Any("tue".Contains))
+                if (!workingDaysCollection.Any(day => day.Contains("tue")))
                 {
                     holidays.Add("2");
                 }
-                if (!workingDaysCollection.Any("wed".Contains))
+                if (!workingDaysCollection.Any(day => day.Contains("wed")))
                 {
                     holidays.Add("3");
                 }
-                if (!workingDaysCollection.Any("th".Contains))
+                if (!workingDaysCollection.Any(day => day.Contains("th")))
                 {
                     holidays.Add("4");
                 }
-                if (!workingDaysCollection.Any("fri".Contains))
+                if (!workingDaysCollection.Any(day => day.Contains("fri")))
                 {
                     holidays.Add("5");
                 }
-                if (!workingDaysCollection.Any("sat".Contains))
+                if (!workingDaysCollection.Any(day => day.Contains("sat")))
                 {
                     holidays.Add("6");
                 }
@@ -471,9 +473,9 @@ namespace Solralia.Drasavan.API
                         }
                         scheduleParam["sIndex"] = 0;
                         scheduleParam["eIndex"] = 0;
-                        scheduleParam["workingHours"] = 565;
+                        scheduleParam["workingHours"] = scheduleParam["dayWorkingHours"];
                         scheduleParam["currentWorkTime"] = 0;
-                        scheduleParam["startTime"] = 8d;
+                        scheduleParam["startTime"] = scheduleParam["dayStartTime"];
 
                         
                         getlistofpaths(distanceMatrix, ref lstvisited, ref listOfUnscheduledNode, scheduleParam, ref scheduleInfoList);
@@ -497,9 +499,9 @@ namespace Solralia.Drasavan.API
                         scheduleParam["totalScheduleDays"] = Convert.ToDouble(scheduleParam["totalScheduleDays"]) + 1;
                         scheduleParam["sIndex"] = 0;
                         scheduleParam["eIndex"] = 0;
-                        scheduleParam["workingHours"] = 565;
+                        scheduleParam["workingHours"] = scheduleParam["dayWorkingHours"];
                         scheduleParam["currentWorkTime"] = 0;
-                        scheduleParam["startTime"] = 8d;
+                        scheduleParam["startTime"] = scheduleParam["dayStartTime"];
 
                         
                         getlistofpaths(distanceMatrix, ref lstvisited, ref listOfUnscheduledNode, scheduleParam, ref scheduleInfoList);
