@@ -778,7 +778,7 @@ namespace Solralia.Attach2Dynamics.Plugins.Helper
                 licenseResponce = new Dictionary<string, string>();
                 string organizationName = (!string.IsNullOrEmpty(config.PluginContext.OrganizationName)) ? config.PluginContext.OrganizationName : string.Empty;
                 List<string> Products = GetLicenseRecords(config);
-                LicenseValidations licensevalidation = new LicenseValidations();
+                SharePointSecuritySync.Workflows.Helper.LicenseValidations licensevalidation = new SharePointSecuritySync.Workflows.Helper.LicenseValidations();
                 for (int index = 0; index < Products.Count; index++)
                 {
                     licenseResponce = licensevalidation.LicenseValidation(config.Service, organizationName, config.Tracing, Products[index]);
