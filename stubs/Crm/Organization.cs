@@ -59,7 +59,7 @@ namespace Solralia.Stubs.Crm
             return ((XrmFakedContext)context).GetProperty<Organization>();
         }
 
-        /// <summary>Seed: { "include": [other seed files], "entities": [metadata], "records": [records] }.</summary>
+        /// <summary>Seed: { "include": [other seed files], "entities": [metadata; with "extend": true, attributes and relationships added to an entity already defined], "records": [records] }.</summary>
         public void Seed(JsonNode seed, string folder)
         {
             foreach (var include in (seed["include"] as JsonArray) ?? new JsonArray())
@@ -69,7 +69,7 @@ namespace Solralia.Stubs.Crm
             }
             var metadata = new List<EntityMetadata>();
             foreach (var node in (seed["entities"] as JsonArray) ?? new JsonArray())
-                metadata.Add(ToMetadata(node));
+                metadata.Add((bool?)node["extend"] == true ? Extend(ToMetadata(node)) : ToMetadata(node));
             foreach (var entity in metadata)
             {
                 SetMetadata(entity);
@@ -110,6 +110,16 @@ namespace Solralia.Stubs.Crm
                 Context.InitializeMetadata(metadata);
             else
                 Context.SetEntityMetadata(metadata);
+        }
+
+        /// <summary>An entity's metadata with the attributes and 1:N relationships that a seed's "extend" entry adds to it.</summary>
+        private EntityMetadata Extend(EntityMetadata added)
+        {
+            var entity = GetMetadata(added.LogicalName) ?? throw new InvalidDataException("No entity " + added.LogicalName + " to extend");
+            entity.SetAttributeCollection(entity.Attributes.Concat(added.Attributes.Where(a => entity.Attributes.All(e => e.LogicalName != a.LogicalName))).ToArray());
+            entity.SetSealedPropertyValue("OneToManyRelationships", (entity.OneToManyRelationships ?? new OneToManyRelationshipMetadata[0]).Concat(added.OneToManyRelationships).ToArray());
+            entity.SetSealedPropertyValue("ManyToOneRelationships", (entity.ManyToOneRelationships ?? new OneToManyRelationshipMetadata[0]).Concat(added.ManyToOneRelationships).ToArray());
+            return entity;
         }
 
         private EntityMetadata ToMetadata(JsonNode node)
@@ -153,8 +163,12 @@ namespace Solralia.Stubs.Crm
                     ReferencedEntity = (string)relationship["referencedEntity"],
                     ReferencingEntity = (string)relationship["referencingEntity"],
                     ReferencedAttribute = (string)relationship["referencedAttribute"],
-                    ReferencingAttribute = (string)relationship["referencingAttribute"]
+                    ReferencingAttribute = (string)relationship["referencingAttribute"],
+                    CascadeConfiguration = new CascadeConfiguration { Assign = CascadeType.NoCascade, Delete = CascadeType.RemoveLink, Merge = CascadeType.NoCascade,
+                        Reparent = CascadeType.NoCascade, Share = CascadeType.NoCascade, Unshare = CascadeType.NoCascade }
                 };
+                foreach (var cascade in (relationship["cascade"] as JsonObject) ?? new JsonObject())
+                    typeof(CascadeConfiguration).GetProperty(cascade.Key).SetValue(item.CascadeConfiguration, Enum.Parse(typeof(CascadeType), (string)cascade.Value));
                 (item.ReferencingEntity == logicalName ? manyToOne : oneToMany).Add(item);
             }
             metadata.SetSealedPropertyValue("OneToManyRelationships", oneToMany.ToArray());
@@ -278,7 +292,8 @@ namespace Solralia.Stubs.Crm
         /// <summary>
         /// A value: a string, bool or number, coerced to the attribute's type where the metadata gives one, or a tagged
         /// object: {"ref":entity,"id":..,"name":..}, {"option":n}, {"options":[..]}, {"money":n}, {"decimal":n},
-        /// {"double":n}, {"long":n}, {"date":".."}, {"guid":".."}, {"entity":{record}}, {"entities":[records]}.
+        /// {"double":n}, {"long":n}, {"date":".."}, {"guid":".."}, {"entity":{record}}, {"entities":[records]},
+        /// {"principal":{ref},"accessMask":"ReadAccess, WriteAccess"} (a PrincipalAccess).
         /// </summary>
         public object ToValue(JsonNode node, AttributeTypeCode? type = null)
         {
@@ -298,6 +313,8 @@ namespace Solralia.Stubs.Crm
                 if (tagged["guid"] != null) return Guid.Parse((string)tagged["guid"]);
                 if (tagged["entity"] != null) return ToEntity(tagged["entity"]);
                 if (tagged["entities"] != null) return new EntityCollection(tagged["entities"].AsArray().Select(ToEntity).ToList());
+                if (tagged["principal"] != null) return new Microsoft.Crm.Sdk.Messages.PrincipalAccess { Principal = (EntityReference)ToValue(tagged["principal"]),
+                    AccessMask = (Microsoft.Crm.Sdk.Messages.AccessRights)Enum.Parse(typeof(Microsoft.Crm.Sdk.Messages.AccessRights), (string)tagged["accessMask"]) };
                 throw new InvalidDataException("Unknown value: " + node.ToJsonString());
             }
             var value = node.AsValue();
