@@ -2689,7 +2689,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
                 string tokenParams = "client_id=" + clientId + "&refresh_token=" + _refreshToken + "&client_secret=" + _secret +
                        "&grant_type=refresh_token&redirect_uri=" + WebUtility.UrlEncode(redirectURL);
                 byte[] data = Encoding.UTF8.GetBytes(tokenParams);
-                Uri fileCreationUri = new Uri("https://login.microsoftonline.com/" + GetTenantId(connector.absolute_url, config) + "/oauth2/token");
+                Uri fileCreationUri = new Uri(Hosts.Login + "/" + GetTenantId(connector.absolute_url, config) + "/oauth2/token");
                 config.Tracing.Trace(string.Format("URL {0}.", fileCreationUri));
                 HttpWebRequest createFileRequest = (HttpWebRequest)WebRequest.Create(fileCreationUri);
                 createFileRequest.ContentType = "application/x-www-form-urlencoded";
