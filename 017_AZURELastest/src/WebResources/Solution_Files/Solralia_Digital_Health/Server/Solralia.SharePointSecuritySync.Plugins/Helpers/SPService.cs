@@ -2697,7 +2697,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
                 string response = Encoding.UTF8.GetString(result1, 0, result1.Length);
                 TokensParam tokenStrings = response.Deserialize<TokensParam>();
                 _accessToken = tokenStrings.access_token;
-                _refreshToken = tokenStrings.refresh_token;
+                this._refreshToken = tokenStrings.refresh_token;
             }
             catch (Exception ex)
             {
