@@ -569,6 +569,7 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 CRMUserRecordWithNewUserId["lorleza_name"] = connectorName;
                 CRMUserRecordWithNewUserId["lorleza_sharepointuserid"] = Convert.ToString(userId);
                 CRMUserRecordWithNewUserId["lorleza_user"] = new EntityReference("systemuser", userRecordId);
+                CRMUserRecordWithNewUserId["lorleza_connector"] = new EntityReference("lorleza_connector", connectorId);
 
                 config.Service.Create(CRMUserRecordWithNewUserId);
                 Utility.SetTrace("Connection Details  Entity record is created.", config, ref traceLog);
