@@ -146,7 +146,7 @@ namespace Solralia.SharePointSecuritySync.Plugins
                         }
                         else
                         {
-                            parentSite = con.absolute_url.Split(Convert.ToChar(parentSite))[0].ToString() + "/" + parentSite;
+                            parentSite = con.absolute_url.Split(new[] { parentSite }, StringSplitOptions.None)[0].ToString() + parentSite;
                         }                      
                             retrieveConnectors = RetrieveConnectors(parentSite, ref traceLog, config, null);
                         if (retrieveConnectors.Entities.Count == 0)
@@ -190,13 +190,13 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 {
                     if (subsiteColl.d.results.Count == 1)
                     {
-                        siteFilter = string.Format(@"<condition attribute='absoluteurl' operator='eq' value='{0}{1}'/>", SecurityElement.Escape(sharepointSite), SecurityElement.Escape(subsiteColl.d.results[0].ServerRelativeUrl));
+                        siteFilter = string.Format(@"<condition attribute='absoluteurl' operator='eq' value='{0}{1}'/>", SecurityElement.Escape(new Uri(sharepointSite).GetLeftPart(UriPartial.Authority)), SecurityElement.Escape(subsiteColl.d.results[0].ServerRelativeUrl));
                     }
                     else
                     {
                         for (int i = 0; i < subsiteColl.d.results.Count; i++)
                         {
-                            relativeUrl += string.Format(@"<value>{0}{1}</value>", SecurityElement.Escape(sharepointSite), SecurityElement.Escape(subsiteColl.d.results[i].ServerRelativeUrl));
+                            relativeUrl += string.Format(@"<value>{0}{1}</value>", SecurityElement.Escape(new Uri(sharepointSite).GetLeftPart(UriPartial.Authority)), SecurityElement.Escape(subsiteColl.d.results[i].ServerRelativeUrl));
                         }
                         siteFilter = string.Format(@"<condition attribute='absoluteurl' operator='in'>
                             {0}

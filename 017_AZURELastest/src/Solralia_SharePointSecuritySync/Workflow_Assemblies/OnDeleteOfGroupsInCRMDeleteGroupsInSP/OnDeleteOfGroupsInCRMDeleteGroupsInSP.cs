@@ -152,7 +152,7 @@ namespace Solralia.SharePointSecuritySync.Plugins
                         }
                         else
                         {
-                            parentWeb = connectorCollection.absolute_url.Split(Convert.ToChar(parentWeb))[0].ToString() + "/" + parentWeb;
+                            parentWeb = connectorCollection.absolute_url.Split(new[] { parentWeb }, StringSplitOptions.None)[0].ToString() + parentWeb;
 
                         }
                         retrieveConnectors = RetrieveConnectors(parentWeb, ref traceLog, config, null);
@@ -207,13 +207,13 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 {
                     if (subsiteColl.d.results.Count == 1)
                     {
-                        subsitecondition = string.Format("<condition attribute='absoluteurl' operator='eq' value='{0}{1}'/>", SecurityElement.Escape(sharepointSite), SecurityElement.Escape(subsiteColl.d.results[0].ServerRelativeUrl));
+                        subsitecondition = string.Format("<condition attribute='absoluteurl' operator='eq' value='{0}{1}'/>", SecurityElement.Escape(new Uri(sharepointSite).GetLeftPart(UriPartial.Authority)), SecurityElement.Escape(subsiteColl.d.results[0].ServerRelativeUrl));
                     }
                     else
                     {
                         for (int i = 0; i < subsiteColl.d.results.Count; i++)
                         {
-                            subsitecondition1 += string.Format("<value>{0}{1}</value>", SecurityElement.Escape(sharepointSite), SecurityElement.Escape(subsiteColl.d.results[i].ServerRelativeUrl));
+                            subsitecondition1 += string.Format("<value>{0}{1}</value>", SecurityElement.Escape(new Uri(sharepointSite).GetLeftPart(UriPartial.Authority)), SecurityElement.Escape(subsiteColl.d.results[i].ServerRelativeUrl));
                         }
                         subsitecondition = string.Format(@"<condition attribute='absoluteurl' operator='in'>
                             {0}
