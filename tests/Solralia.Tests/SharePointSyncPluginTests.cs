@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Xrm.Sdk;
+using Newtonsoft.Json;
+using Solralia.Stubs.SharePoint;
+using Xunit;
+
+namespace Solralia.Tests
+{
+    /// <summary>J3, J9-J14: the SharePoint Security Sync plug-ins that call SharePoint, against the SharePoint stand-in.</summary>
+    [Collection("SharePoint")]
+    public class SharePointSyncPluginTests
+    {
+        private const int Read = 1073741924, Write = 1073741925;
+        private static readonly Guid AppConnector = new Guid("c0000000-0000-0000-0000-000000000002");
+        private readonly SharePointFixture sharePoint;
+
+        public SharePointSyncPluginTests(SharePointFixture sharePoint)
+        {
+            this.sharePoint = sharePoint;
+        }
+
+        private Site Site(string url)
+        {
+            return sharePoint.Server.State.Sites.Single(s => s.Url == url);
+        }
+
+        private int UserId(string site, string email)
+        {
+            return Site(site).Users.Single(u => u.Email == email).Id;
+        }
+
+        [Theory]
+        [InlineData("j3-licence.json")]
+        [InlineData("j9-licence.json")]
+        [InlineData("j10-licence.json")]
+        [InlineData("j11-licence.json")]
+        [InlineData("j12-licence.json")]
+        public void FromTheStart_TheLicenceIsRefusedAndLoggedBeforeSharePointIsTouched(string scenario)
+        {
+            string before = null;
+            var result = sharePoint.Run(scenario, organization => before = JsonConvert.SerializeObject(sharePoint.Server.State));
+
+            Assert.Equal("License missing for product [SharePointSecuritySync] and org [solralia]", result.Records("lorleza_errorlog").Single()["lorleza_error"]);
+            Assert.Equal(before, JsonConvert.SerializeObject(sharePoint.Server.State));
+        }
+
+        [Fact]
+        public void J3_AppConnector_CreatesThePermissionLevelsRecordsThemAndWritesTheDirectAccessIdsBack()
+        {
+            var result = sharePoint.Run("j3-app.json");
+
+            Assert.Null(result.Error);
+            var levels = Site("/sites/apps").RoleDefinitions.Where(r => r.Name.StartsWith("lorleza_")).ToDictionary(r => r.Name, r => r.Id.ToString());
+            Assert.Equal(new[] { "lorleza_read", "lorleza_write" }, levels.Keys.OrderBy(k => k));
+            Assert.Equal(levels.OrderBy(l => l.Key), result.Records("lorleza_ssspermission").Where(p => ((EntityReference)p["lorleza_connector"]).Id == AppConnector)
+                .ToDictionary(p => (string)p["lorleza_name"], p => (string)p["lorleza_permissionid"]).OrderBy(l => l.Key));
+            Assert.Equal("updateusers", result.Records("lorleza_sss_syncstatus").Single()["lorleza_entityname"]);
+            var connector = result.Record("lorleza_connector", AppConnector);
+            Assert.Equal("20", connector["lorleza_groupid"]);
+            Assert.Equal(UserId("/sites/apps", "ana@solralia.test").ToString(), connector["lorleza_userid"]);
+        }
+
+        [Fact]
+        public void J3_CredentialConnectorOnASubsite_RecordsTheLevelsItInheritsInsteadOfCreatingThem()
+        {
+            int levels = Site("/sites/crm").RoleDefinitions.Count;
+            var result = sharePoint.Run("j3-credential.json");
+
+            Assert.Null(result.Error);
+            Assert.Equal(levels, Site("/sites/crm").RoleDefinitions.Count);
+            Assert.Equal(new[] { Read.ToString(), Write.ToString() }, result.Created.Where(e => e.LogicalName == "lorleza_ssspermission").Select(p => (string)p["lorleza_permissionid"]).OrderBy(i => i));
+        }
+
+        [Theory]
+        [InlineData("j9-grant.json", "Contoso_A0000000000000000000000000000001", 12, 8, new[] { Read })]
+        [InlineData("j9-grant-team.json", "Fabrikam_A0000000000000000000000000000002", 12, 8, new[] { Write })]
+        [InlineData("j9-modify.json", "Fabrikam_A0000000000000000000000000000002", 13, 3, new[] { Read })]
+        [InlineData("j9-revoke.json", "Contoso_A0000000000000000000000000000001", 13, 11, new int[0])]
+        public void J9_Sharing_SetsThePrincipalsLevelsOnTheRecordsFolderAndQueuesTheCascade(string scenario, string folder, int principal, int message, int[] levels)
+        {
+            var result = sharePoint.Run(scenario);
+
+            Assert.Null(result.Error);
+            var assignments = Site("/sites/crm").Folders.Single(f => f.Url == "/sites/crm/account/" + folder).RoleAssignments;
+            Assert.Equal(levels, assignments.Where(a => a.PrincipalId == principal).SelectMany(a => a.RoleDefinitionIds));
+            var statuses = result.Records("lorleza_sss_syncstatus").Where(s => ((string)s["lorleza_actiondetails"]).Contains("\"spUserId\":\"" + principal + "\""));
+            Assert.Equal(message, statuses.Single().GetAttributeValue<OptionSetValue>("lorleza_message").Value);
+        }
+
+        [Fact]
+        public void J10_TheGroupsMembersEndEqualToTheUserList()
+        {
+            var result = sharePoint.Run("j10-members.json");
+
+            Assert.Null(result.Error);
+            Assert.Equal(new[] { 12, UserId("/sites/crm", "cy@solralia.test") }, Site("/sites/crm").Groups.Single(g => g.Id == 21).Users.OrderBy(u => u));
+        }
+
+        [Theory]
+        [InlineData("j11-create.json", "/sites/crm", "Sales_write", "1073741925")]
+        [InlineData("j11-existing.json", "/sites/apps", "Apps_read", "")]
+        public void J11_CreatesOrReusesTheGroupAndWritesItsIdBack(string scenario, string site, string title, string permission)
+        {
+            var result = sharePoint.Run(scenario);
+
+            Assert.Null(result.Error);
+            var group = result.Records("lorleza_sssgroup").Single(g => g.Id == new Guid("96000000-0000-0000-0000-000000000009"));
+            Assert.Equal(Site(site).Groups.Single(g => g.Title == title).Id.ToString(), group["lorleza_groupid"]);
+            Assert.Equal(permission, group["lorleza_permissionid"]);
+        }
+
+        [Fact]
+        public void J12_TheNewUserJoinsEachConnectorsAuthenticatedGroupAndGetsAConnectionDetailForIt()
+        {
+            var result = sharePoint.Run("j12-user.json");
+
+            Assert.Null(result.Error);
+            var details = result.Created.Where(e => e.LogicalName == "lorleza_connectiondetail").ToList();
+            Assert.Equal(3, details.Count);
+            foreach (var detail in details)
+            {
+                var connector = result.Record("lorleza_connector", ((EntityReference)detail["lorleza_connector"]).Id);
+                string site = new Uri((string)result.Record("sharepointsite", ((EntityReference)connector["lorleza_sharepointsite"]).Id)["absoluteurl"]).AbsolutePath;
+                var siteCollection = sharePoint.Server.State.Sites.Single(s => site.StartsWith(s.Url));
+                var group = siteCollection.Groups.Single(g => g.Title == "lorleza_authenticated_user_group");
+                int dee = siteCollection.Users.Single(u => u.Email == "dee@solralia.test").Id;
+                Assert.Equal(group.Id.ToString(), connector["lorleza_sharepointusergroupid"]);
+                Assert.Equal(new[] { dee }, group.Users);
+                Assert.Equal(dee.ToString(), detail["lorleza_sharepointuserid"]);
+            }
+        }
+
+        [Theory]
+        [InlineData("j13-root-kept.json", false)]
+        [InlineData("j13-subsite.json", false)]
+        [InlineData("j13-root-deletes.json", true)]
+        public void J13_ThePermissionLevelGoesOnlyWhenNoConnectorOnTheSiteOrItsParentOrSubsitesStillUsesIt(string scenario, bool deleted)
+        {
+            var result = sharePoint.Run(scenario);
+
+            Assert.Null(result.Error);
+            Assert.Empty(result.Records("lorleza_errorlog"));
+            Assert.Equal(!deleted, Site("/sites/crm").RoleDefinitions.Any(r => r.Id == Read));
+        }
+
+        [Theory]
+        [InlineData("j14-subsite.json", "/sites/crm", false)]
+        [InlineData("j14-root-deletes.json", "/sites/crm", true)]
+        [InlineData("j14-app.json", "/sites/apps", true)]
+        public void J14_TheGroupGoesOnlyWhenNoConnectorOnTheSiteOrItsParentOrSubsitesStillUsesIt(string scenario, string site, bool deleted)
+        {
+            var result = sharePoint.Run(scenario);
+
+            Assert.Null(result.Error);
+            Assert.Empty(result.Records("lorleza_errorlog"));
+            Assert.Equal(!deleted, Site(site).Groups.Any(g => g.Id == 21));
+        }
+
+        [Fact]
+        public void App_AnExpiredTokenIsRefreshedAndTheNewPairIsSaved()
+        {
+            var result = sharePoint.Run("j10-app.json", organization => sharePoint.Server.State.Tokens.ForEach(t => t.Expired = true));
+
+            Assert.Null(result.Error);
+            Assert.Equal(new[] { UserId("/sites/apps", "ana@solralia.test") }, Site("/sites/apps").Groups.Single(g => g.Id == 21).Users);
+            var issued = sharePoint.Server.State.Tokens.Last();
+            var detail = result.Record("lorleza_connectiondetail", new Guid("cd000000-0000-0000-0000-000000000001"));
+            Assert.Equal(issued.AccessToken, new Decryption().decryptKey((string)detail["lorleza_accesstoken"]));
+            Assert.Equal(issued.RefreshToken, new Decryption().decryptKey((string)detail["lorleza_refreshtoken"]));
+        }
+
+        [Fact]
+        public void Credential_AWrongPasswordIsRefusedAtSignInAndNothingIsCreated()
+        {
+            var result = sharePoint.Run("j11-create.json", organization => organization.Service.Update(new Entity("lorleza_connector", new Guid("c0000000-0000-0000-0000-000000000001"))
+                { ["lorleza_passwordsecret"] = new Encryption().EncryptKey("not-the-password") }));
+
+            Assert.Contains("Authentication Failure", result.Error.Message);
+            Assert.DoesNotContain(Site("/sites/crm").Groups, g => g.Title == "Sales_write");
+        }
+    }
+}
