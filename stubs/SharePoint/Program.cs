@@ -99,7 +99,8 @@ namespace Solralia.Stubs.SharePoint
                     HttpListenerContext context;
                     try { context = listener.GetContext(); }
                     catch (Exception) { return; }
-                    Handle(context);
+                    try { Handle(context); }
+                    catch (Exception ex) { Console.WriteLine(context.Request.Url.PathAndQuery + ": " + ex.Message); }
                 }
             }) { IsBackground = true }.Start();
         }
