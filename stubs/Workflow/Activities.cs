@@ -42,6 +42,11 @@ namespace System.Activities
                 return value;
             return ArgumentType.IsValueType ? Activator.CreateInstance(ArgumentType) : null;
         }
+
+        public T Get<T>(CodeActivityContext context)
+        {
+            return (T)GetValue(context);
+        }
     }
 
     public class InArgument<T> : Argument

@@ -174,7 +174,7 @@ namespace Solralia.Drasavan.Clustering
         /// </summary>
         /// <param name="recordsJSON">Records in JSON</param>
         /// <returns>Return records</returns>
-        private ClusterInfo[] GetRecordsJSON(string recordsJSON)
+        public ClusterInfo[] GetRecordsJSON(string recordsJSON)
         {
             ClusterInfo[] objLatLongJSON = null;
             try
@@ -1142,6 +1142,29 @@ namespace Solralia.Drasavan.Clustering
             }
             return finalResponse;
 
+        }
+
+        /// <summary>
+        /// Territory information JSON string (the TerritoryDistribution service's TerritoryInformation)
+        /// </summary>
+        /// <param name="territoryInformation"></param>
+        /// <returns></returns>
+        public string GetTerrInfoJSON<T>(T territoryInformation)
+        {
+            string finalResponse = string.Empty;
+            try
+            {
+                System.Runtime.Serialization.Json.DataContractJsonSerializer Jsonobj = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T));
+                MemoryStream ms = new MemoryStream();
+                Jsonobj.WriteObject(ms, territoryInformation);
+                ms.Position = 0;
+                finalResponse = new StreamReader(ms).ReadToEnd();
+            }
+            catch (Exception e)
+            {
+                throw new Exception(e.Message);
+            }
+            return finalResponse;
         }
     }
 }

@@ -41,7 +41,7 @@ namespace Solralia.Drasavan.Clustering
                 traceService.Trace("** Start **");
                 #region License Validations
                 traceService.Trace("Before License validated");
-                dict = objLicenseValidation.LicenseValidation(organizationService);
+                dict = objLicenseValidation.LicenseValidation(organizationService, pluginExecutionContext.OrganizationName, traceService, "Drasavan", ref dict);
                 traceService.Trace("License validated");
                 if (dict.Count > 0)
                 {
