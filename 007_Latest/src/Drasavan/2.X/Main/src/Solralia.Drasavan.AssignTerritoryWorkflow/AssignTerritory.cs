@@ -92,6 +92,8 @@ namespace AssignTerritoryWorkflow
                 }
 
                 tracingService.Trace("License Validation Done");
+                if (drasavanApps.ContainsKey("AddtionalDetails"))
+                    drasavanApps = licenseValidations.GetDecryptedData(new Decryption().decryptKey(drasavanApps["AddtionalDetails"]), tracingService);
 
                 if (drasavanApps != null && drasavanApps.ContainsKey("Data"))
                 {
