@@ -291,7 +291,7 @@ namespace Solralia.Stubs.Crm
         /// <summary>
         /// A value: a string, bool or number, coerced to the attribute's type where the metadata gives one, or a tagged
         /// object: {"ref":entity,"id":..,"name":..}, {"option":n}, {"options":[..]}, {"money":n}, {"decimal":n},
-        /// {"double":n}, {"long":n}, {"date":".."}, {"guid":".."}, {"guids":[..]}, {"privilege":name} (its id), {"entity":{record}}, {"entities":[records]}.
+        /// {"double":n}, {"long":n}, {"date":".."}, {"guid":".."}, {"guids":[..]}, {"privilege":name} (its id), {"entity":{record}}, {"entities":[records]}, {"refs":[references]}.
         /// </summary>
         public object ToValue(JsonNode node, AttributeTypeCode? type = null)
         {
@@ -313,6 +313,7 @@ namespace Solralia.Stubs.Crm
                 if (tagged["guids"] != null) return tagged["guids"].AsArray().Select(g => Guid.Parse((string)g)).ToArray();
                 if (tagged["entity"] != null) return ToEntity(tagged["entity"]);
                 if (tagged["entities"] != null) return new EntityCollection(tagged["entities"].AsArray().Select(ToEntity).ToList());
+                if (tagged["refs"] != null) return new EntityReferenceCollection(tagged["refs"].AsArray().Select(r => (EntityReference)ToValue(r)).ToList());
                 // {"file":path}: the base64 of a file, its path relative to the seed (a web resource's content).
                 if (tagged["file"] != null) return Convert.ToBase64String(File.ReadAllBytes(Path.Combine(seedFolder ?? "", (string)tagged["file"])));
                 throw new InvalidDataException("Unknown value: " + node.ToJsonString());
