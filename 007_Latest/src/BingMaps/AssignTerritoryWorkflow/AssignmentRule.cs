@@ -149,7 +149,7 @@ namespace AssignTerritoryWorkflow
                             {
                                 if (rule.Attributes.Contains("lorleza_assignowner"))
                                 {
-                                    isTerritoryFound = true;
+                                    isTerritoryFound = checkRecordForAssignmentRule(rule, entityMap, _service, wfContext);
                                 }
                                 else
                                 {
