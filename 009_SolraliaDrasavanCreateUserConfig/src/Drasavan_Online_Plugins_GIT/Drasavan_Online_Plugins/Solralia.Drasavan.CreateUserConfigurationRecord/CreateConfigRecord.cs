@@ -53,7 +53,7 @@ namespace Solralia.Drasavan.CreateUserConfigurationRecord
                 tracingService.Trace("Start");
                 tracingService.Trace("MessageName: " + context.MessageName);
 
-                if (context.MessageName.ToLowerInvariant() == "addmembers")
+                if (context.MessageName.ToLowerInvariant() == "addmembersteam")
                 {
                     if (context.InputParameters.Contains("TeamId") && context.InputParameters.Contains("MemberIds"))
                     {
