@@ -1,7 +1,8 @@
-// Part of the CRM stand-in: CRM's SharePoint document location URLs, which FakeXrmEasy does not compute. A
-// location's absolute URL is its site's absolute URL followed by the relative URLs of its parent locations and its own.
+// Part of the CRM stand-in: CRM's address of a SharePoint document location, which FakeXrmEasy does not execute.
+// A location's absolute URL is its own absoluteurl, or its parent's (site or location) followed by its relativeurl;
+// the site collection URL is the absoluteurl of the sharepointsite at the top of the chain.
 using System;
-using System.Collections.Generic;
+using System.ServiceModel;
 using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Abstractions.FakeMessageExecutors;
 using Microsoft.Crm.Sdk.Messages;
@@ -16,18 +17,26 @@ namespace Solralia.Stubs.Crm
 
         public OrganizationResponse Execute(OrganizationRequest request, IXrmFakedContext ctx)
         {
-            var parts = new List<string>();
-            Entity current = ctx.GetEntityById(((RetrieveAbsoluteAndSiteCollectionUrlRequest)request).Target.LogicalName, ((RetrieveAbsoluteAndSiteCollectionUrlRequest)request).Target.Id);
-            while (current.LogicalName == "sharepointdocumentlocation")
+            var target = ((RetrieveAbsoluteAndSiteCollectionUrlRequest)request).Target;
+            string path = "", absoluteUrl = null, siteCollectionUrl = null;
+            for (var reference = target; reference != null && siteCollectionUrl == null; )
             {
-                parts.Insert(0, current.GetAttributeValue<string>("relativeurl"));
-                var parent = current.GetAttributeValue<EntityReference>("parentsiteorlocation");
-                current = ctx.GetEntityById(parent.LogicalName, parent.Id);
+                if (!ctx.ContainsEntity(reference.LogicalName, reference.Id))
+                    throw new FaultException<OrganizationServiceFault>(new OrganizationServiceFault { Message = reference.LogicalName + " With Id = " + reference.Id + " Does Not Exist" }, reference.LogicalName + " With Id = " + reference.Id + " Does Not Exist");
+                var record = ctx.GetEntityById(reference.LogicalName, reference.Id);
+                string own = record.GetAttributeValue<string>("absoluteurl");
+                if (absoluteUrl == null && !string.IsNullOrEmpty(own))
+                    absoluteUrl = own.TrimEnd('/') + path;
+                else if (absoluteUrl == null)
+                    path = "/" + record.GetAttributeValue<string>("relativeurl") + path;
+                if (reference.LogicalName == "sharepointsite")
+                    siteCollectionUrl = (own ?? "").TrimEnd('/');
+                else
+                    reference = record.GetAttributeValue<EntityReference>("parentsiteorlocation");
             }
-            string site = current.GetAttributeValue<string>("absoluteurl").TrimEnd('/');
             var response = new RetrieveAbsoluteAndSiteCollectionUrlResponse();
-            response.Results["AbsoluteUrl"] = parts.Count == 0 ? site : site + "/" + string.Join("/", parts);
-            response.Results["SiteCollectionUrl"] = site;
+            response.Results["AbsoluteUrl"] = absoluteUrl;
+            response.Results["SiteCollectionUrl"] = siteCollectionUrl;
             return response;
         }
     }
