@@ -137,7 +137,13 @@ namespace Solralia.Stubs.Crm
             }
             result.Trace = tracing.DumpTrace();
 
-            var after = organization.Snapshot();
+            Compare(before, organization.Snapshot(), result);
+            return result;
+        }
+
+        /// <summary>The records created, updated and deleted between two snapshots.</summary>
+        public static void Compare(Dictionary<(string, Guid), Entity> before, Dictionary<(string, Guid), Entity> after, ScenarioResult result)
+        {
             foreach (var pair in after)
             {
                 Entity old;
@@ -147,7 +153,6 @@ namespace Solralia.Stubs.Crm
                     result.Updated.Add(Tuple.Create(old, pair.Value));
             }
             result.Deleted.AddRange(before.Where(pair => !after.ContainsKey(pair.Key)).Select(pair => pair.Value));
-            return result;
         }
 
         private static void RunPlugin(Organization organization, JsonNode scenario, WorkflowContext context, IPlugin plugin, TracingService tracing, ScenarioResult result)
@@ -400,6 +405,18 @@ namespace Solralia.Stubs.Crm
                 text.AppendLine("  " + result.Error.GetType().Name + ": " + result.Error.Message);
             }
             text.AppendLine("== Records");
+            ReportRecords(result, text);
+            if (result.Organization.MetadataLog.Count > 0)
+            {
+                text.AppendLine("== Metadata");
+                foreach (var line in result.Organization.MetadataLog)
+                    text.AppendLine("  " + line);
+            }
+            return text.ToString();
+        }
+
+        public static void ReportRecords(ScenarioResult result, StringBuilder text)
+        {
             var skip = new HashSet<string> { "createdon", "modifiedon", "createdby", "modifiedby", "versionnumber", "ownerid", "owningbusinessunit", "owninguser", "statecode", "statuscode", "overriddencreatedon", "importsequencenumber", "timezoneruleversionnumber", "utcconversiontimezonecode" };
             foreach (var entity in result.Created)
             {
@@ -417,13 +434,6 @@ namespace Solralia.Stubs.Crm
             }
             foreach (var entity in result.Deleted)
                 text.AppendLine("  - " + entity.LogicalName + " " + entity.Id);
-            if (result.Organization.MetadataLog.Count > 0)
-            {
-                text.AppendLine("== Metadata");
-                foreach (var line in result.Organization.MetadataLog)
-                    text.AppendLine("  " + line);
-            }
-            return text.ToString();
         }
 
         #endregion

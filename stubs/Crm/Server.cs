@@ -42,6 +42,8 @@ namespace Solralia.Stubs.Crm
             var listener = new HttpListener();
             listener.Prefixes.Add(baseUrl + "/");
             listener.Start();
+            if (organization.SignIn?["userId"] != null)
+                organization.Context.CallerProperties.CallerId = new EntityReference("systemuser", Guid.Parse((string)organization.SignIn["userId"]));
             Console.WriteLine("CRM stand-in listening on " + baseUrl);
             while (true)
             {
@@ -94,7 +96,15 @@ namespace Solralia.Stubs.Crm
                 try
                 {
                     lock (organization)
+                    {
+                        var before = organization.Snapshot();
                         Serializer(typeof(OrganizationResponse)).WriteObject(body, organization.Service.Execute(organizationRequest));
+                        var changes = new ScenarioResult { Organization = organization };
+                        Scenario.Compare(before, organization.Snapshot(), changes);
+                        var text = new StringBuilder(organizationRequest.RequestName + " by " + tokens[presented] + Environment.NewLine);
+                        Scenario.ReportRecords(changes, text);
+                        Console.Write(text);
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -80,7 +80,7 @@ namespace Solralia.Drasavan.Clustering
                 }
                 if (crmHandler.Login(configurationDetails))
                 {
-                    errorInfo = licenseValidation.LicenseValidation(crmHandler._service);
+                    errorInfo = licenseValidation.LicenseValidation(crmHandler._service, configurationDetails.OrganizationName, null, "Drasavan", ref errorInfo);
                     if (errorInfo.Count > 0)
                     {
                         licenseValidationMessage = errorInfo["Message"];

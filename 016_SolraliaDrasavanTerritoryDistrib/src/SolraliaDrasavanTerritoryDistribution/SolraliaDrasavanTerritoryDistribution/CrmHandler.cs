@@ -15,7 +15,7 @@ using System.Text;
 
 namespace Solralia.Drasavan.Clustering
 {
-    public class CRMHandler
+    public partial class CRMHandler
     {
         #region Global_Object
         public IOrganizationService _service = null;
