@@ -1,0 +1,33 @@
+using System;
+using Microsoft.Xrm.Sdk;
+using Solralia.Drasavan.API;
+
+namespace Solralia.Drasavan
+{
+    /// <summary>
+    /// Geocodes an address for the GeoCodeAddress workflow (011) and plug-in (012): the Bing Maps key kept in CRM,
+    /// read by CRMHandler, and Bing's location of the address, asked by BingmapHandler.
+    /// </summary>
+    public class GeoCodingHandler
+    {
+        public RetrieveLocation GeoCode(IOrganizationService service, string address, ref ITracingService tracingService)
+        {
+            string methodHierarchy = "GeoCode: ";
+            RetrieveLocation location = null;
+            try
+            {
+                string bingMapKey = new CRMHandler().RetrieveConfigurationDetails(service);
+                location = new BingmapHandler().GetLocation(address, bingMapKey);
+                tracingService.Trace("Geocoded: " + address);
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidPluginExecutionException(methodHierarchy + ex.Message);
+            }
+            return location;
+        }
+    }
+}
+
+// The namespace of 011's GeocodeService proxy (Reference.cs, left out of the build), which 011's GeoCodeAddress names in a using directive.
+namespace Solralia.Drasavan.Geocoding { }
