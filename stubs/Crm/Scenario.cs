@@ -256,7 +256,7 @@ namespace Solralia.Stubs.Crm
         /// Starts at the method named by "entry" (the first call after a licence check) instead of at Execute. Its
         /// parameters get what CRM hands the plug-in or activity, a config built from it, or "entryArgs" by name.
         /// "entry" may also be a list of steps run in turn, as the plug-in runs them after its checks: "Method", or
-        /// "name = field.Method" to keep what a field's method returns under that name. Arguments, by-ref parameters
+        /// "name = field.Method" to keep what a field's method returns under that name (or "Helper.Method": a new Helper). Arguments, by-ref parameters
         /// and kept values pass on by name to the next steps; returns and by-ref parameters are reported; a step that
         /// returns false ends the run. "entryFields" are instance fields that first get a new object, as Execute sets them.
         /// </summary>
@@ -270,6 +270,7 @@ namespace Solralia.Stubs.Crm
             }
             var named = (scenario["entryArgs"] as JsonObject) ?? new JsonObject();
             var kept = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            var helpers = new Dictionary<string, object>();
             var steps = scenario["entry"] is JsonArray list ? list.Select(step => (string)step).ToList() : new List<string> { (string)scenario["entry"] };
             foreach (string step in steps)
             {
@@ -277,7 +278,12 @@ namespace Solralia.Stubs.Crm
                 object target = instance;
                 if (name.Contains('.'))
                 {
-                    target = (instance.GetType().GetField(name.Split('.')[0], all) ?? throw new InvalidDataException(instance.GetType().Name + " has no field " + name)).GetValue(instance);
+                    string owner = name.Split('.')[0];
+                    var field = instance.GetType().GetField(owner, all);
+                    // Not a field: a helper class of the plug-in's assembly that Execute makes with new, one for the run.
+                    if (field == null && !helpers.ContainsKey(owner))
+                        helpers[owner] = Activator.CreateInstance(instance.GetType().Assembly.GetTypes().SingleOrDefault(t => t.Name == owner) ?? throw new InvalidDataException(instance.GetType().Name + " has no field or helper " + owner));
+                    target = field != null ? field.GetValue(instance) : helpers[owner];
                     name = name.Split('.')[1];
                 }
                 var method = target.GetType().GetMethods(all).FirstOrDefault(m => m.Name == name) ?? throw new InvalidDataException(target.GetType().Name + " has no method " + name);
@@ -298,7 +304,7 @@ namespace Solralia.Stubs.Crm
                     kept[keep] = returned;
                 else if (method.ReturnType != typeof(void))
                     result.Outputs[name] = returned;
-                if (returned is bool passed && !passed)
+                if (keep == null && returned is bool passed && !passed)
                     break;
             }
         }
