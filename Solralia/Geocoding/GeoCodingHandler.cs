@@ -6,7 +6,7 @@ namespace Solralia.Drasavan
 {
     /// <summary>
     /// Geocodes an address for the GeoCodeAddress workflow (011) and plug-in (012): the Bing Maps key kept in CRM,
-    /// read by CRMHandler, and Bing's location of the address, asked by BingmapHandler.
+    /// read by CRMHandler, and Bing's location of the address, asked by BingmapHandler (null when Bing finds none).
     /// </summary>
     public class GeoCodingHandler
     {
@@ -19,6 +19,12 @@ namespace Solralia.Drasavan
                 string bingMapKey = new CRMHandler().RetrieveConfigurationDetails(service);
                 location = new BingmapHandler().GetLocation(address, bingMapKey);
                 tracingService.Trace("Geocoded: " + address);
+
+                //// An address Bing does not know comes back at 0,0: the callers take no location for it
+                if (location.latitude == 0 && location.longitude == 0)
+                {
+                    location = null;
+                }
             }
             catch (Exception ex)
             {
