@@ -399,8 +399,8 @@ namespace Solralia.Drasavan.GeocodingPlugin
                             Entity ent = new Entity();
                             ent.LogicalName = "customeraddress";
                             ent.Id = context.PrimaryEntityId;
-                            ent["latitude"] = resLocation.latitude;
-                            ent["longitude"] = resLocation.longitude;
+                            ent["latitude"] = Convert.ToDouble(resLocation.latitude);
+                            ent["longitude"] = Convert.ToDouble(resLocation.longitude);
                             service.Update(ent);
 
                         }
@@ -410,8 +410,8 @@ namespace Solralia.Drasavan.GeocodingPlugin
                             Entity entity = new Entity();
                             entity.LogicalName = target.LogicalName;
                             entity.Id = target.Id;
-                            entity[outputAttrParams.Latitude] = resLocation.latitude;
-                            entity[outputAttrParams.Longitude] = resLocation.longitude;
+                            entity[outputAttrParams.Latitude] = Convert.ToDouble(resLocation.latitude);
+                            entity[outputAttrParams.Longitude] = Convert.ToDouble(resLocation.longitude);
                             service.Update(entity);
                         }
                     }
