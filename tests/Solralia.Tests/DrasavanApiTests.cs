@@ -21,6 +21,7 @@ namespace Solralia.Tests
     public sealed class BingMapsStandIn : IDisposable
     {
         public const string Key = "BingStubKey-2025";
+        public const string Collection = "BingMaps";
         private readonly Process process;
 
         public BingMapsStandIn()
@@ -50,8 +51,15 @@ namespace Solralia.Tests
         }
     }
 
+    /// <summary>The test classes that ask stubs/BingMaps share one, one class after another: its address is a process-wide setting.</summary>
+    [CollectionDefinition(BingMapsStandIn.Collection)]
+    public class BingMapsCollection : ICollectionFixture<BingMapsStandIn>
+    {
+    }
+
     /// <summary>J26 search, J27 directions, J28 time zone and J29 auto-schedule of the Drasavan API plug-in (006).</summary>
-    public class DrasavanApiTests : IClassFixture<BingMapsStandIn>
+    [Collection(BingMapsStandIn.Collection)]
+    public class DrasavanApiTests
     {
         private static Guid Account(int n) { return new Guid("a6000000-0000-0000-0000-0000000000" + n.ToString("00")); }
         private static Guid Contact(int n) { return new Guid("c6000000-0000-0000-0000-0000000000" + n.ToString("00")); }
