@@ -63,7 +63,7 @@ namespace Solralia.Stubs.Crm
             return ((XrmFakedContext)context).GetProperty<Organization>();
         }
 
-        /// <summary>Seed: { "include": [other seed files], "entities": [metadata], "records": [records] }.</summary>
+        /// <summary>Seed: { "include": [other seed files], "entities": [metadata; with "extend": true, attributes and relationships added to an entity already defined], "records": [records] }.</summary>
         public void Seed(JsonNode seed, string folder)
         {
             foreach (var include in (seed["include"] as JsonArray) ?? new JsonArray())
@@ -73,7 +73,7 @@ namespace Solralia.Stubs.Crm
             }
             var metadata = new List<EntityMetadata>();
             foreach (var node in (seed["entities"] as JsonArray) ?? new JsonArray())
-                metadata.Add(ToMetadata(node));
+                metadata.Add((bool?)node["extend"] == true ? Extend(ToMetadata(node)) : ToMetadata(node));
             foreach (var entity in metadata)
             {
                 SetMetadata(entity);
@@ -121,6 +121,16 @@ namespace Solralia.Stubs.Crm
                 Context.SetEntityMetadata(metadata);
         }
 
+        /// <summary>An entity's metadata with the attributes and 1:N relationships that a seed's "extend" entry adds to it.</summary>
+        private EntityMetadata Extend(EntityMetadata added)
+        {
+            var entity = GetMetadata(added.LogicalName) ?? throw new InvalidDataException("No entity " + added.LogicalName + " to extend");
+            entity.SetAttributeCollection(entity.Attributes.Concat(added.Attributes.Where(a => entity.Attributes.All(e => e.LogicalName != a.LogicalName))).ToArray());
+            entity.SetSealedPropertyValue("OneToManyRelationships", (entity.OneToManyRelationships ?? new OneToManyRelationshipMetadata[0]).Concat(added.OneToManyRelationships).ToArray());
+            entity.SetSealedPropertyValue("ManyToOneRelationships", (entity.ManyToOneRelationships ?? new OneToManyRelationshipMetadata[0]).Concat(added.ManyToOneRelationships).ToArray());
+            return entity;
+        }
+
         private EntityMetadata ToMetadata(JsonNode node)
         {
             string logicalName = (string)node["logicalName"];
@@ -166,9 +176,12 @@ namespace Solralia.Stubs.Crm
                     ReferencedEntity = (string)relationship["referencedEntity"],
                     ReferencingEntity = (string)relationship["referencingEntity"],
                     ReferencedAttribute = (string)relationship["referencedAttribute"],
-                    ReferencingAttribute = (string)relationship["referencingAttribute"]
+                    ReferencingAttribute = (string)relationship["referencingAttribute"],
+                    CascadeConfiguration = new CascadeConfiguration { Assign = CascadeType.NoCascade, Delete = CascadeType.RemoveLink, Merge = CascadeType.NoCascade,
+                        Reparent = CascadeType.NoCascade, Share = CascadeType.NoCascade, Unshare = CascadeType.NoCascade }
                 };
-                item.CascadeConfiguration = new CascadeConfiguration { Share = CascadeType.Cascade, Assign = CascadeType.Cascade, Delete = CascadeType.RemoveLink, Reparent = CascadeType.Cascade, Unshare = CascadeType.Cascade };
+                foreach (var cascade in (relationship["cascade"] as JsonObject) ?? new JsonObject())
+                    typeof(CascadeConfiguration).GetProperty(cascade.Key).SetValue(item.CascadeConfiguration, Enum.Parse(typeof(CascadeType), (string)cascade.Value));
                 (item.ReferencingEntity == logicalName ? manyToOne : oneToMany).Add(item);
             }
             metadata.SetSealedPropertyValue("OneToManyRelationships", oneToMany.ToArray());
@@ -292,7 +305,8 @@ namespace Solralia.Stubs.Crm
         /// <summary>
         /// A value: a string, bool or number, coerced to the attribute's type where the metadata gives one, or a tagged
         /// object: {"ref":entity,"id":..,"name":..}, {"option":n}, {"options":[..]}, {"money":n}, {"decimal":n},
-        /// {"double":n}, {"long":n}, {"date":".."}, {"guid":".."}, {"guids":[..]}, {"privilege":name} (its id), {"entity":{record}}, {"entities":[records]}.
+        /// {"double":n}, {"long":n}, {"date":".."}, {"guid":".."}, {"guids":[..]}, {"privilege":name} (its id), {"entity":{record}}, {"entities":[records]},
+        /// {"file":path} (a file's base64), {"principal":{ref},"accessMask":"ReadAccess, WriteAccess"} (a PrincipalAccess).
         /// </summary>
         public object ToValue(JsonNode node, AttributeTypeCode? type = null)
         {
@@ -316,6 +330,8 @@ namespace Solralia.Stubs.Crm
                 if (tagged["entities"] != null) return new EntityCollection(tagged["entities"].AsArray().Select(ToEntity).ToList());
                 // {"file":path}: the base64 of a file, its path relative to the seed (a web resource's content).
                 if (tagged["file"] != null) return Convert.ToBase64String(File.ReadAllBytes(Path.Combine(seedFolder ?? "", (string)tagged["file"])));
+                if (tagged["principal"] != null) return new Microsoft.Crm.Sdk.Messages.PrincipalAccess { Principal = (EntityReference)ToValue(tagged["principal"]),
+                    AccessMask = (Microsoft.Crm.Sdk.Messages.AccessRights)Enum.Parse(typeof(Microsoft.Crm.Sdk.Messages.AccessRights), (string)tagged["accessMask"]) };
                 throw new InvalidDataException("Unknown value: " + node.ToJsonString());
             }
             var value = node.AsValue();
