@@ -304,7 +304,7 @@ namespace Solralia.Stubs.Crm
                     kept[keep] = returned;
                 else if (method.ReturnType != typeof(void))
                     result.Outputs[name] = returned;
-                if (returned is bool passed && !passed)
+                if (keep == null && returned is bool passed && !passed)
                     break;
             }
         }
