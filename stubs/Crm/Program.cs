@@ -15,7 +15,7 @@ namespace Solralia.Stubs.Crm
             }
             if (args.Length == 3 && args[0] == "serve")
             {
-                new Server(Organization.Load(args[2]), int.Parse(args[1])).Serve();
+                new OrganizationServer(Organization.Load(args[2]), int.Parse(args[1])).Serve();
                 return 0;
             }
             Console.Error.WriteLine("usage: Crm run SCENARIO.json | Crm serve PORT SEED.json");

@@ -25,6 +25,12 @@ namespace Microsoft.Xrm.Tooling.Connector
             HeaderToken = token;
         }
 
+        static ForwardingClient()
+        {
+            // The SDK's type resolver knows the messages of the loaded assemblies only: load Microsoft.Crm.Sdk.Proxy too.
+            typeof(Microsoft.Crm.Sdk.Messages.WhoAmIResponse).Assembly.GetTypes();
+        }
+
         private static DataContractSerializer Serializer(Type type)
         {
             return new DataContractSerializer(type, new DataContractSerializerSettings { DataContractResolver = new KnownTypesResolver() });

@@ -125,7 +125,7 @@ namespace Solralia.Drasavan.Clustering
 
                 if (ConfigurationManager.AppSettings["PASSWORD"] != null)
                 {
-                    configDetail.Credentials.UserName.Password = ConfigurationManager.AppSettings["PASSWORD"];
+                    configDetail.Credentials.UserName.Password = new EncryptDecryptHandler().Decrypt(ConfigurationManager.AppSettings["PASSWORD"]);
                 }
 
                 if (ConfigurationManager.AppSettings["ENDPOINTTYPE"] != null)
@@ -238,14 +238,14 @@ namespace Solralia.Drasavan.Clustering
                         }
                     }
 
-                    #region To send an email
-                    if (territoryName.EndsWith(","))
-                    {
-                        territoryName = territoryName.Remove(territoryName.Length - 1, 1);
-                    }
-                    crmHandler.SendMail(userName, territoryName);
-                    #endregion
                 }
+                #region To send an email
+                if (territoryName.EndsWith(","))
+                {
+                    territoryName = territoryName.Remove(territoryName.Length - 1, 1);
+                }
+                crmHandler.SendMail(userName, territoryName);
+                #endregion
             }
             catch (Exception territoryListEx)
             {

@@ -406,7 +406,7 @@ namespace Solralia.Drasavan.Clustering
                     "<entity name = 'annotation'>" +
                     "<attribute name = 'documentbody'/>" +
                     "<filter type = 'and'>" +
-                    "condition attribute = 'filename' operator= 'like' value = '%Draft Territory%'/>" +
+                    "<condition attribute = 'filename' operator= 'like' value = '%Draft Territory%'/>" +
                     "</filter>" +
                     "<link-entity name = 'lorleza_geography' from = 'lorleza_geographyid' to = 'objectid' alias = 'ad'>" +
                     "<filter type = 'and'>" +

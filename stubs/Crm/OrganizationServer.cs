@@ -20,13 +20,13 @@ using Microsoft.Xrm.Sdk;
 
 namespace Solralia.Stubs.Crm
 {
-    public class Server
+    public class OrganizationServer
     {
         private readonly Organization organization;
         private readonly string baseUrl;
         private readonly ConcurrentDictionary<string, string> tokens = new ConcurrentDictionary<string, string>();
 
-        public Server(Organization organization, int port)
+        public OrganizationServer(Organization organization, int port)
         {
             this.organization = organization;
             baseUrl = "http://127.0.0.1:" + port;
