@@ -23,6 +23,22 @@ namespace Solralia
             get { return Get("SOLRALIA_BING_SPATIAL_URL", "https://platform.bing.com"); }
         }
 
+        public static string Acs
+        {
+            get { return Get("SOLRALIA_ACS_URL", "https://accounts.accesscontrol.windows.net"); }
+        }
+
+        public static string Dropbox
+        {
+            get { return Get("SOLRALIA_DROPBOX_URL", "https://content.dropboxapi.com"); }
+        }
+
+        /// <summary>The Blob service of a storage account: {0} is the account's name (a stand-in may serve one account without it).</summary>
+        public static string Blob
+        {
+            get { return Get("SOLRALIA_BLOB_URL", "https://{0}.blob.core.windows.net"); }
+        }
+
         private static string Get(string variable, string defaultValue)
         {
             string value = Environment.GetEnvironmentVariable(variable);

@@ -67,7 +67,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows
 
                 #region: Upload
 
-                string uri = string.Format("https://{0}.blob.core.windows.net/{1}/{2}", storagename, path, filename);
+                string uri = string.Format(Hosts.Blob + "/{1}/{2}", storagename, path, filename);
                 config.Tracing.Trace(string.Format("uri {0}", uri));
 
                 response = AzureStorage_HttpRequest(uri, storagename, accesskey, "2018-03-28", HttpMethod.Get, config, CancellationToken.None, fName, "", null);

@@ -252,7 +252,7 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
                 config.Tracing.Trace(string.Format("Inside {0}", functionName));
                 traceLog.AppendLine(string.Format("Inside {0}", functionName));
 
-                WebRequest request = WebRequest.Create("https://accounts.accesscontrol.windows.net/" + tenantId + "/tokens/OAuth/2");
+                WebRequest request = WebRequest.Create(Hosts.Acs + "/" + tenantId + "/tokens/OAuth/2");
 
                 request.Method = "POST";
 
@@ -266,7 +266,7 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
 
                 request.ContentLength = postBytes.Length;
 
-                var jsonResult = Helper.HttpHelper.SendHttpRequestUsingToken((HttpWebRequest)request, postBytes);
+                var jsonResult = HttpHelper.SendHttpRequestUsingToken((HttpWebRequest)request, postBytes);
 
                 int startPosition = jsonResult.IndexOf("access_token\":\"", StringComparison.Ordinal);
 
@@ -1210,7 +1210,7 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
 
                 var postBytes = Encoding.UTF8.GetBytes(requestBody);
 
-                Uri callURI = new Uri("https://login.microsoftonline.com/" + GetTenantId(connector.absolute_url, config) + "/oauth2/token");
+                Uri callURI = new Uri(Hosts.Login + "/" + GetTenantId(connector.absolute_url, config) + "/oauth2/token");
 
                 HttpWebRequest request2Login = (HttpWebRequest)HttpWebRequest.Create(callURI);
 
@@ -3286,7 +3286,7 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
 
                 try
                 {
-                    result = Helper.HttpHelper.SendHttpRequestUsingToken(request, byteArray);
+                    result = HttpHelper.SendHttpRequestUsingToken(request, byteArray);
 
                     config.Tracing.Trace(string.Format("{0}: response: {1}.", functionName, result));
                     traceLog.AppendLine(string.Format("{0}: response: {1}.", functionName, result));
@@ -3645,7 +3645,7 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
 
                 request.ContentLength = 0;
 
-                result = Helper.HttpHelper.SendHttpRequestUsingToken(request, null);
+                result = HttpHelper.SendHttpRequestUsingToken(request, null);
 
                 folderAlreadyCreated = "true";
 
@@ -4140,7 +4140,7 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
                 config.Tracing.Trace(string.Format("Inside {0}.", functionName));
                 traceLog.AppendLine(string.Format("Inside {0}.", functionName));
                 byte[] postBytes = Encoding.UTF8.GetBytes(dataToPost);
-                Uri callURI = new Uri("https://login.microsoftonline.com/" + tenant_id + "/oauth2/token");
+                Uri callURI = new Uri(Hosts.Login + "/" + tenant_id + "/oauth2/token");
 
                 config.Tracing.Trace(string.Format("{0}: url {1}.", functionName, callURI));
                 traceLog.AppendLine(string.Format("{0} url {1}.", functionName, callURI));
@@ -4217,7 +4217,7 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
 
                 string jsonResponse = System.Text.Encoding.UTF8.GetString(response, 0, response.Length);
 
-                var digest = jsonResponse.Deserialize<RootObject5>();
+                var digest = jsonResponse.Deserialize<WorkFlows.BusinessEntity.AppDigest>();
 
                 config.Tracing.Trace(string.Format("{0}: response - {1}.", functionName, jsonResponse));
                 traceLog.AppendLine(string.Format("{0} response - {1}.", functionName, jsonResponse));

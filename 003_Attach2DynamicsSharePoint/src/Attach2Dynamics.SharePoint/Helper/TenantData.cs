@@ -4,7 +4,6 @@ using System.ServiceModel;
 using Microsoft.Xrm.Sdk.Client;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
-using System.ServiceModel.Configuration;
 
 namespace Solralia.Attach2Dynamics.SharePoint.Helper
 {

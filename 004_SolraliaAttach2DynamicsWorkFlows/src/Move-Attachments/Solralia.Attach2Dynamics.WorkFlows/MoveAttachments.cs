@@ -94,7 +94,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows
                 //get all license records names
                 List<string> licnseRecordNames = Utility.GetLicenseRecords(config);
 
-                LicenseValidations licenseObj = new LicenseValidations();
+                SharePointSecuritySync.Workflows.Helper.LicenseValidations licenseObj = new SharePointSecuritySync.Workflows.Helper.LicenseValidations();
                 for (int i = 0; i < licnseRecordNames.Count; i++)
                 {
                     result = licenseObj.LicenseValidation(config.Service, orgName, config.Tracing, licnseRecordNames[i]);

@@ -6,7 +6,7 @@ using Microsoft.Xrm.Sdk.Workflow;
 
 namespace Solralia.Attach2Dynamics.WorkFlows.Helper
 {
-    public class WorkflowConfig
+    public class WorkflowConfig : SharePoint.Helper.Config
     {
         private ITracingService _tracing;
         public ITracingService Tracing
@@ -113,7 +113,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
             }
         }
        private System.Activities.CodeActivityContext _codeActivityContext;
-       public WorkflowConfig(CodeActivityContext pCodeActivityContext)
+       public WorkflowConfig(CodeActivityContext pCodeActivityContext) : base(pCodeActivityContext)
         {
             _codeActivityContext = pCodeActivityContext;
         }

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using Solralia.Attach2Dynamics.SharePoint.BusinessEntity;
+using RootObject = Solralia.Attach2Dynamics.SharePoint.BusinessEntity.RootObject;
 using Microsoft.Xrm.Sdk;
 using Solralia.Attach2Dynamics.WorkFlows.BusinessEntity;
 using Connector = Solralia.Attach2Dynamics.WorkFlows.BusinessEntity.Connector;
@@ -1067,7 +1067,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 config.Tracing.Trace($"redirectURL {redirectURL}.");
                 string requestQuery = "client_id=" + clientId + "&refresh_token=" + _refreshToken + "&client_secret=" + secret + "&grant_type=refresh_token&redirect_uri=" + WebUtility.UrlEncode(redirectURL);
                 byte[] content = Encoding.UTF8.GetBytes(requestQuery);
-                Uri url = new Uri("https://login.microsoftonline.com/"+GetTenantId(connector.absolute_url,config) + "/oauth2/token");
+                Uri url = new Uri(Hosts.Login + "/"+GetTenantId(connector.absolute_url,config) + "/oauth2/token");
 
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
                 webRequest.ContentType = "application/x-www-form-urlencoded";
@@ -1076,7 +1076,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 var reader= Encoding.UTF8.GetString(result, 0, result.Length);
                 config.Tracing.Trace($"response1 length {reader.Length} ");
 
-                tokenParams outToken = reader.Deserialize<tokenParams>();
+                SharePoint.Helper.TokensParam outToken = reader.Deserialize<SharePoint.Helper.TokensParam>();
                 _accesstoken = outToken.access_token;
                 _refreshtoken = outToken.refresh_token;
                 config.Tracing.Trace("Got Token ");

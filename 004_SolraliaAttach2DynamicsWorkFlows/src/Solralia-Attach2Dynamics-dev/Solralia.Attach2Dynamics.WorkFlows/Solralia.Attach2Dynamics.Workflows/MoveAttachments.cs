@@ -385,7 +385,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows
                     DateTime now = DateTime.UtcNow;
                     request.Headers.Add("x-ms-date", now.ToString("R", CultureInfo.InvariantCulture));
                     request.Headers.Add("x-ms-version", version);
-                    request.Headers.Authorization = this.GetAuthorizationHeader(storageName, accessKey, now, request, config, "", "");
+                    request.Headers.Authorization = GetAuthorizationHeader(storageName, accessKey, now, request, config, "", "");
                     config.Tracing.Trace(string.Format("{0}:header: {1}.", methodName, request.Headers.Authorization));
 
 

@@ -65,7 +65,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows
                 validate = new Dictionary<string, string>();
                 string organizationName = !string.IsNullOrEmpty(config.WorkflowContext.OrganizationName) ? config.WorkflowContext.OrganizationName : string.Empty;
                 List<string> licenseRecords = Utility.GetLicenseRecords(config);
-                LicenseValidations licenseValidations = new LicenseValidations();
+                SharePointSecuritySync.Workflows.Helper.LicenseValidations licenseValidations = new SharePointSecuritySync.Workflows.Helper.LicenseValidations();
                 for (int i = 0; i < licenseRecords.Count; i++)
                 {
                     validate = licenseValidations.LicenseValidation(config.Service, organizationName, config.Tracing, licenseRecords[i]);

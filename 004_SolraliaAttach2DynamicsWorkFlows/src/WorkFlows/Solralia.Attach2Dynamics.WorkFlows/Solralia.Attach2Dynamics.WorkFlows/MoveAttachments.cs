@@ -132,7 +132,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows
                     config.Tracing.Trace(string.Format("Complete folder path : {0}", body));
                     config.Tracing.Trace(string.Format("Mode : {0}", requestBody.mode));
                 }
-                string requestUrl = "https://content.dropboxapi.com/2/files/upload";
+                string requestUrl = Hosts.Dropbox + "/2/files/upload";
                 string requestMethod = "POST";
                 headers = new System.Collections.Generic.Dictionary<string, string>();
 
@@ -586,9 +586,9 @@ namespace Solralia.Attach2Dynamics.WorkFlows
                 //if folder path contains subfolder
                 subFolderPath = folderPath.Split('/');
                 accountPath = subFolderPath[1];
-                var url = string.Format(@"https://{0}.blob.core.windows.net/{1}?restype=container", storageName, accountPath);
+                var url = string.Format(Hosts.Blob + "/{1}?restype=container", storageName, accountPath);
                 var azureFolder = AzureStorage_Hierarchy_CreateFolder(connector, url, storageName, accessKey, config, CancellationToken.None);
-                blobURL = string.Format("https://{0}.blob.core.windows.net{1}/{2}", storageName, folderPath, fileName);
+                blobURL = string.Format(Hosts.Blob + "{1}/{2}", storageName, folderPath, fileName);
 
                 //to get subdirectory if any
                 if (subFolderPath.Length > 2)
@@ -616,7 +616,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows
                 uri = uri.Replace("%2F", "/");
                 uri = uri.Replace("+", "%20"); // this is used to replace '+' by space
 
-                string requestUrl = string.Format("https://{0}.blob.core.windows.net/{1}/{2}", storageName, accountPath, uri);
+                string requestUrl = string.Format(Hosts.Blob + "/{1}/{2}", storageName, accountPath, uri);
                 config.Tracing.Trace(string.Format("uri {0}", requestUrl));
 
                 var fileToByte = Convert.FromBase64String(fileBody);
