@@ -2,6 +2,7 @@
 // Azure AD tenant discovery and OAuth tokens (SOLRALIA_LOGIN_URL points here too) and the claims sign-in of
 // SpoAuthUtility (extSTS.srf, FedAuth cookies, request digest). All state is in memory (State.cs). It listens on
 // 127.0.0.1 only; GET /_state dumps the state, PUT /_state replaces it, POST /_admin/expire expires every access token.
+// The same server stands in for Dropbox's upload and Azure Blob storage (Storage.cs).
 //
 //   SharePoint PORT CLIENT_ID CLIENT_SECRET USER PASSWORD [STATE.json]
 using System;
@@ -56,6 +57,7 @@ namespace Solralia.Stubs.SharePoint
         public string Method;
         public string Path;
         public string Body;
+        public byte[] Bytes;
         public State State;
         public Site Site;
         public Web Web;
@@ -117,8 +119,12 @@ namespace Solralia.Stubs.SharePoint
             {
                 call.Method = context.Request.Headers["X-HTTP-Method"] ?? context.Request.HttpMethod;
                 call.Path = Regex.Replace(context.Request.Url.AbsolutePath, "/{2,}", "/");
-                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-                    call.Body = reader.ReadToEnd();
+                using (var body = new MemoryStream())
+                {
+                    context.Request.InputStream.CopyTo(body);
+                    call.Bytes = body.ToArray();
+                }
+                call.Body = Encoding.UTF8.GetString(call.Bytes);
 
                 if (call.Path == "/_state" && call.Method == "GET")
                     Write(call, 200, "application/json", JsonConvert.SerializeObject(State, Formatting.Indented));
@@ -132,7 +138,7 @@ namespace Solralia.Stubs.SharePoint
                     State.Tokens.ForEach(t => t.Expired = true);
                     Write(call, 200, "application/json", "{\"expired\":" + State.Tokens.Count + "}");
                 }
-                else if (!SignIn.Handle(this, call))
+                else if (!SignIn.Handle(this, call) && !Storage.Handle(this, call))
                     Api.Handle(this, call);
             }
             catch (SpError error)

@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Solralia.Stubs.SharePoint
 {
-    public class State
+    public partial class State
     {
         /// <summary>The Azure AD tenant (a GUID, as the realm of tenant discovery).</summary>
         public string Tenant = "5a1e0000-0000-0000-0000-000000000001";
