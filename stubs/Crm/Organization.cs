@@ -41,6 +41,7 @@ namespace Solralia.Stubs.Crm
                 .AddFakeMessageExecutors(typeof(Organization).Assembly)
                 .AddGenericFakeMessageExecutors(typeof(Organization).Assembly)
                 .Use(next => (context, request) => FormattedValues(next(context, request)))
+                .Use(next => (context, request) => next(context, Ids(Defaults(request))))
                 .UseCrud()
                 .UseMessages()
                 .SetLicense(FakeXrmEasyLicense.RPL_1_5);
@@ -158,6 +159,8 @@ namespace Solralia.Stubs.Crm
                 attributes.Add(NewAttribute(logicalName, pair.Key, type, displayName ?? pair.Key));
                 if (pair.Value is JsonObject listed && listed["options"] is JsonObject options && attributes.Last() is EnumAttributeMetadata list)
                     list.OptionSet = new OptionSetMetadata(new OptionMetadataCollection(options.Select(o => new OptionMetadata(new Label((string)o.Value, 1033), int.Parse(o.Key))).ToList()));
+                if (pair.Value is JsonObject withDefault && withDefault["default"] != null && attributes.Last() is PicklistAttributeMetadata picklist)
+                    picklist.DefaultFormValue = (int)withDefault["default"];
             }
             // Every table has CRM's own columns.
             foreach (var standard in new Dictionary<string, string> { ["createdon"] = "DateTime", ["modifiedon"] = "DateTime", ["createdby"] = "Lookup:systemuser", ["modifiedby"] = "Lookup:systemuser", ["ownerid"] = "Owner:systemuser,team", ["owninguser"] = "Lookup:systemuser", ["owningteam"] = "Lookup:team", ["owningbusinessunit"] = "Lookup:businessunit", ["statecode"] = "State", ["statuscode"] = "Status", ["versionnumber"] = "BigInt" })
@@ -278,6 +281,36 @@ namespace Solralia.Stubs.Crm
                         record.FormattedValues[pair.Key] = option.Label.LocalizedLabels[0].Label;
                 }
             return response;
+        }
+
+        /// <summary>A record created without an option set value gets the option set's default, as CRM gives it ({"type":"Picklist","default":n}).</summary>
+        private OrganizationRequest Defaults(OrganizationRequest request)
+        {
+            if (request is Microsoft.Xrm.Sdk.Messages.CreateRequest create && create.Target != null)
+                foreach (var picklist in (GetMetadata(create.Target.LogicalName)?.Attributes ?? new AttributeMetadata[0]).OfType<PicklistAttributeMetadata>()
+                    .Where(p => p.DefaultFormValue != null && !create.Target.Contains(p.LogicalName)))
+                    create.Target[picklist.LogicalName] = new OptionSetValue(picklist.DefaultFormValue.Value);
+            return request;
+        }
+
+        /// <summary>A query's condition on a unique identifier or a lookup may give the id as text, which CRM reads as the id.</summary>
+        private OrganizationRequest Ids(OrganizationRequest request)
+        {
+            if (request is Microsoft.Xrm.Sdk.Messages.RetrieveMultipleRequest retrieve && retrieve.Query is Microsoft.Xrm.Sdk.Query.QueryExpression query)
+                Ids(query.EntityName, query.Criteria);
+            return request;
+        }
+
+        private void Ids(string entityName, Microsoft.Xrm.Sdk.Query.FilterExpression filter)
+        {
+            var ids = (GetMetadata(entityName)?.Attributes ?? new AttributeMetadata[0])
+                .Where(a => a.AttributeType == AttributeTypeCode.Uniqueidentifier || a.AttributeType == AttributeTypeCode.Lookup).Select(a => a.LogicalName).ToList();
+            foreach (var condition in filter.Conditions.Where(c => ids.Contains(c.AttributeName)))
+                for (int i = 0; i < condition.Values.Count; i++)
+                    if (condition.Values[i] is string text && Guid.TryParse(text, out Guid id))
+                        condition.Values[i] = id;
+            foreach (var child in filter.Filters)
+                Ids(entityName, child);
         }
 
         #endregion
