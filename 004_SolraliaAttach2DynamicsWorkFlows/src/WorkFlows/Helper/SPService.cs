@@ -60,7 +60,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 if (_spo == null)
                 {
                     config.Tracing.Trace($"{functionName}: _spo is null.");
-                    _spo = SpoAuthUtility.Create(url, _id, _secret, false);
+                    _spo = SpoAuthUtility.Create(url, _id, WebUtility.HtmlEncode(_secret), false);
                 }
                 requestQuery = $"_api/web/folders";
                 CreateFolderMetadata createFolderMetadata = new CreateFolderMetadata()
@@ -122,7 +122,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                                 path = $"{item}";
                             Utility.RemoveTrailingSlash(path, config);
                             config.Tracing.Trace($"{functionName}:Path: {path}");
-                            CreateFolder(connector, path, item, config, uploadPath, count++);
+                            CreateFolder(connector, path, item, config, uploadPath, ++count);
                         }
                     }
                     else
@@ -158,7 +158,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                             path = $"{item}";
                         Utility.RemoveTrailingSlash(path, config);
                         config.Tracing.Trace($"{functionName}:Path: {path}");
-                        CreateFolder(connector, path, item, config, uploadPath, count++);
+                        CreateFolder(connector, path, item, config, uploadPath, ++count);
                     }
                 }
                 else
@@ -182,7 +182,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 if (_spo == null)
                 {
                     config.Tracing.Trace($"{functionName}: _spo is null.");
-                    _spo = SpoAuthUtility.Create(url, _id, _secret, false);
+                    _spo = SpoAuthUtility.Create(url, _id, WebUtility.HtmlEncode(_secret), false);
                 }
                 requestQuery = $"_api/web/lists";
                 createDocumentLibrary createDocMetadata = new createDocumentLibrary()
@@ -297,7 +297,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                                 path = $"{item}";
                             Utility.RemoveTrailingSlash(path, config);
                             config.Tracing.Trace($"{functionName}:Path: {path}");
-                            App_CreateFolder(connector, path, item, connectionDetails, config, uploadPath, count++);
+                            App_CreateFolder(connector, path, item, connectionDetails, config, uploadPath, ++count);
                         }
                     }
                     else
@@ -336,7 +336,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                             path = $"{item}";
                         Utility.RemoveTrailingSlash(path, config);
                         config.Tracing.Trace($"{functionName}:Path: {path}");
-                        App_CreateFolder(connector, path, item, connectionDetails, config, uploadPath, count++);
+                        App_CreateFolder(connector, path, item, connectionDetails, config, uploadPath, ++count);
                     }
                 }
                 else
@@ -536,7 +536,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
      if (_spo == null)
                 {
       config.Tracing.Trace($"{functionName}: _spo is null.");
-          _spo = SpoAuthUtility.Create(url, _id, _secret, false);     
+          _spo = SpoAuthUtility.Create(url, _id, WebUtility.HtmlEncode(_secret), false);     
             }
     path = path.Replace("'", "''");
          path = Utility.RemoveStartingSlash(path,config);
@@ -678,7 +678,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
         if (_spo == null)
                 {
          config.Tracing.Trace($"{functionName}: _spo is null.");
-          _spo = SpoAuthUtility.Create(url, _id, _secret, false);
+          _spo = SpoAuthUtility.Create(url, _id, WebUtility.HtmlEncode(_secret), false);
      }
     string overwriteString = overwrite ? "true" : "false";
     path = path.Replace("'", "''");
