@@ -13,8 +13,9 @@ using Xunit;
 namespace Solralia.Tests
 {
     /// <summary>
-    /// The SharePoint stand-in on a free port of this machine, with SOLRALIA_LOGIN_URL pointing at it. Runs the
-    /// sharepointsync scenarios against it, their SharePoint sites moved to its port, on the stand-in's first state.
+    /// The SharePoint stand-in on a free port of this machine, with SOLRALIA_LOGIN_URL (and the Dropbox and Blob
+    /// addresses it also answers) pointing at it. Runs the scenarios of a part (sharepointsync unless named) against
+    /// it, their SharePoint sites moved to its port, on the part's first state of the stand-in (its sharepoint.json).
     /// </summary>
     public class SharePointFixture : IDisposable
     {
@@ -30,11 +31,13 @@ namespace Solralia.Tests
             Server = new Server(port, ClientId, "AppSecret-1", "ada@solralia.test", "Ada&Sp-2024");
             Server.Start();
             Environment.SetEnvironmentVariable("SOLRALIA_LOGIN_URL", Server.Url);
+            Environment.SetEnvironmentVariable("SOLRALIA_DROPBOX_URL", Server.Url);
+            Environment.SetEnvironmentVariable("SOLRALIA_BLOB_URL", Server.Url);
         }
 
-        public ScenarioResult Run(string name, Action<Organization> change = null)
+        public ScenarioResult Run(string name, Action<Organization> change = null, string part = "sharepointsync")
         {
-            string folder = Path.Combine(Scenarios.Root, "stubs", "Crm", "scenarios", "sharepointsync");
+            string folder = Path.Combine(Scenarios.Root, "stubs", "Crm", "scenarios", part);
             Server.State = JsonConvert.DeserializeObject<State>(File.ReadAllText(Path.Combine(folder, "sharepoint.json")));
             var scenario = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, name)));
             var organization = Organization.Load(Path.Combine(folder, (string)scenario["seed"]));
