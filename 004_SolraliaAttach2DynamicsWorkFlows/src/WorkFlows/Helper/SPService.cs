@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using Solralia.Attach2Dynamics.SharePoint.BusinessEntity;
+using RootObject = Solralia.Attach2Dynamics.SharePoint.BusinessEntity.RootObject;
 using Microsoft.Xrm.Sdk;
 using Solralia.Attach2Dynamics.WorkFlows.BusinessEntity;
 using Connector = Solralia.Attach2Dynamics.WorkFlows.BusinessEntity.Connector;
@@ -60,7 +60,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 if (_spo == null)
                 {
                     config.Tracing.Trace($"{functionName}: _spo is null.");
-                    _spo = SpoAuthUtility.Create(url, _id, _secret, false);
+                    _spo = SpoAuthUtility.Create(url, _id, WebUtility.HtmlEncode(_secret), false);
                 }
                 requestQuery = $"_api/web/folders";
                 CreateFolderMetadata createFolderMetadata = new CreateFolderMetadata()
@@ -122,7 +122,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                                 path = $"{item}";
                             Utility.RemoveTrailingSlash(path, config);
                             config.Tracing.Trace($"{functionName}:Path: {path}");
-                            CreateFolder(connector, path, item, config, uploadPath, count++);
+                            CreateFolder(connector, path, item, config, uploadPath, ++count);
                         }
                     }
                     else
@@ -158,7 +158,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                             path = $"{item}";
                         Utility.RemoveTrailingSlash(path, config);
                         config.Tracing.Trace($"{functionName}:Path: {path}");
-                        CreateFolder(connector, path, item, config, uploadPath, count++);
+                        CreateFolder(connector, path, item, config, uploadPath, ++count);
                     }
                 }
                 else
@@ -182,7 +182,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 if (_spo == null)
                 {
                     config.Tracing.Trace($"{functionName}: _spo is null.");
-                    _spo = SpoAuthUtility.Create(url, _id, _secret, false);
+                    _spo = SpoAuthUtility.Create(url, _id, WebUtility.HtmlEncode(_secret), false);
                 }
                 requestQuery = $"_api/web/lists";
                 createDocumentLibrary createDocMetadata = new createDocumentLibrary()
@@ -297,7 +297,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                                 path = $"{item}";
                             Utility.RemoveTrailingSlash(path, config);
                             config.Tracing.Trace($"{functionName}:Path: {path}");
-                            App_CreateFolder(connector, path, item, connectionDetails, config, uploadPath, count++);
+                            App_CreateFolder(connector, path, item, connectionDetails, config, uploadPath, ++count);
                         }
                     }
                     else
@@ -336,7 +336,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                             path = $"{item}";
                         Utility.RemoveTrailingSlash(path, config);
                         config.Tracing.Trace($"{functionName}:Path: {path}");
-                        App_CreateFolder(connector, path, item, connectionDetails, config, uploadPath, count++);
+                        App_CreateFolder(connector, path, item, connectionDetails, config, uploadPath, ++count);
                     }
                 }
                 else
@@ -536,7 +536,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
      if (_spo == null)
                 {
       config.Tracing.Trace($"{functionName}: _spo is null.");
-          _spo = SpoAuthUtility.Create(url, _id, _secret, false);     
+          _spo = SpoAuthUtility.Create(url, _id, WebUtility.HtmlEncode(_secret), false);     
             }
     path = path.Replace("'", "''");
          path = Utility.RemoveStartingSlash(path,config);
@@ -678,7 +678,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
         if (_spo == null)
                 {
          config.Tracing.Trace($"{functionName}: _spo is null.");
-          _spo = SpoAuthUtility.Create(url, _id, _secret, false);
+          _spo = SpoAuthUtility.Create(url, _id, WebUtility.HtmlEncode(_secret), false);
      }
     string overwriteString = overwrite ? "true" : "false";
     path = path.Replace("'", "''");
@@ -1067,7 +1067,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 config.Tracing.Trace($"redirectURL {redirectURL}.");
                 string requestQuery = "client_id=" + clientId + "&refresh_token=" + _refreshToken + "&client_secret=" + secret + "&grant_type=refresh_token&redirect_uri=" + WebUtility.UrlEncode(redirectURL);
                 byte[] content = Encoding.UTF8.GetBytes(requestQuery);
-                Uri url = new Uri("https://login.microsoftonline.com/"+GetTenantId(connector.absolute_url,config) + "/oauth2/token");
+                Uri url = new Uri(Hosts.Login + "/"+GetTenantId(connector.absolute_url,config) + "/oauth2/token");
 
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
                 webRequest.ContentType = "application/x-www-form-urlencoded";
@@ -1076,7 +1076,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 var reader= Encoding.UTF8.GetString(result, 0, result.Length);
                 config.Tracing.Trace($"response1 length {reader.Length} ");
 
-                tokenParams outToken = reader.Deserialize<tokenParams>();
+                SharePoint.Helper.TokensParam outToken = reader.Deserialize<SharePoint.Helper.TokensParam>();
                 _accesstoken = outToken.access_token;
                 _refreshtoken = outToken.refresh_token;
                 config.Tracing.Trace("Got Token ");
