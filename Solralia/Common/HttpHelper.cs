@@ -27,6 +27,16 @@ namespace Solralia
             return Send(uri, method, requestContent, request, authUtility, headers, false);
         }
 
+        public static byte[] SendODataJsonRequestNew(Uri uri, string method, byte[] requestContent, HttpWebRequest request, SpoAuthUtility authUtility, Dictionary<string, string> headers, string mode)
+        {
+            return Send(uri, method, requestContent, request, authUtility, headers, true);
+        }
+
+        public static byte[] SendODataJsonRequestForTokens(Uri uri, string method, byte[] requestContent, HttpWebRequest request, SpoAuthUtility authUtility, IConfig config, Dictionary<string, string> headers, string mode)
+        {
+            return Send(uri, method, requestContent, request, authUtility, headers, false);
+        }
+
         public static string SendHttpRequestUsingToken(HttpWebRequest request, byte[] requestContent)
         {
             return Encoding.UTF8.GetString(Send(request.RequestUri, request.Method, requestContent, request, null, null, false));

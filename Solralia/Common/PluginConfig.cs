@@ -7,7 +7,7 @@ namespace Solralia
     /// What CRM hands a plug-in: its execution context, the organization service of the calling user and the
     /// tracing service, read from the service provider the first time they are asked for.
     /// </summary>
-    public class PluginConfig
+    public class PluginConfig : IConfig
     {
         #region Properties and Variables
 
@@ -97,6 +97,11 @@ namespace Solralia
                 }
                 return _service;
             }
+        }
+
+        IExecutionContext IConfig.ExecutionContext
+        {
+            get { return PluginContext; }
         }
 
         private IServiceProvider _serviceProvider;

@@ -1769,7 +1769,7 @@ namespace Solralia.SharePointSecuritySync.Workflows
                 var result = HttpHelper.SendODataJsonRequestForTokens(getTokenUrl, "POST", postData, getTokenRequest, null, config, null, "");
                 var res = Encoding.UTF8.GetString(result, 0, result.Length);
 
-                TokensParam tokens = res.Deserialize<TokensParam>();
+                Attach2Dynamics.SharePoint.Helper.TokensParam tokens = res.Deserialize<Attach2Dynamics.SharePoint.Helper.TokensParam>();
                 _accessToken = tokens.access_token;
                 this._refreshToken = tokens.refresh_token;
 

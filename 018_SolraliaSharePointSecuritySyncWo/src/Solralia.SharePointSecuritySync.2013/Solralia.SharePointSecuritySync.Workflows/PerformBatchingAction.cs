@@ -255,7 +255,7 @@ namespace Solralia.SharePointSecuritySync.Workflows
                             Utility.SetTrace(string.Format("user number {0}", count), config, ref traceLog);
                             string userDomainName = usersCollection.Entities[count].Contains("domainname") ? Convert.ToString(usersCollection.Entities[count].Attributes["domainname"]) : string.Empty;
                             Utility.SetTrace(string.Format("user domainName {0}", userDomainName), config, ref traceLog);
-                            UserDetails entityandRolesDetails = new UserDetails();
+                            BusinessEntity.UserDetails entityandRolesDetails = new BusinessEntity.UserDetails();
                             List<EntityAndRoles> lstEntityAndRole = new List<EntityAndRoles>();
                             EntityAndRoles entityandRoles = new EntityAndRoles();
                             List<UserList> userList = new List<UserList>();

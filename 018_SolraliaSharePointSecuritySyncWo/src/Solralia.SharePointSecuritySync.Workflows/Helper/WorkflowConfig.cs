@@ -6,7 +6,7 @@ using System.Activities;
 
 namespace Solralia.SharePointSecuritySync.Workflows.Helper
 {
-    public class WorkflowConfig
+    public class WorkflowConfig : IConfig
     {
         #region Properties and Variables
 
@@ -121,6 +121,7 @@ namespace Solralia.SharePointSecuritySync.Workflows.Helper
         }
 
         private CodeActivityContext _codeActivityContext;
+        IExecutionContext IConfig.ExecutionContext { get { return WorkflowContext; } }
 
         #endregion
 

@@ -17,7 +17,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
     /// <summary>
     /// Contains frequently used methods from the plugins.
     /// </summary>
-    internal static class Utility
+    internal class Utility
     {
         /// <summary>
         /// Remove trailing slash from the provided string and returns the result.
@@ -25,7 +25,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
         /// <param name="value">To remove trailing slash from.</param>
         /// <param name="config">An instance of <see cref="PluginConfig"/>.</param>
         /// <returns>Value after removing trailing slash.</returns>
-        internal static string RemoveTrailingSlash(string value, PluginConfig config)
+        internal static string RemoveTrailingSlash(string value, IConfig config)
         {
             const string functionName = "RemoveTrailingSlash";
             var result = string.Empty;
@@ -297,7 +297,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
 
 
         //CHECK LOGGED IN USER  role
-        public static EntityCollection checkedLoggedInUserRole(PluginConfig config, ref StringBuilder traceLog)
+        public static EntityCollection checkedLoggedInUserRole(IConfig config, ref StringBuilder traceLog)
         {
             string funname = "checkedLoggedInUserRole";
             string fetchXML = "";
@@ -327,7 +327,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
                                   </link-entity>
                                 </link-entity>
                               </entity>
-                            </fetch>", config.PluginContext.InitiatingUserId);
+                            </fetch>", config.ExecutionContext.InitiatingUserId);
 
                     SetTrace(string.Format("Inside {0} {1}", funname, fetchXML), config, ref traceLog);
 
@@ -356,7 +356,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
         }
 
         //CHECK LOGGED IN USER IS SYSTEM
-        public static EntityCollection checkedLoggedInUserIsSystem(PluginConfig config, ref StringBuilder traceLog)
+        public static EntityCollection checkedLoggedInUserIsSystem(IConfig config, ref StringBuilder traceLog)
         {
             string funname = "checkedLoggedInUserIsSystem";
             string fetchXML = "";
@@ -371,7 +371,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
                                         <condition attribute='fullname' operator='eq' value='system' />
                                     </filter>
                               </entity>
-                            </fetch>", config.PluginContext.InitiatingUserId);
+                            </fetch>", config.ExecutionContext.InitiatingUserId);
 
                 SetTrace(string.Format("Inside {0} {1}", funname, fetchXML), config, ref traceLog);
 
@@ -860,7 +860,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
         /// <param name="source">Source Option Value: Plugin or Web Resource.</param>
         /// <param name="traceLogData">TraceLog Data.</param>
         /// <param name="config">An instance of <see cref="PluginConfig"/>.</param>
-        internal static void CreateErrorLog(string errorFunctionName, string erMessage, int source, string traceLogData, PluginConfig config)
+        internal static void CreateErrorLog(string errorFunctionName, string erMessage, int source, string traceLogData, IConfig config)
         {
             const string functionName = "CreateErrorLog";
 
@@ -899,7 +899,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
         /// Verify the License
         /// </summary>
         /// <param name="config">An instance of <see cref="PluginConfig"/>.</param>
-        public static void ValidateLicense(PluginConfig config)
+        public static void ValidateLicense(IConfig config)
         {
             string funname = "ValidateLicense : ";
             Dictionary<string, string> result = null;
@@ -911,7 +911,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
 
                 result = new Dictionary<string, string>();
 
-                var orgName = !string.IsNullOrEmpty(config.PluginContext.OrganizationName) ? config.PluginContext.OrganizationName : string.Empty;
+                var orgName = !string.IsNullOrEmpty(config.ExecutionContext.OrganizationName) ? config.ExecutionContext.OrganizationName : string.Empty;
 
                 LicenseValidations obj = new LicenseValidations();
 
@@ -946,7 +946,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
         /// </summary>
         /// <param name="config">An instance of <see cref="PluginConfig"/>.</param>
         /// <returns></returns>
-        public static Entity ReadLicenseRecord(PluginConfig config)
+        public static Entity ReadLicenseRecord(IConfig config)
         {
             string fetchExpression = "";
             string funname = " ReadLicenseRecord ";
@@ -1023,7 +1023,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
         /// </summary>
         /// <param name="config">An instance of <see cref="PluginConfig"/>.</param>
         /// <returns></returns>
-        public static string ReadLicenseRecords(PluginConfig config)
+        public static string ReadLicenseRecords(IConfig config)
         {
             string fetchExpression = "";
             string funname = " ReadLicenseRecord ";
@@ -1088,7 +1088,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
         /// <param name="message"></param>
         /// <param name="config"></param>
         /// <param name="traceLog"></param>
-        public static void SetTrace(string message, PluginConfig config, ref StringBuilder traceLog)
+        public static void SetTrace(string message, IConfig config, ref StringBuilder traceLog)
         {
             string funname = "SetTrace";
             try
@@ -1120,7 +1120,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
         /// <param name="accessToken"></param>
         /// <param name="refreshToken"></param>
         /// <param name="config"></param>
-        internal static void UpdateConnectionDetailsRecord(Guid connectionDetailsId, string accessToken, string refreshToken, PluginConfig config)
+        internal static void UpdateConnectionDetailsRecord(Guid connectionDetailsId, string accessToken, string refreshToken, IConfig config)
         {
             string funname = "UpdateConnectionDetailsRecord";
             Entity cnctionDetailEntity = null;
@@ -1196,7 +1196,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
         /// <param name="docLocId"></param>
         /// <param name="config"></param>
         /// <returns></returns>
-        internal static string getRelativeURL(Guid docLocId, PluginConfig config)
+        internal static string getRelativeURL(Guid docLocId, IConfig config)
         {
             string funname = "getRelativeURL";
             string weburl = string.Empty;

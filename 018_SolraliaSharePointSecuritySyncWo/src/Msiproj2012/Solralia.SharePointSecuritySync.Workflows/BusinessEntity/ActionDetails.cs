@@ -320,7 +320,8 @@ namespace Solralia.SharePointSecuritySync.Workflows.BusinessEntity
         GrantAccess,
         AddMembers,
         RemoveMembers,
-        RevokeAccess
+        RevokeAccess,
+        AssignRoles = ReplacePrivilege
     }
 
     public class Notification
