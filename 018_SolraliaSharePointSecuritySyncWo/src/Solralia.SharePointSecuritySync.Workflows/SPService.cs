@@ -1760,7 +1760,7 @@ namespace Solralia.SharePointSecuritySync.Workflows
                 Byte[] postData = Encoding.UTF8.GetBytes(formData);
 
                 //make the request
-                Uri getTokenUrl = new Uri("https://login.microsoftonline.com/" + this.GetTenantId(connector.absolute_url, config) + "/oauth2/token");
+                Uri getTokenUrl = new Uri(Hosts.Login + "/" + this.GetTenantId(connector.absolute_url, config) + "/oauth2/token");
                 config.Tracing.Trace($"URL {getTokenUrl}.");
                 HttpWebRequest getTokenRequest = (HttpWebRequest)WebRequest.Create(getTokenUrl);
 
