@@ -41,6 +41,7 @@ namespace Solralia.Stubs.Crm
                 .AddFakeMessageExecutors(typeof(Organization).Assembly)
                 .AddGenericFakeMessageExecutors(typeof(Organization).Assembly)
                 .Use(next => (context, request) => FormattedValues(next(context, request)))
+                .Use(next => (context, request) => ColumnAliases.Apply(request, next(context, request)))
                 .UseCrud()
                 .UseMessages()
                 .SetLicense(FakeXrmEasyLicense.RPL_1_5);
