@@ -1005,6 +1005,7 @@ namespace Solralia.SharePointSecuritySync.Workflows
                     entityRoles.Add(actionDetailsJson.teamDetails.EntityRoles[proccessedRecords - 1]);
                     Utility.SetTrace(" Entity roles added", config, ref traceLog);
                     userDetails.EntityRoles = entityRoles;
+                    userDetails.UserId = actionDetailsJson.teamDetails.users[proccessedRecords - 1].Id;
                     actionDetailsJsonSystemUser.entityAndRoles = userDetails;
                     actionDetailsJsonSystemUser.entityName = "systemuser";
                     string actionNameUser = string.Format("Add user {0} to team {1}", RetrieveUserNameBasedOnId(ref businessId, actionDetailsJson.teamDetails.users[proccessedRecords-1].Id, ref traceLog, config), RetrieveTeamsToSetTeamName(actionDetailsJson.teamDetails.TeamId, ref traceLog, config));
