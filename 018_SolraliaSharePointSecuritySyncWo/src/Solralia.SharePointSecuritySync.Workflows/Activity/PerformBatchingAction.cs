@@ -38,6 +38,7 @@ namespace Solralia.SharePointSecuritySync.Workflows
             try
             {
                 Helper.Utility.SetTrace(string.Format("Function inside {0}.", functionName), config, ref traceLog);
+                if (string.IsNullOrEmpty(BuId)) return buParentBuId;
 
                 fetchXml = string.Format(@"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
                             <entity name='businessunit'>
