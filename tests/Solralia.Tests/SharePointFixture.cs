@@ -32,11 +32,14 @@ namespace Solralia.Tests
             Environment.SetEnvironmentVariable("SOLRALIA_LOGIN_URL", Server.Url);
         }
 
-        public ScenarioResult Run(string name, Action<Organization> change = null)
+        /// <summary>Runs a scenario on the stand-in's first state, or on the state the last run left (keepState).</summary>
+        public ScenarioResult Run(string name, Action<Organization> change = null, Action<JsonNode> edit = null, bool keepState = false)
         {
             string folder = Path.Combine(Scenarios.Root, "stubs", "Crm", "scenarios", "sharepointsync");
-            Server.State = JsonConvert.DeserializeObject<State>(File.ReadAllText(Path.Combine(folder, "sharepoint.json")));
+            if (!keepState)
+                Server.State = JsonConvert.DeserializeObject<State>(File.ReadAllText(Path.Combine(folder, "sharepoint.json")));
             var scenario = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, name)));
+            edit?.Invoke(scenario);
             var organization = Organization.Load(Path.Combine(folder, (string)scenario["seed"]));
             if (scenario["records"] != null)
                 organization.Seed(new JsonObject { ["records"] = scenario["records"].DeepClone() }, folder);
