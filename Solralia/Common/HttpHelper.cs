@@ -22,12 +22,12 @@ namespace Solralia
             return Send(uri, method, requestContent, request, authUtility, headers, true);
         }
 
-        public static byte[] SendODataJsonRequestForTokens(Uri uri, string method, byte[] requestContent, HttpWebRequest request, SpoAuthUtility authUtility, PluginConfig config, Dictionary<string, string> headers, string mode)
+        public static byte[] SendODataJsonRequest(Uri uri, string method, byte[] requestContent, HttpWebRequest request, SpoAuthUtility authUtility, Dictionary<string, string> headers = null)
         {
-            return Send(uri, method, requestContent, request, authUtility, headers, false);
+            return Send(uri, method, requestContent, request, authUtility, headers, true);
         }
 
-        public static byte[] SendODataJsonRequest(Uri uri, string method, byte[] requestContent, HttpWebRequest request, SpoAuthUtility authUtility, Dictionary<string, string> headers = null)
+        public static byte[] SendODataJsonRequestNew(Uri uri, string method, byte[] requestContent, HttpWebRequest request, SpoAuthUtility authUtility, Dictionary<string, string> headers, string mode)
         {
             return Send(uri, method, requestContent, request, authUtility, headers, true);
         }
@@ -43,6 +43,11 @@ namespace Solralia
         }
 
         public static byte[] SendODataJsonRequestForTokens(Uri uri, string method, byte[] requestContent, HttpWebRequest request, SpoAuthUtility authUtility, Dictionary<string, string> headers, string mode)
+        {
+            return Send(uri, method, requestContent, request, authUtility, headers, false);
+        }
+
+        public static byte[] SendODataJsonRequestForTokens(Uri uri, string method, byte[] requestContent, HttpWebRequest request, SpoAuthUtility authUtility, IConfig config, Dictionary<string, string> headers, string mode)
         {
             return Send(uri, method, requestContent, request, authUtility, headers, false);
         }

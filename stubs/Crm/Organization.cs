@@ -46,6 +46,7 @@ namespace Solralia.Stubs.Crm
                 .Use(next => (context, request) => FormattedValues(next(context, request)))
                 .Use(next => (context, request) => next(context, AttributeTypes.Checked(context, request)))
                 .Use(next => (context, request) => next(context, Ids(Defaults(request))))
+                .Use(next => (context, request) => ColumnAliases.Apply(request, next(context, request)))
                 .UseCrud()
                 .UseMessages()
                 .SetLicense(FakeXrmEasyLicense.RPL_1_5);

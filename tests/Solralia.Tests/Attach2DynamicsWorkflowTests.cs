@@ -28,7 +28,7 @@ namespace Solralia.Tests
 
         private ScenarioResult Run(string name)
         {
-            return sharePoint.Run(name, null, "attach2dynamics");
+            return sharePoint.Run(name, part: "attach2dynamics");
         }
 
         private static string Text(StoredFile file)
@@ -82,7 +82,7 @@ namespace Solralia.Tests
         public void J21_AnExpiredAppToken_IsRefreshedAndTheFileStillMoves()
         {
             int tokens = 0;
-            var result = sharePoint.Run("j21-app-refresh.json", organization => tokens = sharePoint.Server.State.Tokens.Count, "attach2dynamics");
+            var result = sharePoint.Run("j21-app-refresh.json", organization => tokens = sharePoint.Server.State.Tokens.Count, part: "attach2dynamics");
 
             Assert.Null(result.Error);
             Assert.Equal(tokens + 1, sharePoint.Server.State.Tokens.Count);

@@ -1760,7 +1760,7 @@ namespace Solralia.SharePointSecuritySync.Workflows
                 Byte[] postData = Encoding.UTF8.GetBytes(formData);
 
                 //make the request
-                Uri getTokenUrl = new Uri("https://login.microsoftonline.com/" + this.GetTenantId(connector.absolute_url, config) + "/oauth2/token");
+                Uri getTokenUrl = new Uri(Hosts.Login + "/" + this.GetTenantId(connector.absolute_url, config) + "/oauth2/token");
                 config.Tracing.Trace($"URL {getTokenUrl}.");
                 HttpWebRequest getTokenRequest = (HttpWebRequest)WebRequest.Create(getTokenUrl);
 
@@ -1769,7 +1769,7 @@ namespace Solralia.SharePointSecuritySync.Workflows
                 var result = HttpHelper.SendODataJsonRequestForTokens(getTokenUrl, "POST", postData, getTokenRequest, null, config, null, "");
                 var res = Encoding.UTF8.GetString(result, 0, result.Length);
 
-                TokensParam tokens = res.Deserialize<TokensParam>();
+                Attach2Dynamics.SharePoint.Helper.TokensParam tokens = res.Deserialize<Attach2Dynamics.SharePoint.Helper.TokensParam>();
                 _accessToken = tokens.access_token;
                 this._refreshToken = tokens.refresh_token;
 
