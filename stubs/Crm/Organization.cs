@@ -45,6 +45,7 @@ namespace Solralia.Stubs.Crm
                 .AddGenericFakeMessageExecutors(typeof(Organization).Assembly)
                 .Use(next => (context, request) => FormattedValues(next(context, request)))
                 .Use(next => (context, request) => next(context, AttributeTypes.Checked(context, request)))
+                .Use(next => (context, request) => Queries.WithPrimaryKeys(this, next(context, Queries.Translated(request))))
                 .UseCrud()
                 .UseMessages()
                 .SetLicense(FakeXrmEasyLicense.RPL_1_5);
@@ -141,7 +142,7 @@ namespace Solralia.Stubs.Crm
             string logicalName = (string)node["logicalName"];
             var metadata = new EntityMetadata { LogicalName = logicalName, SchemaName = (string)node["schemaName"] ?? logicalName };
             string display = (string)node["displayName"] ?? logicalName;
-            metadata.DisplayName = new Label(display, 1033);
+            metadata.DisplayName = new Label(new LocalizedLabel(display, 1033), new[] { new LocalizedLabel(display, 1033) });
             metadata.DisplayCollectionName = new Label((string)node["displayCollectionName"] ?? display + "s", 1033);
             metadata.SetSealedPropertyValue("PrimaryIdAttribute", (string)node["primaryId"] ?? logicalName + "id");
             metadata.SetSealedPropertyValue("PrimaryNameAttribute", (string)node["primaryName"] ?? "name");
