@@ -14,7 +14,7 @@ using Microsoft.Xrm.Sdk.WebServiceClient;
 
 namespace Microsoft.Xrm.Tooling.Connector
 {
-    public class CrmServiceClient
+    public partial class CrmServiceClient
     {
         public CrmServiceClient(OrganizationWebProxyClient externalOrgWebProxyClient)
         {
