@@ -1,6 +1,7 @@
 // Stand-in for Bing Maps REST (Locations, Routes, TimeZone) and Spatial Data Services (GeoData GetBoundary), with
 // the requests and answers BingmapHandler (006) uses. Every answer is computed from places.json beside it: places
 // (addresses, cities, postcodes) with their coordinates and time zones, and regions with their boundary polygons.
+// Dataflow.cs adds the Geocode Dataflow jobs of the batch geocoding tool (001).
 // Usage: BingMaps PORT KEY [PLACES.json]. It listens on 127.0.0.1 only and answers 401 to any other key.
 using System;
 using System.Collections.Generic;
@@ -58,6 +59,11 @@ namespace Solralia.Stubs.BingMaps
                     body = Answer(Routes(path.Substring("/rest/v1/routes/".Length), query));
                 else if (path == "/rest/v1/timezone")
                     body = Answer(TimeZone(query["query"]));
+                else if (path.StartsWith("/rest/v1/dataflows/geocode"))
+                {
+                    body = Dataflow.Answer(context, path, places, ref status);
+                    type = "application/xml";
+                }
                 else if (path == "/geo/spatial/v1/public/geodata")
                 {
                     body = Boundary(query["SpatialFilter"]);
