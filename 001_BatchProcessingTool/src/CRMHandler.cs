@@ -30,7 +30,7 @@ using System.Windows.Forms;
 
 namespace Solralia.Drasavan.BatchGeocoding
 {
-    public class CRMHandler
+    public partial class CRMHandler
     {
         #region Public Variables Declarations
 
@@ -1198,7 +1198,9 @@ namespace Solralia.Drasavan.BatchGeocoding
             Dictionary<string, string> licenseDetails = new Dictionary<string, string>();
             Dictionary<string, string> licenseSettings = new Dictionary<string, string>();
             bool ownBingMapKey = false;
-            licenseValidations.LicenseValidation(_service, configurationDetails.ServerAddress, ref licenseDetails, ref licenseSettings);
+            licenseValidations.LicenseValidation(_service, configurationDetails.ServerAddress, null, "Drasavan", ref licenseDetails);
+            if (licenseDetails.ContainsKey("AddtionalDetails"))
+                licenseSettings = licenseValidations.GetDecryptedData(new Decryption().decryptKey(licenseDetails["AddtionalDetails"]), null);
             try
             {
                 if (licenseSettings.ContainsKey("ownbingmapKeyflag"))

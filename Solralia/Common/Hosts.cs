@@ -23,6 +23,12 @@ namespace Solralia
             get { return Get("SOLRALIA_BING_SPATIAL_URL", "https://platform.bing.com"); }
         }
 
+        /// <summary>Bing Spatial Data Services' Geocode Dataflow, from the same variable as BingSpatial.</summary>
+        public static string BingDataflow
+        {
+            get { return Get("SOLRALIA_BING_SPATIAL_URL", "https://spatial.virtualearth.net"); }
+        }
+
         private static string Get(string variable, string defaultValue)
         {
             string value = Environment.GetEnvironmentVariable(variable);

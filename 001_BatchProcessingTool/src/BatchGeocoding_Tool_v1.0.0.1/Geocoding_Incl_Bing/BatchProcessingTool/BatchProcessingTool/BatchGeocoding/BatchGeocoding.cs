@@ -505,7 +505,9 @@ namespace Solralia.Drasavan.BatchGeocoding
                     {
                         var licenseDetails = new Dictionary<string, string>();
                         var additionalData = new Dictionary<string, string>();
-                        licenseResponse = licValidation.LicenseValidation(_crmHandler._service, _config.ServerAddress, ref licenseDetails, ref additionalData);
+                        licenseResponse = licValidation.LicenseValidation(_crmHandler._service, _config.ServerAddress, null, "Drasavan", ref licenseDetails);
+                        if (licenseDetails.ContainsKey("AddtionalDetails"))
+                            additionalData = licValidation.GetDecryptedData(new Decryption().decryptKey(licenseDetails["AddtionalDetails"]), null);
                         if (licenseResponse.Count > 0)
                         {
                             MessageBox.Show(licenseResponse["Message"]);
