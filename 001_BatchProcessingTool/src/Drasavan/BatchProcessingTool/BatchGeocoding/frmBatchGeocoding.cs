@@ -372,7 +372,7 @@ namespace Solralia.Drasavan.BatchGeocoding
             try
             {
 
-                strSQLServer = Application.StartupPath + "\\Territory_Distribution_Windows_Service\\Solralia.Drasavan.TerritoryDistribution.exe";
+                strSQLServer = System.IO.Path.Combine(Application.StartupPath, "Territory_Distribution_Windows_Service", "Solralia.Drasavan.TerritoryDistribution.exe");
                 config = System.Configuration.ConfigurationManager.OpenExeConfiguration(strSQLServer);
 
                 UpdateAppConfig(config);
@@ -391,7 +391,7 @@ namespace Solralia.Drasavan.BatchGeocoding
             string strSQLServer = string.Empty;
             try
             {
-                strSQLServer = Application.StartupPath + "\\Territory_Distribution_Windows_Service\\Solralia.Drasavan.TerritoryDistribution.exe";
+                strSQLServer = System.IO.Path.Combine(Application.StartupPath, "Territory_Distribution_Windows_Service", "Solralia.Drasavan.TerritoryDistribution.exe");
                 ManagedInstallerClass.InstallHelper(new string[] { "/u", strSQLServer });
                 MessageBox.Show("Territory Windows Service Uninstall Sucessfully");
             }
