@@ -160,7 +160,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                                         {
                                             //Only owner is found in assignment rule
                                             if (rule.Attributes.Contains("lorleza_assignowner"))
-                                                lAllowToAssign = true;
+                                                lAllowToAssign = checkRecordForAssignmentRule(rule, item, _crmHandler);
                                             else
                                                 lAllowToAssign = false;
                                         }
@@ -514,7 +514,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                 }//end
                 else
                 {
-                    int totalRecordsToBeCalculated = entityRecords.ToList().Count;
+                    int totalRecordsToBeCalculated = entityRecordsCollForUpdate.Count + entityRecords.ToList().Count;
                     if (allGeography != null && allGeography.Entities.Count > 0)
                     {
                         foreach (var geography in allGeography.Entities)
