@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -13,6 +14,7 @@ namespace Solralia.Mono.Tests
     internal sealed class CrmServe : IDisposable
     {
         public const int Port = 5391;
+        public const string Url = "http://127.0.0.1:5391";
         public static readonly string Root = FindRoot();
         private readonly Process process;
 
@@ -36,11 +38,18 @@ namespace Solralia.Mono.Tests
             {
             }
             new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
-            var client = new CrmServiceClient("AuthType=ClientSecret;Url=http://127.0.0.1:" + Port + ";ClientId=7d000000-0000-0000-0000-0000000000c1;ClientSecret=Territory-Secret-1");
+            string seedText = File.ReadAllText(Path.Combine(Root, "stubs", "Crm", "scenarios", seed));
+            var client = new CrmServiceClient("AuthType=ClientSecret;Url=" + Url + ";ClientId=" + SignIn(seedText, "clientId") + ";ClientSecret=" + SignIn(seedText, "clientSecret"));
             Service = client.OrganizationWebProxyClient;
         }
 
         public IOrganizationService Service { get; private set; }
+
+        /// <summary>A value of the seed's "signIn".</summary>
+        public static string SignIn(string seed, string name)
+        {
+            return Regex.Match(seed, "\"" + name + "\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
+        }
 
         public Entity[] Records(string entityName)
         {
