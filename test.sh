@@ -4,5 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet test Security.sln
+# dotnet test builds only the test projects it runs: the Mono programs and their tests are built here.
+dotnet build tests/Solralia.Mono.Tests/Solralia.Mono.Tests.csproj
 cd tests/Solralia.Mono.Tests/bin/Debug/net48
 xvfb-run -a -s "-screen 0 1280x1024x24" mono xunit.console.exe Solralia.Mono.Tests.dll -noappdomain
