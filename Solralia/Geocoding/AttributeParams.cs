@@ -14,16 +14,8 @@ namespace Solralia.Drasavan.GeocodingPlugin
     }
 
     /// <summary>The address of a record: the values of its address fields.</summary>
-    public class InputAddress
+    public class InputAddress : InputAttributeParams
     {
-        public string AddressLine1 { get; set; }
-        public string AddressLine2 { get; set; }
-        public string AddressLine3 { get; set; }
-        public string City { get; set; }
-        public string County { get; set; }
-        public string State { get; set; }
-        public string Country { get; set; }
-        public string ZipCode { get; set; }
     }
 
     /// <summary>The latitude and longitude fields of an entity, by the names its lorleza_entitymap record gives them.</summary>

@@ -1154,11 +1154,7 @@ namespace Solralia.Drasavan.Clustering
             string finalResponse = string.Empty;
             try
             {
-                System.Runtime.Serialization.Json.DataContractJsonSerializer Jsonobj = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(T));
-                MemoryStream ms = new MemoryStream();
-                Jsonobj.WriteObject(ms, territoryInformation);
-                ms.Position = 0;
-                finalResponse = new StreamReader(ms).ReadToEnd();
+                finalResponse = territoryInformation.Serialize();
             }
             catch (Exception e)
             {
