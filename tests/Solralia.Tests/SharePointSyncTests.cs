@@ -122,6 +122,7 @@ namespace Solralia.Tests
             var status = Assert.Single(result.Created, e => e.LogicalName == "lorleza_sss_syncstatus");
             Assert.Equal("lorleza_entityconfigurationmodifyrole", status["lorleza_entityname"]);
             Assert.Equal(6, status.GetAttributeValue<OptionSetValue>("lorleza_message").Value);
+            Assert.Equal(new Guid("70000000-0000-0000-0000-000000000002"), result.Outputs["roleId"]);
         }
 
         [Fact]

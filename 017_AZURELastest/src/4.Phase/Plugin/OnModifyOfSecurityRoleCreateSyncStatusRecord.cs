@@ -172,7 +172,7 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 {
                     message = Convert.ToInt32(MessageType.Disassociate);
                 }
-                else if (config.PluginContext.MessageName == "ReplacePrivileges")
+                else if (config.PluginContext.MessageName == "ReplacePrivilegesRole")
                 {
                     message = Convert.ToInt32(MessageType.ReplacePrivilege);
                 }
@@ -395,7 +395,7 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 Utility.SetTrace(string.Format("Inside {0}", methodName), config, ref traceLog);
 
                 // REPLACE PRIVILEGE
-                if (config.PluginContext.MessageName.ToLower() == "replaceprivileges")
+                if (config.PluginContext.MessageName.ToLower() == "replaceprivilegesrole")
                 {
                     if (config.PluginContext.InputParameters.Contains("RoleId"))
                     {
