@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.Json.Nodes;
 using Microsoft.Xrm.Sdk;
 using Xunit;
 
@@ -136,6 +137,9 @@ namespace Solralia.Tests
             Assert.Contains("ana@solralia.test", details);
             Assert.Contains("ben@solralia.test", details);
             Assert.DoesNotContain("ada@solralia.test", details);
+            // The role grants nothing on the project: it gets none of the account's users.
+            var project = JsonNode.Parse(details)["entityAndRoles"]["EntityRoles"].AsArray().Single(e => (string)e["EntityName"] == "lorleza_project");
+            Assert.Null(project["userList"]);
         }
 
         [Fact]

@@ -482,6 +482,8 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 List<UsersWithPrivileges> lstUsersWithPrivileges = new List<UsersWithPrivileges>();
                 foreach (var entityConfiguration in entityRoles)
                 {
+                    teamResults = new DataTable();
+                    queueResults = new DataTable();
                     var condition = GenerateFetch(entityConfiguration.securityPrivilege, ref traceLog, config);
                     teamsFetchXml = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false' >
                                 <entity name='role' >
