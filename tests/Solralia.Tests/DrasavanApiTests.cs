@@ -138,6 +138,11 @@ namespace Solralia.Tests
             var zone = (Solralia.Drasavan.TimeZoneInfo)result.Outputs["GetTimezone"];
             Assert.Equal("Mountain Standard Time", zone.GenericName);
             Assert.Equal("MST", zone.Abbreviation);
+
+            // A "#" in the address is escaped: it does not cut the key off the request.
+            var suite = Scenarios.Run("drasavan-api/timezone-denver.json", scenario => scenario["entryArgs"]["address"] = "1000 SW Broadway #1500, Portland, OR 97205");
+            Assert.Null(suite.Error);
+            Assert.Equal("PST", ((Solralia.Drasavan.TimeZoneInfo)suite.Outputs["GetTimezone"]).Abbreviation);
         }
 
         [Fact]

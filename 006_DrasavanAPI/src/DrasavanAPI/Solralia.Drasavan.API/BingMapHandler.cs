@@ -752,7 +752,7 @@ namespace Solralia.Drasavan
             TimeZoneInfo t = new TimeZoneInfo();
             try
             {                
-                URL = Hosts.Bing + "/REST/v1/timezone/?query=" + address + "&key=" + bingmapKey ?? "";
+                URL = Hosts.Bing + "/REST/v1/timezone/?query=" + Uri.EscapeDataString(address) + "&key=" + bingmapKey ?? "";
                 var request = WebRequest.Create(URL);
                 var response = (HttpWebResponse)request.GetResponse();
                 var stream = response.GetResponseStream();
