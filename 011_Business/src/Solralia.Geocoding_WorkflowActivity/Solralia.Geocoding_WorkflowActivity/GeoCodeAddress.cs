@@ -191,8 +191,8 @@ namespace GeoCodeWorkflow
                             var entCustAddress = new Entity();
                             entCustAddress.LogicalName = "customeraddress";
                             entCustAddress.Id = context.PrimaryEntityId;
-                            entCustAddress["latitude"] = objResult.latitude;
-                            entCustAddress["longitude"] = objResult.longitude;
+                            entCustAddress["latitude"] = Convert.ToDouble(objResult.latitude);
+                            entCustAddress["longitude"] = Convert.ToDouble(objResult.longitude);
                             service.Update(entCustAddress);
                         }
                         else
