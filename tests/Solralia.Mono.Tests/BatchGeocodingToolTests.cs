@@ -186,7 +186,8 @@ namespace Solralia.Mono.Tests
                 // The owner-only rule: its own record only. The polygons: a note's as well as the coordinates field.
                 Assert.Equal("Seattle North", territory("Ann Ballard"));
                 Assert.Equal(new Guid("5b000000-0000-0000-0000-000000000002"), owner("Ann Ballard"));
-                Assert.NotEqual(new Guid("5b000000-0000-0000-0000-000000000002"), owner("Gus Downtown"));
+                // A record that no rule selects keeps its own owner.
+                Assert.All(new[] { "Ben Rainier", "Cara Redmond", "Gus Downtown" }, name => Assert.Equal(new Guid("5b000000-0000-0000-0000-000000000001"), owner(name)));
                 Assert.Equal("Seattle South", territory("Ben Rainier"));
                 Assert.Equal("Eastside", territory("Cara Redmond"));
                 Assert.Null(territory("Dan Portland"));

@@ -298,10 +298,6 @@ namespace Solralia.Drasavan.BatchGeocoding
                                                 if (entityRecordColl != null)
                                                 {
                                                     EntityReference ownerDetails = null;
-                                                    if (rule.Attributes.Contains("lorleza_assignowner"))
-                                                    {
-                                                        ownerDetails = (EntityReference)rule.Attributes["lorleza_assignowner"];
-                                                    }
                                                     processTerritoryWithLatLong(defaultconfiguration, recEntityMapCollection, recEntityMap, allGeography, _crmHandler, entityRecordsCollForUpdate, _territoryCollection, _entityterritoryCollection, entityRecordColl, ownerDetails);
                                                 }
                                             }
