@@ -226,6 +226,7 @@ namespace Solralia.Drasavan.BatchGeocoding
             this.rdoOnPremise.Text = "On-Premise";
             this.rdoIfd.AutoSize = true;
             this.rdoIfd.Location = new Point(127, 5);
+            this.rdoIfd.Size = new Size(80, 24);
             this.rdoIfd.Text = "IFD";
             this.rdoOffice365.AutoSize = true;
             this.rdoOffice365.Location = new Point(220, 5);
