@@ -72,6 +72,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                         int cnt = 0;
                         foreach (var item in recordsItem)
                         {
+                            lowerFlag = false;
                             if (item != null && item.Attributes.ContainsKey(recEntityMap["OverrideTerritory"].ToString()) && !Convert.ToBoolean(item[recEntityMap["OverrideTerritory"].ToString()]))
                                 lowerFlag = false;
                             else if (item != null && item.Attributes.ContainsKey(recEntityMap["OverrideTerritory"].ToString()) && Convert.ToBoolean(item[recEntityMap["OverrideTerritory"].ToString()]))
@@ -554,6 +555,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                                     recEntityMapCollection.Add(item.LogicalName, recEntityMap);
                                 }
 
+                                lCheckWithinBoundaries = false;
                                 if (item.Attributes.ContainsKey(recEntityMap["Latitude"].ToString()) && item.Attributes.ContainsKey(recEntityMap["Longitude"].ToString()))
                                 {
                                     foreach (var lgeo in listGeo)
@@ -674,6 +676,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                                 }
                                 if (recEntityMap.ContainsKey("MultipleTerritoryId") && !string.IsNullOrEmpty(recEntityMap["MultipleTerritoryId"].ToString()))
                                 {
+                                    lCheckWithinBoundaries = false;
                                     if (item.Attributes.ContainsKey(recEntityMap["Latitude"].ToString()) && item.Attributes.ContainsKey(recEntityMap["Longitude"].ToString()) && Convert.ToDouble(item[recEntityMap["Latitude"].ToString()]) != 0 && Convert.ToDouble(item[recEntityMap["Longitude"].ToString()]) != 0)
                                     {
                                         foreach (var lgeo in listGeo)
@@ -931,7 +934,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                                         {
                                             foreach (var lgeo in listGeo)
                                             {
-                                                lCheckWithinBoundaries = _crmHandler.polygonSearch(lgeo, Convert.ToDouble(item[recEntityMap["Latitude"].ToString()]), Convert.ToDouble(item[recEntityMap["Longitude"].ToString()]));
+                                                lCheckWithinBoundaries = lCheckWithinBoundaries || _crmHandler.polygonSearch(lgeo, Convert.ToDouble(item[recEntityMap["Latitude"].ToString()]), Convert.ToDouble(item[recEntityMap["Longitude"].ToString()]));
                                                 if (lCheckWithinBoundaries)
                                                 {
                                                     break;
@@ -1006,7 +1009,7 @@ namespace Solralia.Drasavan.BatchGeocoding
 
                                 }
                             }
-                            if (!(allGeography.Count < totalRecordsToBeCalculated)) { break; }
+                            if (lCheckWithinBoundaries) { break; }
                         }
                     }
                 }
