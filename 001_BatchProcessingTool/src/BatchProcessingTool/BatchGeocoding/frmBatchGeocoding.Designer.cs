@@ -105,7 +105,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                                 }
                                 else
                                 {
-                                    if (defalutconfigurationRecord.Attributes.Contains("lorleza_enableterritoryassignmentrule") && !string.IsNullOrEmpty(defalutconfigurationRecord.Attributes["lorleza_enableterritoryassignmentrule"].ToString()) && Convert.ToBoolean(defalutconfigurationRecord.Attributes["lorleza_enableterritoryassignmentrule"]))
+                                    if (defalutconfigurationRecord != null && defalutconfigurationRecord.Attributes.Contains("lorleza_enableterritoryassignmentrule") && !string.IsNullOrEmpty(defalutconfigurationRecord.Attributes["lorleza_enableterritoryassignmentrule"].ToString()) && Convert.ToBoolean(defalutconfigurationRecord.Attributes["lorleza_enableterritoryassignmentrule"]))
                                     {
                                         _assignmentRule.assignTerritoryBasedOnTerrAssRules(recEntityMapCollection, _crmHandler._entityRecords, _crmHandler,
                     _dtEntityRecords, entityRecordsCollForUpdate, defalutconfigurationRecord, _territoryCollection, _entityterritoryCollection, territoryCollection);
@@ -234,7 +234,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                                         updateEntityRecords(entityRecordsCollForUpdate, 0, 99);
                                     }
                                 }
-                                if (defalutconfigurationRecord.Attributes.Contains("lorleza_enableterritoryassignmentrule") && !string.IsNullOrEmpty(defalutconfigurationRecord.Attributes["lorleza_enableterritoryassignmentrule"].ToString()) && Convert.ToBoolean(defalutconfigurationRecord.Attributes["lorleza_enableterritoryassignmentrule"]))
+                                if (defalutconfigurationRecord != null && defalutconfigurationRecord.Attributes.Contains("lorleza_enableterritoryassignmentrule") && !string.IsNullOrEmpty(defalutconfigurationRecord.Attributes["lorleza_enableterritoryassignmentrule"].ToString()) && Convert.ToBoolean(defalutconfigurationRecord.Attributes["lorleza_enableterritoryassignmentrule"]))
                                 {
                                     if (defalutconfigurationRecord != null && defalutconfigurationRecord.Attributes.Contains("lorleza_allowmultipleterritory") && !string.IsNullOrEmpty(defalutconfigurationRecord.Attributes["lorleza_allowmultipleterritory"].ToString()) && Convert.ToBoolean(defalutconfigurationRecord.Attributes["lorleza_allowmultipleterritory"]))
                                     {
