@@ -960,7 +960,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                     || ex.Message.ToLowerInvariant().Contains("a connection that was expected to be kept alive was closed by the server"))
                 {
                     this.Login(config);
-                    UpdateRecords(config);
+                    Result = _context.SaveChanges(SaveChangesOptions.ContinueOnError);
                 }
                 else
                     throw new Exception(methodName + " " + ex.Message);
@@ -1462,7 +1462,7 @@ namespace Solralia.Drasavan.BatchGeocoding
             try
             {               
 
-                using (_serviceProxy = new OrganizationWebProxyClient(GetServiceUrl(organizationUrl), false))
+                _serviceProxy = new OrganizationWebProxyClient(GetServiceUrl(organizationUrl), false);
                 {
                     _serviceProxy.HeaderToken = token;
 
@@ -1864,7 +1864,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                     if (!string.IsNullOrEmpty(entity.Name) && !string.IsNullOrEmpty(entity.Id))
                     {
                         Guid territoryid = new Guid(entity.Id);
-                        entityreferences.Add(new EntityReference(entity.Name, territoryid));
+                        entityreferences.Add(new EntityReference("territory", territoryid));
 
                     }
                 }
