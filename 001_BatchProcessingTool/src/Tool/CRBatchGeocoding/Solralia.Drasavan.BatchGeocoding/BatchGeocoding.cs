@@ -318,7 +318,7 @@ namespace Solralia.Drasavan.BatchGeocoding
             }
             catch (Exception err)
             {
-                throw new Exception(methodName + err.Message);
+                ShowError(methodName, err);
             }
         }
 
