@@ -151,7 +151,7 @@ namespace Solralia.Attach2Dynamics.Plugins
                     if (entityMetaData != null)
                     {
                         config.Tracing.Trace(string.Format("Entity Metadata Primary name : {0}", entityMetaData.PrimaryNameAttribute));
-                        target.Attributes.Add("lorleza_primaryname", entityMetaData.PrimaryNameAttribute);
+                        target.Attributes["lorleza_primaryname"] = entityMetaData.PrimaryNameAttribute;
                     }
                 }
 
