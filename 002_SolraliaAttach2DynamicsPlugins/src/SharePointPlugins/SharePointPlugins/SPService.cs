@@ -117,13 +117,13 @@ namespace Solralia.Attach2Dynamics.Plugins.Helper
                         Utility.RemoveTrailingSlash(path, config);
                         config.Tracing.Trace(string.Format("{0}:Path: {1}", methodName, path));
 
-                        CreateFolder(connector, path, folder, config, uploadPath, count++);
+                        CreateFolder(connector, path, folder, config, uploadPath, count + 1);
                     }
                 }
                 else
                 {
                     config.Tracing.Trace(string.Format("Exited from {0}.", methodName));
-                    throw new InvalidPluginExecutionException((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response.StatusDescription) : string.Format("{0}: Status Description: {1}", webex.Message, response.StatusDescription));
+                    throw new InvalidPluginExecutionException((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response != null ? response.StatusDescription : webex.Status.ToString()) : string.Format("{0}: Status Description: {1}", webex.Message, response != null ? response.StatusDescription : webex.Status.ToString()));
                 }
             }
             catch (Exception exc)
@@ -198,13 +198,13 @@ namespace Solralia.Attach2Dynamics.Plugins.Helper
                         Utility.RemoveTrailingSlash(path, config);
                         config.Tracing.Trace(string.Format("{0}:Path: {1}", methodName, path));
 
-                        App_CreateFolder(connector, path, folder, config, uploadPath, count++);
+                        App_CreateFolder(connector, path, folder, config, uploadPath, count + 1);
                     }
                 }
                 else
                 {
                     config.Tracing.Trace(string.Format("Exited from {0}.", methodName));
-                    throw new InvalidPluginExecutionException((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response.StatusDescription) : string.Format("{0}: Status Description: {1}", webex.Message, response.StatusDescription));
+                    throw new InvalidPluginExecutionException((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response != null ? response.StatusDescription : webex.Status.ToString()) : string.Format("{0}: Status Description: {1}", webex.Message, response != null ? response.StatusDescription : webex.Status.ToString()));
                 }
             }
             catch (Exception exc)
@@ -265,7 +265,7 @@ namespace Solralia.Attach2Dynamics.Plugins.Helper
             {
                 config.Tracing.Trace(string.Format("Exited from {0}.", methodName));
                 HttpWebResponse response = webex.Response as HttpWebResponse;
-                config.Tracing.Trace((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response.StatusDescription) : string.Format("{0}: Status Description: {1}", webex.Message, response.StatusDescription));
+                config.Tracing.Trace((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response != null ? response.StatusDescription : webex.Status.ToString()) : string.Format("{0}: Status Description: {1}", webex.Message, response != null ? response.StatusDescription : webex.Status.ToString()));
                 isExists = false;
             }
             catch (Exception exc)
@@ -309,7 +309,7 @@ namespace Solralia.Attach2Dynamics.Plugins.Helper
             {
                 config.Tracing.Trace(string.Format("Exited from {0}.", methodName));
                 HttpWebResponse response = webex.Response as HttpWebResponse;
-                config.Tracing.Trace((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response.StatusDescription) : string.Format("{0}: Status Description: {1}", webex.Message, response.StatusDescription));
+                config.Tracing.Trace((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response != null ? response.StatusDescription : webex.Status.ToString()) : string.Format("{0}: Status Description: {1}", webex.Message, response != null ? response.StatusDescription : webex.Status.ToString()));
                 isExists = false;
             }
             catch (Exception exc)
@@ -399,7 +399,7 @@ namespace Solralia.Attach2Dynamics.Plugins.Helper
                 {
                     config.Tracing.Trace(string.Format("Exited from {0}.", methodName));
                     HttpWebResponse response = webex.Response as HttpWebResponse;
-                    throw new InvalidPluginExecutionException((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response.StatusDescription) : string.Format("{0}: Status Description: {1}", webex.Message, response.StatusDescription));
+                    throw new InvalidPluginExecutionException((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response != null ? response.StatusDescription : webex.Status.ToString()) : string.Format("{0}: Status Description: {1}", webex.Message, response != null ? response.StatusDescription : webex.Status.ToString()));
                 }
             }
             catch (Exception exc)
@@ -464,7 +464,7 @@ namespace Solralia.Attach2Dynamics.Plugins.Helper
                 {
                     config.Tracing.Trace(string.Format("Exited from {0}.", methodName));
                     HttpWebResponse response = webex.Response as HttpWebResponse;
-                    throw new InvalidPluginExecutionException((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response.StatusDescription) : string.Format("{0}: Status Description: {1}", webex.Message, response.StatusDescription));
+                    throw new InvalidPluginExecutionException((webex.InnerException != null && webex.InnerException.Message != null) ? string.Format("{0}: Status Description: {1}", webex.InnerException.Message, response != null ? response.StatusDescription : webex.Status.ToString()) : string.Format("{0}: Status Description: {1}", webex.Message, response != null ? response.StatusDescription : webex.Status.ToString()));
                 }
             }
             catch (Exception exc)
