@@ -148,14 +148,14 @@ namespace Solralia.Attach2Dynamics.Plugins
                         throw new InvalidPluginExecutionException("kindly select connector type.");
                     }
 
-                    if (connectorRecords.Entities.Where(s => s.GetAttributeValue<OptionSetValue>("lorleza_connectortype").Value == connectorType.Value
+                    if (connectorRecords.Entities.Where(s => s.GetAttributeValue<OptionSetValue>("lorleza_connectortype") != null && s.GetAttributeValue<OptionSetValue>("lorleza_connectortype").Value == connectorType.Value
                             && s.GetAttributeValue<OptionSetValue>("statecode").Value == 0).Count() > 0)
                     {
                         switch (connectorType.Value)
                         {
                             case (int)lorleza_Connector_lorleza_ConnectorType.SharePoint:
                                 config.Tracing.Trace("Connector Type : SharePoint");
-                                if (connectorRecords.Entities.Where(s => s.GetAttributeValue<Guid>("lorleza_connectorid") != config.PluginContext.PrimaryEntityId && s.Attributes.Contains("lorleza_sharepointsite") ? s.GetAttributeValue<EntityReference>("lorleza_sharepointsite").Id == sharepointSite.Id : false).Count() > 0)
+                                if (connectorRecords.Entities.Where(s => s.GetAttributeValue<Guid>("lorleza_connectorid") != config.PluginContext.PrimaryEntityId && s.Attributes.Contains("lorleza_sharepointsite") ? sharepointSite != null && s.GetAttributeValue<EntityReference>("lorleza_sharepointsite").Id == sharepointSite.Id : false).Count() > 0)
                                 {
                                     throw new InvalidPluginExecutionException(languageLabelCollection["errorexistsharepointsite"]);
                                 }
