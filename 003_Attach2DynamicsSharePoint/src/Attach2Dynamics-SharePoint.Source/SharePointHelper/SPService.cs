@@ -89,11 +89,11 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
 
                     absoluteURL = Utility.RemoveTrailingSlash(absoluteURL, config, ref traceLog);
 
-                    postData = "client_id=" + connector.id +
+                    postData = "client_id=" + System.Net.WebUtility.UrlEncode(connector.id) +
 
-                               "&code=" + code +
+                               "&code=" + System.Net.WebUtility.UrlEncode(code) +
 
-                               "&client_secret=" + decryption.decryptKey(connector.secret) +
+                               "&client_secret=" + System.Net.WebUtility.UrlEncode(decryption.decryptKey(connector.secret)) +
 
                                "&grant_type=authorization_code&redirect_uri=" + System.Net.WebUtility.UrlEncode(redirectURL);
 
@@ -565,6 +565,7 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
                 traceLog.AppendLine(string.Format("{0}: URLs: {1}.", functionName, absoluteUri.AbsoluteUri));
                 HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(absoluteUri);
                 request.Headers.Add("X-RequestDigest", _digest);
+                byte[] response = HttpHelper.SendODataJsonRequest(absoluteUri, "POST", byteArray, request, _spo);
             }
             catch (WebException ex)
             {
@@ -1203,9 +1204,9 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
 
                 config.Tracing.Trace(string.Format("redirectURL {0}.", redirectURL));
 
-                string requestBody = "client_id=" + clientId +
-                                     "&refresh_token=" + _refreshToken +
-                                                         "&client_secret=" + clientSecret +
+                string requestBody = "client_id=" + WebUtility.UrlEncode(clientId) +
+                                     "&refresh_token=" + WebUtility.UrlEncode(_refreshToken) +
+                                                         "&client_secret=" + WebUtility.UrlEncode(clientSecret) +
                                                          "&grant_type=refresh_token&redirect_uri=" + WebUtility.UrlEncode(redirectURL);
 
                 var postBytes = Encoding.UTF8.GetBytes(requestBody);
@@ -1802,8 +1803,6 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
 
                 request.Headers.Add("X-HTTP-Method", "MERGE");
                 request.Headers.Add("If-Match", "*");
-
-                newName = newName.Replace("'", "''");
 
                 byte[] byteArray = Encoding.UTF8.GetBytes("{\"__metadata\": { \"type\": \"" + folderMetadata.d.__metadata.type + "\" },\"FileLeafRef\":\"" + newName + "\"}");
 
@@ -2510,8 +2509,6 @@ namespace Solralia.Attach2Dynamics.SharePoint.Helper
 
                 request.Headers.Add("X-HTTP-Method", "MERGE");
                 request.Headers.Add("If-Match", "*");
-
-                newName = newName.Replace("'", "''");
 
                 byte[] byteArray = Encoding.UTF8.GetBytes("{\"__metadata\": { \"type\": \"" + folderMetadata.d.__metadata.type + "\" },\"FileLeafRef\":\"" + newName + "\"}");
 
