@@ -93,6 +93,13 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                                     FollowLinearSettings(config, connector, parameterDetails);
                                 }
                             }
+                            else
+                            {
+                                //trace
+                                config.Tracing.Trace(string.Format("{0}: Follow LINEAR Structure", functionName));
+
+                                FollowLinearSettings(config, connector, parameterDetails);
+                            }
                         }
                     }
                     else
