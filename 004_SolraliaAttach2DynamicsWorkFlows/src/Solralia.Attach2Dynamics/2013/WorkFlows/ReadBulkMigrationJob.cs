@@ -419,7 +419,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows
                                         config.Tracing.Trace(string.Format("{0} : {1} After 2.5 Sleep. DateTime {2}. Date Stamp:  {3}", GMN, record, DateTime.Now, DateTime.Now.ToString("hh.mm.ss.ffffff")));
 
                                         var connObj = new Connector();
-                                        if (totalIteration == 1 && j == 0 && relatedEntity.LogicalName != ("email"))
+                                        if (totalIteration == 1 && j == 0 && relatedEntity.LogicalName != ("email") && recordIds.ContainsKey(relatedEntity.LogicalName))
                                         {
                                             config.Tracing.Trace(string.Format("{0} : {1} After 3 Sleep. DateTime {2}. Date Stamp:  {3}", GMN, record, DateTime.Now, DateTime.Now.ToString("hh.mm.ss.ffffff")));
                                             var ConsObj = recordIds[relatedEntity.LogicalName];
