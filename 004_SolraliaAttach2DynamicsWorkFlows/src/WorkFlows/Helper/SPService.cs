@@ -398,7 +398,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                         {
                             config.Tracing.Trace($"error got ");
                             getTokenFromRefreshToken(_refreshtoken, connector, config);
-                            _appDigest = GetAppDigest(_accesstoken, sharePointSite, connector, connectionDetails, config);
+                            response = GetAppDigest(_accesstoken, sharePointSite, connector, connectionDetails, config);
                         }
                         else
                         {
@@ -419,7 +419,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 {
                     getTokenFromRefreshToken(_refreshtoken, connector, config);
                     Utility.UpdateConnectionDetailsRecord(connectionDetails.Id, _accesstoken, _refreshtoken, config);
-                   _appDigest= GetAppDigest(_accesstoken, sharePointSite, connector, connectionDetails, config);
+                   response = GetAppDigest(_accesstoken, sharePointSite, connector, connectionDetails, config);
                     return response;
                 }
                 else
@@ -623,8 +623,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                             getTokenFromRefreshToken(_refreshtoken, connector, config);
                             Utility.UpdateConnectionDetailsRecord(connectionDetails.Id, _accesstoken, _refreshtoken, config);
 
-                            App_DoesPathExist(path, connector, connectionDetails, config);
-                            exist = false;
+                            exist = App_DoesPathExist(path.Replace("''", "'"), connector, connectionDetails, config);
                             return exist;
                         }
                        
@@ -642,8 +641,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 {
                     getTokenFromRefreshToken(_refreshtoken, connector, config);
                     Utility.UpdateConnectionDetailsRecord(connectionDetails.Id, _accesstoken, _refreshtoken, config);
-                    App_DoesPathExist(path, connector, connectionDetails, config);
-                    exist = false;
+                    exist = App_DoesPathExist(path.Replace("''", "'"), connector, connectionDetails, config);
                     return exist;
                 }
                 else if (errorMessage.Contains("-2147024894, System.IO.FileNotFoundException"))
@@ -962,6 +960,8 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                         {
                             getTokenFromRefreshToken(_refreshtoken, connector, config);
                             Utility.UpdateConnectionDetailsRecord(connectionDetails.Id, _accesstoken, _refreshtoken, config);
+                            App_UploadFile(fileName.Replace("''", "'"), path, base64, overwrite, connector, folderMetadata, connectionDetails, config, count);
+                            return;
                         }
                         config.Tracing.Trace($"{functionName}:error {text}");
                         RootObject rootObject = text.Deserialize<RootObject>();
@@ -1065,7 +1065,7 @@ namespace Solralia.Attach2Dynamics.WorkFlows.Helper
                 string redirectURL = _crmUrl + "://" + Utility.ReadLicenseRecord(config) + "/WebResources/lorleza_/Attach2Dynamics/Callback.html";
                 string secret = decrypt.decryptKey(connector.secret);
                 config.Tracing.Trace($"redirectURL {redirectURL}.");
-                string requestQuery = "client_id=" + clientId + "&refresh_token=" + _refreshToken + "&client_secret=" + secret + "&grant_type=refresh_token&redirect_uri=" + WebUtility.UrlEncode(redirectURL);
+                string requestQuery = "client_id=" + WebUtility.UrlEncode(clientId) + "&refresh_token=" + WebUtility.UrlEncode(_refreshToken) + "&client_secret=" + WebUtility.UrlEncode(secret) + "&grant_type=refresh_token&redirect_uri=" + WebUtility.UrlEncode(redirectURL);
                 byte[] content = Encoding.UTF8.GetBytes(requestQuery);
                 Uri url = new Uri(Hosts.Login + "/"+GetTenantId(connector.absolute_url,config) + "/oauth2/token");
 
