@@ -53,12 +53,13 @@ namespace Solralia.Attach2Dynamics.WorkFlows
                                 <order attribute='createdon' descending='true' />
                                 <filter type='and'>
                                     <condition attribute='lorleza_user' operator='eq' value='{0}' />
+                                    <condition attribute='lorleza_connector' operator='eq' value='{1}' />
                                     <condition attribute='statecode' operator='eq' value='0' />
                                 <condition attribute='lorleza_accesstoken' operator='not-null' />
                                         <condition attribute='lorleza_refreshtoken' operator='not-null' />
                                 </filter>
                                 </entity>
-                                </fetch>", System.Security.SecurityElement.Escape(authenticatedBy));
+                                </fetch>", System.Security.SecurityElement.Escape(authenticatedBy), System.Security.SecurityElement.Escape(connectorBMJ));
                 config.Tracing.Trace(string.Format("fetchXML {0}", fetchRequest));
                 collection = config.Service.RetrieveMultiple(new FetchExpression(fetchRequest));
             }
