@@ -88,13 +88,16 @@ namespace Solralia.Click2Export.ExportWord
                                 toRecId = allAttributesColl.Entities[0].Contains(key.ToLower()) && allAttributesColl.Entities[0][key.ToLower()] != null ? ((EntityReference)allAttributesColl.Entities[0][key.ToLower()]).Id : Guid.Empty;
                                 targetEntityName = allAttributesColl.Entities[0].Contains(key.ToLower()) && allAttributesColl.Entities[0][key.ToLower()] != null ? ((EntityReference)allAttributesColl.Entities[0][key.ToLower()]).LogicalName : string.Empty;
 
-                                Entity activityParty = new Entity("activityparty");
-                                activityParty["partyid"] = new EntityReference(targetEntityName, toRecId);
-                                partyColl.Entities.Add(activityParty);
+                                if (toRecId != Guid.Empty)
+                                {
+                                    Entity activityParty = new Entity("activityparty");
+                                    activityParty["partyid"] = new EntityReference(targetEntityName, toRecId);
+                                    partyColl.Entities.Add(activityParty);
+                                }
                             }
                             else
                             {
-                                if (allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null)
+                                if (key.ToLower() == "ownerid" && allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null)
                                 {
                                     Guid teamId = allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null ? ((EntityReference)allAttributesColl.Entities[0]["owningteam"]).Id : Guid.Empty;
                                     var teamColl = RetrieveTeamData(tracing, service, teamId.ToString());
@@ -117,7 +120,7 @@ namespace Solralia.Click2Export.ExportWord
                                     targetEntityName = allAttributesColl.Entities[0].Contains(key.ToLower()) && allAttributesColl.Entities[0][key.ToLower()] != null ? ((EntityReference)allAttributesColl.Entities[0][key.ToLower()]).LogicalName : string.Empty;
                                 }
 
-                                if (toRecId != Guid.Empty)
+                                if (toRecId != Guid.Empty && !(key.ToLower() == "ownerid" && allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null))
                                 {
                                     Entity activityParty = new Entity("activityparty");
                                     activityParty["partyid"] = new EntityReference(targetEntityName, toRecId);
@@ -130,9 +133,11 @@ namespace Solralia.Click2Export.ExportWord
             }
             catch (FaultException<OrganizationServiceFault>)
             {
+                throw;
             }
             catch (Exception)
             {
+                throw;
             }
             return partyColl;
         }
