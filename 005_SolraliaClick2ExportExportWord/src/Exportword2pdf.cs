@@ -98,16 +98,19 @@ namespace Solralia.Click2Export.ExportWord
                                 customeridPartyID = allAttributesColl.Entities[0].Contains(tempValue.ToLower()) && allAttributesColl.Entities[0][tempValue.ToLower()] != null ? (((EntityReference)allAttributesColl.Entities[0][tempValue.ToLower()]).Id) : Guid.Empty;
                                 uniqueIdentifier = allAttributesColl.Entities[0].Contains(tempValue.ToLower()) && allAttributesColl.Entities[0][tempValue.ToLower()] != null ? (((EntityReference)allAttributesColl.Entities[0][tempValue.ToLower()]).LogicalName) : string.Empty;
 
-                                Entity cclinkdPartyEntity = new Entity("activityparty");
-                                cclinkdPartyEntity["partyid"] = new EntityReference(uniqueIdentifier, customeridPartyID);
+                                if (customeridPartyID != Guid.Empty)
+                                {
+                                    Entity cclinkdPartyEntity = new Entity("activityparty");
+                                    cclinkdPartyEntity["partyid"] = new EntityReference(uniqueIdentifier, customeridPartyID);
 
-                                entityColletion.Entities.Add(cclinkdPartyEntity);
+                                    entityColletion.Entities.Add(cclinkdPartyEntity);
+                                }
 
 
                             }
                             else
                             {
-                                if (allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null)
+                                if (tempValue.ToLower() == "ownerid" && allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null)
                                 {
                                     Guid templateVal = allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null ? (((EntityReference)allAttributesColl.Entities[0]["owningteam"]).Id) : Guid.Empty;
                                     EntityCollection teamResults = RetrieveTeamData(tracing, service, templateVal.ToString());
@@ -150,11 +153,15 @@ namespace Solralia.Click2Export.ExportWord
 
                 }
             }
-            catch (FaultException<OrganizationServiceFault>)
+            catch (FaultException<OrganizationServiceFault> ex)
             {
+                tracing.Trace("CcActivityParty: " + ex.Message);
+                throw;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                tracing.Trace("CcActivityParty: " + ex.Message);
+                throw;
             }
 
             return entityColletion;
