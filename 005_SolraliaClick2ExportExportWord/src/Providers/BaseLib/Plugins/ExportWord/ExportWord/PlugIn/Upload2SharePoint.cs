@@ -77,6 +77,8 @@ namespace Solralia.Click2Export.ExportWord
                         Trace.Trace("Generating Path");
                         generatePath(location, service, ref path, ref strSiteUrl);
                         Trace.Trace("Site : " + strSiteUrl + ", Path : " + path);
+                        if (string.IsNullOrEmpty(path))
+                            continue;
 
                         Trace.Trace("Validating Folder");
                         if (sp.ValidateFolder(strSiteUrl, path, Trace))
@@ -564,7 +566,8 @@ namespace Solralia.Click2Export.ExportWord
                         if (ent.GetAttributeValue<OptionSetValue>("validationstatus").Value != 4)
                             returnString = string.Empty;
 
-                        returnString = returnString.Substring(0, returnString.Length - 1);
+                        if (returnString.Length > 0)
+                            returnString = returnString.Substring(0, returnString.Length - 1);
                         spSite = ent.GetAttributeValue<string>("absoluteurl");
                     }
                     else
