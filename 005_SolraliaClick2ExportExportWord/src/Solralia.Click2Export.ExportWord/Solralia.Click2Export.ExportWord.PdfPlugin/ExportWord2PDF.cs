@@ -117,7 +117,7 @@ namespace Solralia.Click2Export.ExportWord
                             }
                             else
                             {
-                                if (allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null)
+                                if (dynamicValueField.ToLower() == "ownerid" && allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null)
                                 {
                                     Guid ownerTeamId = allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null ? ((EntityReference)allAttributesColl.Entities[0]["owningteam"]).Id : Guid.Empty;
                                     EntityCollection retrieveTeamColl = RetrieveTeamData(tracing, service, ownerTeamId.ToString());
@@ -155,11 +155,15 @@ namespace Solralia.Click2Export.ExportWord
                     }
                 }
             }
-            catch (FaultException<OrganizationServiceFault>)
+            catch (FaultException<OrganizationServiceFault> ex)
             {
+                tracing.Trace(methodName + ": " + ex.Message);
+                throw;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                tracing.Trace(methodName + ": " + ex.Message);
+                throw new InvalidPluginExecutionException(methodName + ": " + ex.Message, ex);
             }
 
             return FromactivityPartyColl;
