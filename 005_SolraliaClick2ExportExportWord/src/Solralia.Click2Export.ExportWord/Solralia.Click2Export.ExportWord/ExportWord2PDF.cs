@@ -112,9 +112,11 @@ namespace Solralia.Click2Export.ExportWord
             }
             catch (FaultException<OrganizationServiceFault>)
             {
+                throw;
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
