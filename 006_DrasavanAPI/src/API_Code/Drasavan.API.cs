@@ -280,7 +280,7 @@ namespace Solralia.Drasavan.API
                                     else
                                     {
                                         responseMessage = "No records found.";
-                                        return finalCollection;
+                                        continue;
                                     }
                                 }
                             }
