@@ -62,6 +62,10 @@ namespace Solralia.Drasavan.API
                             itemEnity[entityMap["lorleza_latitude"].ToString()] = fromAddresslatlang.latitude;
                             itemEnity[entityMap["lorleza_longitude"].ToString()] = fromAddresslatlang.longitude;
                         }
+                        else
+                        {
+                            return scheduleResult;
+                        }
 
                         lstAccount.Insert(0, itemEnity);
 
@@ -145,7 +149,7 @@ namespace Solralia.Drasavan.API
                         double startTimeCalcResult = 0;
                         if (startTimeCalc != null)
                         {
-                            startTimeCalcResult = (Convert.ToDouble(startTimeCalc[0]) * 60) + Convert.ToDouble(startTimeCalc[1]);
+                            startTimeCalcResult = (Convert.ToDouble(startTimeCalc[0]) * 60) + (startTimeCalc.Length > 1 ? Convert.ToDouble(startTimeCalc[1]) : 0);
                         }
 
                         scheduleParam["endTime"] = Convert.ToString(parameterColl["EndTime"]);
@@ -153,7 +157,7 @@ namespace Solralia.Drasavan.API
                         double endTimeCalcResult = 0;
                         if (endTimeCalc != null)
                         {
-                            endTimeCalcResult = (Convert.ToDouble(endTimeCalc[0]) * 60) + Convert.ToDouble(endTimeCalc[1]);
+                            endTimeCalcResult = (Convert.ToDouble(endTimeCalc[0]) * 60) + (endTimeCalc.Length > 1 ? Convert.ToDouble(endTimeCalc[1]) : 0);
                         }
                         scheduleParam["workingHours"] = (endTimeCalcResult - startTimeCalcResult) - Convert.ToInt16(parameterColl["BreakDuration"]);
                         scheduleParam["dayWorkingHours"] = scheduleParam["workingHours"];
