@@ -61,7 +61,7 @@ namespace Solralia.Drasavan.API
                     bool _updateApptTime = _minute >= 60;
                     if (_updateApptTime)
                     {
-                        _hours = Convert.ToInt16(_hours + (_minute / 60));
+                        _hours = Convert.ToInt16(_hours + Math.Floor(_minute / 60));
                         _minute = _minute % 60;
                     }
                     bool _isSystemFormat1 = _minute <= 9 && _minute > 0;
@@ -79,7 +79,7 @@ namespace Solralia.Drasavan.API
                     _updateApptTime = _minute >= 60;
                     if (_updateApptTime)
                     {
-                        _hours = Convert.ToInt16(_hours + (_minute / 60));
+                        _hours = Convert.ToInt16(_hours + Math.Floor(_minute / 60));
                         _minute = _minute % 60;
                     }
                     _isSystemFormat1 = _minute <= 9 && _minute > 0;
@@ -102,7 +102,7 @@ namespace Solralia.Drasavan.API
                         bool _updateApptTime = _minute >= 60;
                         if (_updateApptTime)
                         {
-                            _hours = Convert.ToInt16(_hours + (_minute / 60));
+                            _hours = Convert.ToInt16(_hours + Math.Floor(_minute / 60));
                             _minute = _minute % 60;
                         }
 
@@ -158,14 +158,14 @@ namespace Solralia.Drasavan.API
             try
             {
                 time = Math.Ceiling(time);
-                string[] _starTime = statime.ToString().Split('.');
+                string[] _starTime = statime.ToString(System.Globalization.CultureInfo.InvariantCulture).Split('.');
                 double _totalTime = Convert.ToInt16((Convert.ToDouble(_starTime[0]) * 60) + time);
                 bool hasMinutes = _starTime.Length > 1;
                 if (hasMinutes)
                     _totalTime += Convert.ToDouble(_starTime[1].Length == 1 ? (Convert.ToDouble(_starTime[1]) * 10) : Convert.ToDouble(_starTime[1]));
 
                 decimal _k = Convert.ToDecimal((_totalTime) / 60);
-                Int32 _hours = Convert.ToInt16(_k.ToString().Split('.')[0]);
+                Int32 _hours = Convert.ToInt16(_k.ToString(System.Globalization.CultureInfo.InvariantCulture).Split('.')[0]);
                 double _minute = (_totalTime - (_hours * 60));
 
                 bool _updateMinute5 = _minute > 0;
@@ -242,7 +242,7 @@ namespace Solralia.Drasavan.API
 
 
                 }
-                _Result = _hours + "." + _minute;
+                _Result = _hours + (_minute > 0 && _minute <= 9 ? ".0" : ".") + _minute;
             }
             catch (Exception)
             {
