@@ -163,33 +163,33 @@ namespace Solralia.Drasavan.API
 
                                         try
                                         {
-                                            matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower().StartsWith(operatorValue.ToLower())).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && ((EntityReference)e.Attributes[field]).Name.ToLower().StartsWith(operatorValue.ToLower())).ToList();
                                         }
                                         catch (Exception)
                                         {
-                                            matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower().StartsWith(operatorValue.ToLower())).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field].ToString().ToLower().StartsWith(operatorValue.ToLower())).ToList();
                                         }
                                     }
                                     else if (json["operator"].ToString() == "endswith")
                                     {
                                         try
                                         {
-                                            matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower().EndsWith(operatorValue.ToLower())).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && ((EntityReference)e.Attributes[field]).Name.ToLower().EndsWith(operatorValue.ToLower())).ToList();
                                         }
                                         catch (Exception)
                                         {
-                                            matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower().EndsWith(operatorValue.ToLower())).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field].ToString().ToLower().EndsWith(operatorValue.ToLower())).ToList();
                                         }
                                     }
                                     else if (json["operator"].ToString() == "contains")
                                     {
                                         try
                                         {
-                                            matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower().Contains(operatorValue.ToLower())).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && ((EntityReference)e.Attributes[field]).Name.ToLower().Contains(operatorValue.ToLower())).ToList();
                                         }
                                         catch (Exception)
                                         {
-                                            matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower().Contains(operatorValue.ToLower())).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field].ToString().ToLower().Contains(operatorValue.ToLower())).ToList();
                                         }
 
                                     }
@@ -197,11 +197,11 @@ namespace Solralia.Drasavan.API
                                     {
                                         try
                                         {
-                                            matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower().Contains(operatorValue.ToLower()) == false).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) == false || ((EntityReference)e.Attributes[field]).Name.ToLower().Contains(operatorValue.ToLower()) == false).ToList();
                                         }
                                         catch (Exception)
                                         {
-                                            matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower().Contains(operatorValue.ToLower()) == false).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) == false || e.Attributes[field].ToString().ToLower().Contains(operatorValue.ToLower()) == false).ToList();
                                         }
                                     }
                                     else if (json["operator"].ToString() == "eq")
@@ -222,11 +222,11 @@ namespace Solralia.Drasavan.API
                                         {
                                             try
                                             {
-                                                matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower() == operatorValue.ToLower()).ToList();
+                                                matchingRecords = records.Where(e => e.Attributes.Contains(field) && ((EntityReference)e.Attributes[field]).Name.ToLower() == operatorValue.ToLower()).ToList();
                                             }
                                             catch (Exception)
                                             {
-                                                matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower() == operatorValue.ToLower()).ToList();
+                                                matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field].ToString().ToLower() == operatorValue.ToLower()).ToList();
                                             }
                                         }
                                     }
@@ -248,11 +248,11 @@ namespace Solralia.Drasavan.API
                                         {
                                             try
                                             {
-                                                matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower() != operatorValue.ToLower()).ToList();
+                                                matchingRecords = records.Where(e => e.Attributes.Contains(field) == false || ((EntityReference)e.Attributes[field]).Name.ToLower() != operatorValue.ToLower()).ToList();
                                             }
                                             catch (Exception)
                                             {
-                                                matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower() != operatorValue.ToLower()).ToList();
+                                                matchingRecords = records.Where(e => e.Attributes.Contains(field) == false || e.Attributes[field].ToString().ToLower() != operatorValue.ToLower()).ToList();
                                             }
                                         }
                                     }
@@ -260,7 +260,7 @@ namespace Solralia.Drasavan.API
                                     {
                                         if (records.Any(e => e.Attributes.Contains(field)))
                                         {
-                                            matchingRecords = records.Where(e => Convert.ToDecimal(e.Attributes[field]) > Convert.ToDecimal(operatorValue)).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && CompareFieldValue(e.Attributes[field], operatorValue) > 0).ToList();
                                         }
                                         else
                                         {
@@ -270,7 +270,7 @@ namespace Solralia.Drasavan.API
                                             }
                                             catch (Exception)
                                             {
-                                                matchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) > DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                                matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) > DateTime.Parse(operatorValue).ToLocalTime()).ToList();
                                             }
                                         }
 
@@ -279,7 +279,7 @@ namespace Solralia.Drasavan.API
                                     {
                                         if (records.Any(e => e.Attributes.Contains(field)))
                                         {
-                                            matchingRecords = records.Where(e => Convert.ToDecimal(e.Attributes[field]) >= Convert.ToDecimal(operatorValue)).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && CompareFieldValue(e.Attributes[field], operatorValue) >= 0).ToList();
                                         }
                                         else
                                         {
@@ -289,7 +289,7 @@ namespace Solralia.Drasavan.API
                                             }
                                             catch (Exception)
                                             {
-                                                matchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) >= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                                matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) >= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
                                             }
                                         }
                                     }
@@ -297,7 +297,7 @@ namespace Solralia.Drasavan.API
                                     {
                                         if (records.Any(e => e.Attributes.Contains(field)))
                                         {
-                                            matchingRecords = records.Where(e => Convert.ToDecimal(e.Attributes[field]) < Convert.ToDecimal(operatorValue)).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && CompareFieldValue(e.Attributes[field], operatorValue) < 0).ToList();
                                         }
                                         else
                                         {
@@ -309,8 +309,8 @@ namespace Solralia.Drasavan.API
                                             }
                                             catch (Exception)
                                             {
-                                                List<Entity> dateMatchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) <= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
-                                                matchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) < DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                                List<Entity> dateMatchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) <= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                                matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) < DateTime.Parse(operatorValue).ToLocalTime()).ToList();
                                                 matchingRecords = matchingRecords.Concat(dateMatchingRecords).ToList();
                                             }
                                         }
@@ -319,7 +319,7 @@ namespace Solralia.Drasavan.API
                                     {
                                         if (records.Any(e => e.Attributes.Contains(field)))
                                         {
-                                            matchingRecords = records.Where(e => Convert.ToDecimal(e.Attributes[field]) <= Convert.ToDecimal(operatorValue)).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && CompareFieldValue(e.Attributes[field], operatorValue) <= 0).ToList();
                                         }
                                         else
                                         {
@@ -331,8 +331,8 @@ namespace Solralia.Drasavan.API
                                             }
                                             catch (Exception)
                                             {
-                                                List<Entity> dateMatchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) <= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
-                                                matchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) < DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                                List<Entity> dateMatchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) <= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                                matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) < DateTime.Parse(operatorValue).ToLocalTime()).ToList();
                                                 matchingRecords = matchingRecords.Concat(dateMatchingRecords).ToList();
                                             }
                                         }
@@ -347,7 +347,7 @@ namespace Solralia.Drasavan.API
                                         if (mainRecords != matchingRecords)
                                         {
                                             foreach (Entity en in matchingRecords)
-                                                mainRecords.Add(en);
+                                                if (!mainRecords.Contains(en)) mainRecords.Add(en);
                                         }
                                     }
                                     else
@@ -376,44 +376,44 @@ namespace Solralia.Drasavan.API
                                 {
                                     try
                                     {
-                                        matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower().StartsWith(operatorValue.ToLower())).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) && ((EntityReference)e.Attributes[field]).Name.ToLower().StartsWith(operatorValue.ToLower())).ToList();
                                     }
                                     catch (Exception)
                                     {
-                                        matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower().StartsWith(operatorValue.ToLower())).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field].ToString().ToLower().StartsWith(operatorValue.ToLower())).ToList();
                                     }
                                 }
                                 else if (jsonData["operator"].ToString() == "endswith")
                                 {
                                     try
                                     {
-                                        matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower().EndsWith(operatorValue.ToLower())).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) && ((EntityReference)e.Attributes[field]).Name.ToLower().EndsWith(operatorValue.ToLower())).ToList();
                                     }
                                     catch (Exception)
                                     {
-                                        matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower().EndsWith(operatorValue.ToLower())).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field].ToString().ToLower().EndsWith(operatorValue.ToLower())).ToList();
                                     }
                                 }
                                 else if (jsonData["operator"].ToString() == "contains")
                                 {
                                     try
                                     {
-                                        matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower().Contains(operatorValue.ToLower())).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) && ((EntityReference)e.Attributes[field]).Name.ToLower().Contains(operatorValue.ToLower())).ToList();
                                     }
                                     catch (Exception)
                                     {
-                                        matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower().Contains(operatorValue.ToLower())).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field].ToString().ToLower().Contains(operatorValue.ToLower())).ToList();
                                     }
                                 }
                                 else if (jsonData["operator"].ToString() == "doesnotcontain")
                                 {
                                     try
                                     {
-                                        matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower().Contains(operatorValue.ToLower()) == false).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) == false || ((EntityReference)e.Attributes[field]).Name.ToLower().Contains(operatorValue.ToLower()) == false).ToList();
                                     }
                                     catch (Exception)
                                     {
-                                        matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower().Contains(operatorValue.ToLower()) == false).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) == false || e.Attributes[field].ToString().ToLower().Contains(operatorValue.ToLower()) == false).ToList();
                                     }
                                 }
                                 else if (jsonData["operator"].ToString() == "eq")
@@ -434,11 +434,11 @@ namespace Solralia.Drasavan.API
                                     {
                                         try
                                         {
-                                            matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower() == operatorValue.ToLower()).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && ((EntityReference)e.Attributes[field]).Name.ToLower() == operatorValue.ToLower()).ToList();
                                         }
                                         catch (Exception)
                                         {
-                                            matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower() == operatorValue.ToLower()).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field].ToString().ToLower() == operatorValue.ToLower()).ToList();
                                         }
                                     }
                                 }
@@ -460,11 +460,11 @@ namespace Solralia.Drasavan.API
                                     {
                                         try
                                         {
-                                            matchingRecords = records.Where(e => ((EntityReference)e.Attributes[field]).Name.ToLower() != operatorValue.ToLower()).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) == false || ((EntityReference)e.Attributes[field]).Name.ToLower() != operatorValue.ToLower()).ToList();
                                         }
                                         catch (Exception)
                                         {
-                                            matchingRecords = records.Where(e => e.Attributes[field].ToString().ToLower() != operatorValue.ToLower()).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) == false || e.Attributes[field].ToString().ToLower() != operatorValue.ToLower()).ToList();
                                         }
                                     }
                                 }
@@ -472,7 +472,7 @@ namespace Solralia.Drasavan.API
                                 {
                                     if (records.Any(e => e.Attributes.Contains(field)))
                                     {
-                                        matchingRecords = records.Where(e => Convert.ToDecimal(e.Attributes[field]) > Convert.ToDecimal(operatorValue)).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) && CompareFieldValue(e.Attributes[field], operatorValue) > 0).ToList();
                                     }
                                     else
                                     {
@@ -482,7 +482,7 @@ namespace Solralia.Drasavan.API
                                         }
                                         catch (Exception)
                                         {
-                                            matchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) > DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) > DateTime.Parse(operatorValue).ToLocalTime()).ToList();
                                         }
                                     }
                                 }
@@ -490,7 +490,7 @@ namespace Solralia.Drasavan.API
                                 {
                                     if (records.Any(e => e.Attributes.Contains(field)))
                                     {
-                                        matchingRecords = records.Where(e => Convert.ToDecimal(e.Attributes[field]) >= Convert.ToDecimal(operatorValue)).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) && CompareFieldValue(e.Attributes[field], operatorValue) >= 0).ToList();
                                     }
                                     else
                                     {
@@ -500,7 +500,7 @@ namespace Solralia.Drasavan.API
                                         }
                                         catch (Exception)
                                         {
-                                            matchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) >= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) >= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
                                         }
                                     }
                                 }
@@ -508,7 +508,7 @@ namespace Solralia.Drasavan.API
                                 {
                                     if (records.Any(e => e.Attributes.Contains(field)))
                                     {
-                                        matchingRecords = records.Where(e => Convert.ToDecimal(e.Attributes[field]) < Convert.ToDecimal(operatorValue)).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) && CompareFieldValue(e.Attributes[field], operatorValue) < 0).ToList();
                                     }
                                     else
                                     {
@@ -520,8 +520,8 @@ namespace Solralia.Drasavan.API
                                         }
                                         catch (Exception)
                                         {
-                                            List<Entity> dateMatchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) <= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
-                                            matchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) < DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                            List<Entity> dateMatchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) <= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) < DateTime.Parse(operatorValue).ToLocalTime()).ToList();
                                             matchingRecords = matchingRecords.Concat(dateMatchingRecords).ToList();
                                         }
                                     }
@@ -530,7 +530,7 @@ namespace Solralia.Drasavan.API
                                 {
                                     if (records.Any(e => e.Attributes.Contains(field)))
                                     {
-                                        matchingRecords = records.Where(e => Convert.ToDecimal(e.Attributes[field]) <= Convert.ToDecimal(operatorValue)).ToList();
+                                        matchingRecords = records.Where(e => e.Attributes.Contains(field) && CompareFieldValue(e.Attributes[field], operatorValue) <= 0).ToList();
                                     }
                                     else
                                     {
@@ -542,8 +542,8 @@ namespace Solralia.Drasavan.API
                                         }
                                         catch (Exception)
                                         {
-                                            List<Entity> dateMatchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) <= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
-                                            matchingRecords = records.Where(e => e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) < DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                            List<Entity> dateMatchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) <= DateTime.Parse(operatorValue).ToLocalTime()).ToList();
+                                            matchingRecords = records.Where(e => e.Attributes.Contains(field) && e.Attributes[field] != null && Convert.ToDateTime(e.Attributes[field]) < DateTime.Parse(operatorValue).ToLocalTime()).ToList();
                                             matchingRecords = matchingRecords.Concat(dateMatchingRecords).ToList();
                                         }
                                     }
@@ -559,7 +559,7 @@ namespace Solralia.Drasavan.API
                                     if (mainRecords != matchingRecords)
                                     {
                                         foreach (Entity en in matchingRecords)
-                                            mainRecords.Add(en);
+                                            if (!mainRecords.Contains(en)) mainRecords.Add(en);
                                     }
                                 }
                                 else
@@ -582,6 +582,15 @@ namespace Solralia.Drasavan.API
             }
 
             return records;
+        }
+
+        private static int CompareFieldValue(object value, string operatorValue)
+        {
+            if (value is DateTime)
+                return ((DateTime)value).CompareTo(DateTime.Parse(operatorValue).ToLocalTime());
+            if (value is Money)
+                return ((Money)value).Value.CompareTo(Convert.ToDecimal(operatorValue));
+            return Convert.ToDecimal(value).CompareTo(Convert.ToDecimal(operatorValue));
         }
     }
 }
