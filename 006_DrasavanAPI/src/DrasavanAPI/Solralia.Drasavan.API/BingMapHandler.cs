@@ -195,6 +195,7 @@ namespace Solralia.Drasavan
 
             XmlDocument xmlResponse = null;
             string regionNotFound = string.Empty;
+            string regionFailed = string.Empty;
             try
             {
                 string BaseUrl = Hosts.BingSpatial + "/geo/spatial/v1/public/geodata?SpatialFilter=GetBoundary("; //Default Base URL for every request
@@ -222,6 +223,10 @@ namespace Solralia.Drasavan
                         {
                             regionNotFound = regionNotFound + item + ",";
                         }
+                        else
+                        {
+                            regionFailed = regionFailed + item + " (" + ex.Message + "),";
+                        }
                     }
                 }
             }
@@ -233,6 +238,11 @@ namespace Solralia.Drasavan
             {
                 regionNotFound = regionNotFound.Substring(0, regionNotFound.Length - 1);
                 responseMessage = "Bing maps is unable to find boundary for '" + regionNotFound + "' regions.";
+            }
+            if (!string.IsNullOrEmpty(regionFailed))
+            {
+                regionFailed = regionFailed.Substring(0, regionFailed.Length - 1);
+                responseMessage = (string.IsNullOrEmpty(regionNotFound) ? string.Empty : responseMessage + " ") + "Bing maps failed to get boundary for " + regionFailed + ".";
             }
 
             return pointsListAll;
@@ -492,7 +502,7 @@ namespace Solralia.Drasavan
                                 territoryCoordinates = Convert.ToString(strNote).Split(areasep, StringSplitOptions.None);//Notes Geography
                         }
 
-                        for (int i = 0; i < territoryCoordinates.Length; i++)
+                        for (int i = 0; territoryCoordinates != null && i < territoryCoordinates.Length; i++)
                         {
                             if (!string.IsNullOrEmpty(territoryCoordinates[i]))
                             {
@@ -671,7 +681,7 @@ namespace Solralia.Drasavan
                             routeLegs = ((BingMapsRESTService.Common.JSON.Route)resource).RouteLegs;
                             if (routeLegs.Count() > 0)
                             {
-                                hours = (((BingMapsRESTService.Common.JSON.Route)resource).TravelDuration / 3600).ToString().Split('.');
+                                hours = (((BingMapsRESTService.Common.JSON.Route)resource).TravelDuration / 3600).ToString(CultureInfo.InvariantCulture).Split('.');
                                 minutes = Convert.ToDecimal(((BingMapsRESTService.Common.JSON.Route)resource).TravelDuration / 60) % 60;
 
                                 drivingInstructionHTML = drivingInstructionHTML + "<tr>";
