@@ -338,7 +338,7 @@ namespace AssignTerritoryWorkflow
             EntityCollection entityMapAssRules = new EntityCollection();
             try
             {
-                if (_entityMapAssRules.ContainsKey(entityMap["EntityName"].ToString().ToLower()))
+                if (this._entityMapAssRules.ContainsKey(entityMap["EntityName"].ToString().ToLower()))
                 {
                     _entityMapAssRules.Clear();
                     _entityMapAssRules.Add(entityMap["EntityName"].ToString().ToLower(), this._entityMapAssRules[entityMap["EntityName"].ToString().ToLower()]);
@@ -717,7 +717,7 @@ namespace AssignTerritoryWorkflow
                             Guid territoryid = new Guid(t.Id);
                             if (!relatedEntities.ToList().Any(x => x.Id == territoryid))
                             {
-                                relatedEntities.Add(new EntityReference(t.Name, territoryid));
+                                relatedEntities.Add(new EntityReference("territory", territoryid));
                             }
                         }
                     }
