@@ -214,7 +214,7 @@ namespace AssignTerritoryWorkflow
                             }
                             else
                             {
-                                if (defaultconfiguration.Attributes.Contains("lorleza_enableterritoryassignmentrule")
+                                if (defaultconfiguration != null && defaultconfiguration.Attributes.Contains("lorleza_enableterritoryassignmentrule")
                                    && !string.IsNullOrEmpty(defaultconfiguration.Attributes["lorleza_enableterritoryassignmentrule"].ToString())
                                    && Convert.ToBoolean(defaultconfiguration.Attributes["lorleza_enableterritoryassignmentrule"]))
                                 {
@@ -228,7 +228,7 @@ namespace AssignTerritoryWorkflow
                             }
                         }
 
-                        if (defaultconfiguration.Attributes.Contains("lorleza_enableterritoryassignmentrule")
+                        if (defaultconfiguration != null && defaultconfiguration.Attributes.Contains("lorleza_enableterritoryassignmentrule")
                             && !string.IsNullOrEmpty(defaultconfiguration.Attributes["lorleza_enableterritoryassignmentrule"].ToString())
                             && Convert.ToBoolean(defaultconfiguration.Attributes["lorleza_enableterritoryassignmentrule"]))
                         {
@@ -418,7 +418,7 @@ namespace AssignTerritoryWorkflow
                 }
                 else
                 {
-                    if (defaultconfiguration.Attributes.Contains("lorleza_enableterritoryassignmentrule")
+                    if (defaultconfiguration != null && defaultconfiguration.Attributes.Contains("lorleza_enableterritoryassignmentrule")
                             && !string.IsNullOrEmpty(defaultconfiguration.Attributes["lorleza_enableterritoryassignmentrule"].ToString())
                             && Convert.ToBoolean(defaultconfiguration.Attributes["lorleza_enableterritoryassignmentrule"]))
                     {
