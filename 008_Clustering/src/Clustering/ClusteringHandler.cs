@@ -566,6 +566,7 @@ namespace Solralia.Drasavan.Clustering
 
                         //move
                         assignments[inc] = i;
+                        points[inc][2] = i;
                         counts[i]++;
                         counts[largecentroid]--;
                         changed[i] = true;
