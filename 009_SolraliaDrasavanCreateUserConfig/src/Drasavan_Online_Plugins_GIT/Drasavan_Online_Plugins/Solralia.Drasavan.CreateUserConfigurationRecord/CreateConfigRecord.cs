@@ -248,7 +248,7 @@ namespace Solralia.Drasavan.CreateUserConfigurationRecord
 
                                         }
                                     }
-                                    else if (context.MessageName.ToLowerInvariant() == "disassociate")
+                                    else if (context.MessageName.ToLowerInvariant() == "disassociate" && Convert.ToString(team["name"]).ToLowerInvariant() == teamName1.ToLowerInvariant())
                                     {
                                         foreach (EntityReference user in users1)
                                         {
