@@ -12,12 +12,16 @@ namespace Solralia.Drasavan.GenerateFetchXml
 {
     public class EntityHandler : IPlugin
     {
-        string toolTip = string.Empty;
-        string aggCard = string.Empty;
-        string hover = string.Empty;
-        List<string> lnkremovedField = new List<string>();
+        [ThreadStatic] static string toolTip = string.Empty;
+        [ThreadStatic] static string aggCard = string.Empty;
+        [ThreadStatic] static string hover = string.Empty;
+        [ThreadStatic] static List<string> lnkremovedField = new List<string>();
         public void Execute(IServiceProvider serviceProvider)
         {
+            toolTip = string.Empty;
+            aggCard = string.Empty;
+            hover = string.Empty;
+            lnkremovedField = new List<string>();
             Guid myMapID = Guid.Empty;
             Entity targetEntity = null;
             string entityName = string.Empty;
