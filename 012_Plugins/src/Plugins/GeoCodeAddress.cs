@@ -32,7 +32,7 @@ namespace Solralia.Drasavan.GeocodingPlugin
 
                 #region Call StartProcess
 
-                StartProcess(tracingService, context, service);
+                new GeoCodeAddress().StartProcess(tracingService, context, service);
 
                 #endregion Call StartProcess
             }
