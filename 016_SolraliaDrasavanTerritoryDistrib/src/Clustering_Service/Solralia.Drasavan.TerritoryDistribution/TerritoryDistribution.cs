@@ -197,6 +197,11 @@ namespace Solralia.Drasavan.Clustering
                     {
                         try
                         {
+                            geoInfo = string.Empty;
+                            territoryCount = 0;
+                            geographyId = string.Empty;
+                            entNote = null;
+
                             // Read Territory Configuration as per the user input to perform clustering
                             if (terr.Contains("lorleza_numberofterritories"))
                             {
