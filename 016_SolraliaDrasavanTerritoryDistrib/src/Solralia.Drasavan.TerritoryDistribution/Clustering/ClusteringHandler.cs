@@ -457,6 +457,7 @@ namespace Solralia.Drasavan.Clustering
                         var largestCentroidToShrink = largestCentroid(c);
                         var pointToUse = nearestPoint(largestCentroidToShrink, c);
                         this.assignments[pointToUse] = c;
+                        this.points[pointToUse][2] = c;
                         this.counts[c]++;
                         this.counts[largestCentroidToShrink]--;
                         this.changed[c] = true;
