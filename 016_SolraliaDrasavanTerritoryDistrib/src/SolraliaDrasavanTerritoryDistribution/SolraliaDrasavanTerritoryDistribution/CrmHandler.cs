@@ -298,7 +298,7 @@ namespace Solralia.Drasavan.Clustering
             OrganizationWebProxyClient webclient = null;
             try
             {
-                using (webclient = new OrganizationWebProxyClient(GetServiceUrl(organizationUrl), false))
+                webclient = new OrganizationWebProxyClient(GetServiceUrl(organizationUrl), false);
                 {
                     webclient.HeaderToken = token;
                     _crmServiceClient = new Microsoft.Xrm.Tooling.Connector.CrmServiceClient(webclient);
@@ -543,7 +543,7 @@ namespace Solralia.Drasavan.Clustering
 
                 Entity ann = new Entity("annotation", noteId);
                 byte[] byteArray;
-                byteArray = Encoding.ASCII.GetBytes(finalClusterJSONString);
+                byteArray = Encoding.UTF8.GetBytes(finalClusterJSONString);
                 string textBody = Convert.ToBase64String(byteArray);
                 ann.Attributes["documentbody"] = textBody;
                 _service.Update(ann);
