@@ -718,7 +718,7 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 syncrecord["lorleza_connector"] = new EntityReference("lorleza_connector", new Guid(connectorId));
                 syncrecord["statuscode"] = new OptionSetValue(status);
 
-                if (!string.IsNullOrEmpty(parentExecuteActionId))
+                if (!string.IsNullOrEmpty(parentExecuteActionId) && parentExecuteActionId != Guid.Empty.ToString())
                 {
                     syncrecord["lorleza_syncstatus"] = new EntityReference("lorleza_sss_syncstatus", new Guid(parentExecuteActionId));
                 }
