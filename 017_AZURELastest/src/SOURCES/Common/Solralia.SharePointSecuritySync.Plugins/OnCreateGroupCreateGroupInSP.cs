@@ -144,8 +144,8 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 if (colConnector != null && colConnector.Entities.Count > 0)
                 {
                     Helper.Utility.SetTrace(string.Format("Inside If {0}", colConnector.Entities.Count), config, ref traceLog);
-                    userId = colConnector.Entities[0].Attributes["lorleza_id"] != null ? (string)colConnector.Entities[0].Attributes["lorleza_id"] : null;
-                    userPwd = colConnector.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)colConnector.Entities[0].Attributes["lorleza_passwordsecret"] : null;
+                    userId = colConnector.Entities[0].Contains("lorleza_id") && colConnector.Entities[0].Attributes["lorleza_id"] != null ? (string)colConnector.Entities[0].Attributes["lorleza_id"] : null;
+                    userPwd = colConnector.Entities[0].Contains("lorleza_passwordsecret") && colConnector.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)colConnector.Entities[0].Attributes["lorleza_passwordsecret"] : null;
                     aliasSPSite = colConnector.Entities[0].Attributes["aq.absoluteurl"] != null ? (AliasedValue)colConnector.Entities[0].Attributes["aq.absoluteurl"] : null;
                     siteUrl = Convert.ToString(aliasSPSite.Value);
                     Helper.Utility.SetTrace(string.Format("SHAREPOINT site URL {0}", siteUrl), config, ref traceLog);
@@ -154,12 +154,12 @@ namespace Solralia.SharePointSecuritySync.Plugins
                     //For setting connection.
 
                     conectorObj.absolute_url = siteUrl;
-                    conectorObj.auth_type_value = colConnector.Entities[0].Attributes["lorleza_authtype"] != null ? (AuthType)((OptionSetValue)colConnector.Entities[0].Attributes["lorleza_authtype"]).Value : 0;
+                    conectorObj.auth_type_value = colConnector.Entities[0].Contains("lorleza_authtype") && colConnector.Entities[0].Attributes["lorleza_authtype"] != null ? (AuthType)((OptionSetValue)colConnector.Entities[0].Attributes["lorleza_authtype"]).Value : 0;
 
                     conectorObj.id = userId;
                     conectorObj.secret = userPwd;
                     conectorObj.connector_id = colConnector.Entities[0].Id.ToString();
-                    conectorObj.authenticatedby = colConnector.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)colConnector.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                    conectorObj.authenticatedby = colConnector.Entities[0].Contains("lorleza_authenticatedby") && colConnector.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)colConnector.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
                     Helper.Utility.SetTrace("", config, ref traceLog);
                     note = "This " + buName + " Group is created for Internal purpose regarding SharePoint CRM Sync. DO NOT MODIFY OR DELETE!";
                     Helper.Utility.SetTrace(string.Format("group Name {0}", groupName), config, ref traceLog);
