@@ -129,13 +129,13 @@ namespace Solralia.SharePointSecuritySync.Plugins
 
 
                         conn.absolute_url = retrievedConnectorResult.Entities[j].Attributes["aq.absoluteurl"] != null ? ((AliasedValue)retrievedConnectorResult.Entities[j].Attributes["aq.absoluteurl"]).Value.ToString() : null;
-                        conn.auth_type_value = (AuthType)(retrievedConnectorResult.Entities[j].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)retrievedConnectorResult.Entities[j].Attributes["lorleza_authtype"]).Value : 0);
-                        conn.id = retrievedConnectorResult.Entities[j].Attributes["lorleza_id"] != null ? (string)retrievedConnectorResult.Entities[j].Attributes["lorleza_id"] : null;
-                        conn.secret = retrievedConnectorResult.Entities[j].Attributes["lorleza_passwordsecret"] != null ? (string)retrievedConnectorResult.Entities[j].Attributes["lorleza_passwordsecret"] : null;
+                        conn.auth_type_value = (AuthType)(retrievedConnectorResult.Entities[j].Attributes.Contains("lorleza_authtype") && retrievedConnectorResult.Entities[j].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)retrievedConnectorResult.Entities[j].Attributes["lorleza_authtype"]).Value : 0);
+                        conn.id = retrievedConnectorResult.Entities[j].GetAttributeValue<string>("lorleza_id");
+                        conn.secret = retrievedConnectorResult.Entities[j].GetAttributeValue<string>("lorleza_passwordsecret");
                         conn.connector_id = retrievedConnectorResult.Entities[j].Id.ToString();
                         if (conn.auth_type_value == AuthType.App)
                         {
-                            conn.authenticatedby = retrievedConnectorResult.Entities[j].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)retrievedConnectorResult.Entities[j].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                            conn.authenticatedby = retrievedConnectorResult.Entities[j].Attributes.Contains("lorleza_authenticatedby") && retrievedConnectorResult.Entities[j].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)retrievedConnectorResult.Entities[j].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
                         }
                         WorkOnUser(conn, retrievedConnectorResult.Entities[j].Id, userId, config, ref traceLog);
                     }
@@ -170,15 +170,15 @@ namespace Solralia.SharePointSecuritySync.Plugins
             SPService spService = null;
             try
             {
-                SPId = connector.Attributes["lorleza_id"] != null ? (string)connector.Attributes["lorleza_id"] : null;
+                SPId = connector.Attributes.Contains("lorleza_id") && connector.Attributes["lorleza_id"] != null ? (string)connector.Attributes["lorleza_id"] : null;
                 Utility.SetTrace(string.Format("Inside {0}: SharePoint ID {1}", methodName, SPId), config, ref traceLog);
-                Pwd = connector.Attributes["lorleza_passwordsecret"] != null ? (string)connector.Attributes["lorleza_passwordsecret"] : null;
+                Pwd = connector.Attributes.Contains("lorleza_passwordsecret") && connector.Attributes["lorleza_passwordsecret"] != null ? (string)connector.Attributes["lorleza_passwordsecret"] : null;
                 Utility.SetTrace(string.Format("Inside {0}: password retrieved", methodName), config, ref traceLog);
                 objSPUrlMapping = connector.Attributes["aq.absoluteurl"] != null ? (AliasedValue)connector.Attributes["aq.absoluteurl"] : null;
                 SPSiteUrl = Convert.ToString(objSPUrlMapping.Value);
                 Utility.SetTrace(string.Format("Inside {0}: SharePoint site Url : {1}", methodName, SPSiteUrl), config, ref traceLog);
                 conn.absolute_url = SPSiteUrl;
-                conn.auth_type_value = (AuthType)(connector.Attributes["lorleza_authtype"] != null ? ((OptionSetValue)connector.Attributes["lorleza_authtype"]).Value : 0);
+                conn.auth_type_value = (AuthType)(connector.Attributes.Contains("lorleza_authtype") && connector.Attributes["lorleza_authtype"] != null ? ((OptionSetValue)connector.Attributes["lorleza_authtype"]).Value : 0);
                 conn.id= SPId;
                 conn.secret= Pwd;
                 conn.token = connector.Attributes["lorleza_accesstoken"] != null ? (string)connector.Attributes["lorleza_accesstoken"] : null;
