@@ -150,20 +150,20 @@ namespace Solralia.SharePointSecuritySync.Plugins
                     if (ec != null && ec.Entities.Count > 0)
                     {
 
-                        sharePointId = ec.Entities[0].Attributes["lorleza_id"] != null ? (string)ec.Entities[0].Attributes["lorleza_id"] : null;
+                        sharePointId = ec.Entities[0].Attributes.Contains("lorleza_id") && ec.Entities[0].Attributes["lorleza_id"] != null ? (string)ec.Entities[0].Attributes["lorleza_id"] : null;
 
                         Utility.SetTrace(string.Format("Inside {0}: SharePoint ID {1}", className, sharePointId), config, ref traceLog);
-                        password = ec.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)ec.Entities[0].Attributes["lorleza_passwordsecret"] : null;
+                        password = ec.Entities[0].Attributes.Contains("lorleza_passwordsecret") && ec.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)ec.Entities[0].Attributes["lorleza_passwordsecret"] : null;
                         Utility.SetTrace(string.Format("Inside {0}: password retrieved", className), config, ref traceLog);
                         aliSiteUrl = ec.Entities[0].Attributes["aq.absoluteurl"] != null ? (AliasedValue)ec.Entities[0].Attributes["aq.absoluteurl"] : null;
                         siteUrl = (string)aliSiteUrl.Value;
                         Utility.SetTrace(string.Format("Inside {0}: SharePoint site Url : {1}", className, siteUrl), config, ref traceLog);
                         cn.absolute_url = siteUrl;
-                        cn.auth_type_value = (AuthType)(ec.Entities[0].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)ec.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
+                        cn.auth_type_value = (AuthType)(ec.Entities[0].Attributes.Contains("lorleza_authtype") && ec.Entities[0].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)ec.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
                         cn.id = sharePointId;
                         cn.secret = password;
                         cn.connector_id = ec.Entities[0].Id.ToString();
-                        cn.authenticatedby = ec.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)ec.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                        cn.authenticatedby = ec.Entities[0].Attributes.Contains("lorleza_authenticatedby") && ec.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)ec.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
                         users = userJson.Deserialize<List<UserDataCollection>>();
                         Utility.SetTrace(string.Format("Inside {0}: userDataCollection Count {1}", className, users.Count()), config, ref traceLog);
                         Utility.SetTrace(string.Format("groupId {0}", groupId), config, ref traceLog);
