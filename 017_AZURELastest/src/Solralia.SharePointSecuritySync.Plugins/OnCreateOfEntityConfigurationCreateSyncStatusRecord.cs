@@ -521,7 +521,7 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 throw new InvalidPluginExecutionException(ex.InnerException != null && ex.InnerException.Message != null ?
                                     ex.InnerException.Message : ex.Message);
             }
-            return null;
+            return query;
         }
         #endregion
     }
