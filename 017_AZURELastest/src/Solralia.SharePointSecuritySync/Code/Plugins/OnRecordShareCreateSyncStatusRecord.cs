@@ -344,17 +344,17 @@ namespace Solralia.SharePointSecuritySync.Plugins
                     #endregion
 
                     #region Code to Retrieve necessary connector data
-                    connector.absolute_url = (((AliasedValue)primaryConnectorCollection.Entities[0].Attributes["sharepoint.absoluteurl"]) != null) ? ((AliasedValue)primaryConnectorCollection.Entities[0].Attributes["sharepoint.absoluteurl"]).Value.ToString() : null;
+                    connector.absolute_url = (primaryConnectorCollection.Entities[0].Attributes.Contains("sharepoint.absoluteurl") && ((AliasedValue)primaryConnectorCollection.Entities[0].Attributes["sharepoint.absoluteurl"]) != null) ? ((AliasedValue)primaryConnectorCollection.Entities[0].Attributes["sharepoint.absoluteurl"]).Value.ToString() : null;
                     Utility.SetTrace($"{connector.absolute_url}. ", config, ref traceLog);
 
-                    connector.auth_type_value = (BusinessEntity.AuthType)((primaryConnectorCollection.Entities[0].Attributes["lorleza_authtype"]) != null ? ((OptionSetValue)primaryConnectorCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
+                    connector.auth_type_value = (BusinessEntity.AuthType)(primaryConnectorCollection.Entities[0].Attributes.Contains("lorleza_authtype") && (primaryConnectorCollection.Entities[0].Attributes["lorleza_authtype"]) != null ? ((OptionSetValue)primaryConnectorCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
 
-                    connector.id = (primaryConnectorCollection.Entities[0].Attributes["lorleza_id"]) != null ? ((string)primaryConnectorCollection.Entities[0].Attributes["lorleza_id"]) : null;
+                    connector.id = primaryConnectorCollection.Entities[0].Attributes.Contains("lorleza_id") && (primaryConnectorCollection.Entities[0].Attributes["lorleza_id"]) != null ? ((string)primaryConnectorCollection.Entities[0].Attributes["lorleza_id"]) : null;
                     Utility.SetTrace($"{connector.id}. ", config, ref traceLog);
 
-                    connector.secret = (primaryConnectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) != null ? ((string)primaryConnectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) : null;
+                    connector.secret = primaryConnectorCollection.Entities[0].Attributes.Contains("lorleza_passwordsecret") && (primaryConnectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) != null ? ((string)primaryConnectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) : null;
 
-                    connector.authenticatedby = (primaryConnectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]) != null ? ((EntityReference)primaryConnectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                    connector.authenticatedby = primaryConnectorCollection.Entities[0].Attributes.Contains("lorleza_authenticatedby") && (primaryConnectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]) != null ? ((EntityReference)primaryConnectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
                     Utility.SetTrace($"{connector.authenticatedby}. ", config, ref traceLog);
                     connector.connector_id = primaryConnectorCollection.Entities[0].Id.ToString();
                     Utility.SetTrace($"{connector.connector_id}. ", config, ref traceLog);
@@ -540,11 +540,11 @@ namespace Solralia.SharePointSecuritySync.Plugins
 
                     #region Code to Retrieve necessary connector data
                     connector.absolute_url = (((AliasedValue)primaryConnectorCollection.Entities[0].Attributes["sharepoint.absoluteurl"]) != null) ? ((AliasedValue)primaryConnectorCollection.Entities[0].Attributes["sharepoint.absoluteurl"]).Value.ToString() : null;
-                    connector.auth_type_value = (BusinessEntity.AuthType)((primaryConnectorCollection.Entities[0].Attributes["lorleza_authtype"]) != null ? ((OptionSetValue)primaryConnectorCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
+                    connector.auth_type_value = (BusinessEntity.AuthType)(primaryConnectorCollection.Entities[0].Attributes.Contains("lorleza_authtype") && (primaryConnectorCollection.Entities[0].Attributes["lorleza_authtype"]) != null ? ((OptionSetValue)primaryConnectorCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
 
-                    connector.id = (primaryConnectorCollection.Entities[0].Attributes["lorleza_id"]) != null ? ((string)primaryConnectorCollection.Entities[0].Attributes["lorleza_id"]) : null;
-                    connector.secret = (primaryConnectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) != null ? ((string)primaryConnectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) : null;
-                    connector.authenticatedby = (primaryConnectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]) != null ? ((EntityReference)primaryConnectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                    connector.id = primaryConnectorCollection.Entities[0].Attributes.Contains("lorleza_id") && (primaryConnectorCollection.Entities[0].Attributes["lorleza_id"]) != null ? ((string)primaryConnectorCollection.Entities[0].Attributes["lorleza_id"]) : null;
+                    connector.secret = primaryConnectorCollection.Entities[0].Attributes.Contains("lorleza_passwordsecret") && (primaryConnectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) != null ? ((string)primaryConnectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) : null;
+                    connector.authenticatedby = primaryConnectorCollection.Entities[0].Attributes.Contains("lorleza_authenticatedby") && (primaryConnectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]) != null ? ((EntityReference)primaryConnectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
                     connector.connector_id = primaryConnectorCollection.Entities[0].Id.ToString();
                     #endregion
 
@@ -978,10 +978,10 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 if (connectorCollection != null && connectorCollection.Entities.Count > 0)
                 {
                     Utility.SetTrace($"Inside {connectorCollection.Entities.Count}", config, ref traceLog);
-                    spId = ((connectorCollection.Entities[0].Attributes["lorleza_id"]) != null) ? (string)(connectorCollection.Entities[0].Attributes["lorleza_id"]) : null;
+                    spId = (connectorCollection.Entities[0].Attributes.Contains("lorleza_id") && (connectorCollection.Entities[0].Attributes["lorleza_id"]) != null) ? (string)(connectorCollection.Entities[0].Attributes["lorleza_id"]) : null;
                     Utility.SetTrace($"Inside {funcName}: SharePoint ID {spId}", config, ref traceLog);
 
-                    password = ((connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) != null) ? (string)(connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) : null;
+                    password = (connectorCollection.Entities[0].Attributes.Contains("lorleza_passwordsecret") && (connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) != null) ? (string)(connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"]) : null;
 
                     absoluteUrl = ((connectorCollection.Entities[0].Attributes["sharepoint.absoluteurl"]) != null) ? ((AliasedValue)connectorCollection.Entities[0].Attributes["sharepoint.absoluteurl"]) : null;
 
