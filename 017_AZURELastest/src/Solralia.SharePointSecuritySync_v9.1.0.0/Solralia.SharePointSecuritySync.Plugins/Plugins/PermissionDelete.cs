@@ -105,19 +105,19 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 connectorLoto = RetrieveConnectorRecord(connector, ref traceLog, config);
                 if (connectorLoto != null && connectorLoto.Entities.Count > 0)
                 {
-                    sharepointId = connectorLoto.Entities[0].Attributes["lorleza_id"] != null ? (string)connectorLoto.Entities[0].Attributes["lorleza_id"] : null;
+                    sharepointId = connectorLoto.Entities[0].Attributes.Contains("lorleza_id") && connectorLoto.Entities[0].Attributes["lorleza_id"] != null ? (string)connectorLoto.Entities[0].Attributes["lorleza_id"] : null;
                     Utility.SetTrace(string.Format("Inside {0}: SharePoint ID {1}", _className, sharepointId), config, ref traceLog);
-                    password = connectorLoto.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connectorLoto.Entities[0].Attributes["lorleza_passwordsecret"] : null;
+                    password = connectorLoto.Entities[0].Attributes.Contains("lorleza_passwordsecret") && connectorLoto.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connectorLoto.Entities[0].Attributes["lorleza_passwordsecret"] : null;
                     Utility.SetTrace(string.Format("Inside {0}: password {1}", _className, string.IsNullOrEmpty(password) ? "not set" : "****"), config, ref traceLog);
                     alisasValue = connectorLoto.Entities[0].Attributes["aq.absoluteurl"] != null ? (AliasedValue)connectorLoto.Entities[0].Attributes["aq.absoluteurl"] : null;
                     sharepointSite = (string)alisasValue.Value;
                     Utility.SetTrace(string.Format("Inside {0}: SharePoint site Url : {1}", _className, sharepointSite), config, ref traceLog);
                     con.absolute_url = sharepointSite;
 
-                    con.auth_type_value = (Solralia.SharePointSecuritySync.Plugins.BusinessEntity.AuthType)((connectorLoto.Entities[0].Attributes["lorleza_authtype"]) != null ? ((OptionSetValue)connectorLoto.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
+                    con.auth_type_value = (Solralia.SharePointSecuritySync.Plugins.BusinessEntity.AuthType)(connectorLoto.Entities[0].Attributes.Contains("lorleza_authtype") && (connectorLoto.Entities[0].Attributes["lorleza_authtype"]) != null ? ((OptionSetValue)connectorLoto.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
                     con.id = sharepointId;
                     con.secret = password;
-                    con.authenticatedby = connectorLoto.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)connectorLoto.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                    con.authenticatedby = connectorLoto.Entities[0].Attributes.Contains("lorleza_authenticatedby") && connectorLoto.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)connectorLoto.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
                     con.connector_id = connectorLoto.Entities[0].Id.ToString();
                     string parentSite = _core.GetParentSite(con, config, ref traceLog);    
                     if (string.IsNullOrEmpty(parentSite))
