@@ -117,13 +117,13 @@ namespace Solralia.SharePointSecuritySync.Plugins
 
                     connectorCollection.absolute_url = (entityConfigurations.Entities[0].Attributes["spsite.absoluteurl"]) != null ? ((AliasedValue)(entityConfigurations.Entities[0].Attributes["spsite.absoluteurl"])).Value.ToString() : null;
                     Utility.SetTrace(string.Format("Absolute Url {0}", connectorCollection.absolute_url), config, ref traceLog);
-                    connectorCollection.auth_type_value = (AuthType)((entityConfigurations.Entities[0].Attributes["connector.lorleza_authtype"]) != null ? ((OptionSetValue)((AliasedValue)(entityConfigurations.Entities[0].Attributes["connector.lorleza_authtype"])).Value).Value : 0);
+                    connectorCollection.auth_type_value = (AuthType)(entityConfigurations.Entities[0].Attributes.Contains("connector.lorleza_authtype") ? ((OptionSetValue)((AliasedValue)(entityConfigurations.Entities[0].Attributes["connector.lorleza_authtype"])).Value).Value : 0);
                     Utility.SetTrace(string.Format("AuthType {0}", connectorCollection.auth_type_value), config, ref traceLog);
-                    connectorCollection.id = (entityConfigurations.Entities[0].Attributes["connector.lorleza_id"]) != null ? ((AliasedValue)(entityConfigurations.Entities[0].Attributes["connector.lorleza_id"])).Value.ToString() : string.Empty;
+                    connectorCollection.id = entityConfigurations.Entities[0].Attributes.Contains("connector.lorleza_id") ? ((AliasedValue)(entityConfigurations.Entities[0].Attributes["connector.lorleza_id"])).Value.ToString() : string.Empty;
                     Utility.SetTrace(string.Format("Connector {0}", connectorCollection.id), config, ref traceLog);
-                    connectorCollection.secret = (entityConfigurations.Entities[0].Attributes["connector.lorleza_passwordsecret"]) != null ? ((AliasedValue)(entityConfigurations.Entities[0].Attributes["connector.lorleza_passwordsecret"])).Value.ToString() : string.Empty;
+                    connectorCollection.secret = entityConfigurations.Entities[0].Attributes.Contains("connector.lorleza_passwordsecret") ? ((AliasedValue)(entityConfigurations.Entities[0].Attributes["connector.lorleza_passwordsecret"])).Value.ToString() : string.Empty;
                     Utility.SetTrace(string.Format("Secret retrieved {0}", !string.IsNullOrEmpty(connectorCollection.secret)), config, ref traceLog);
-                    connectorCollection.authenticatedby = (entityConfigurations.Entities[0].Attributes["connector.lorleza_authenticatedby"]) != null ? ((EntityReference)((AliasedValue)(entityConfigurations.Entities[0].Attributes["connector.lorleza_authenticatedby"])).Value).Id.ToString() : null;
+                    connectorCollection.authenticatedby = entityConfigurations.Entities[0].Attributes.Contains("connector.lorleza_authenticatedby") ? ((EntityReference)((AliasedValue)(entityConfigurations.Entities[0].Attributes["connector.lorleza_authenticatedby"])).Value).Id.ToString() : null;
                     connectorCollection.connector_id = (entityConfigurations.Entities[0].Attributes["connector.lorleza_connectorid"]) != null ? ((AliasedValue)(entityConfigurations.Entities[0].Attributes["connector.lorleza_connectorid"])).Value.ToString() : string.Empty;
 
                     string parentWeb = corecode.GetParentSite(connectorCollection, config, ref traceLog);
