@@ -448,6 +448,9 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
                                     config.Tracing.Trace(string.Format("parentSiteUrl4:{0}", parentSiteUrl));
                                 }
                                 _siteUrl = parentSiteUrl;
+                                spSite = new Uri(parentSiteUrl);
+                                _spo = null;
+                                _digest = null;
                                 config.Tracing.Trace(string.Format("parentSiteUrl5:{0}", parentSiteUrl));
                                 spPermissions = CreateRoleDefinition(connector, name, description, high, low, config);
                             }
@@ -1014,7 +1017,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
             catch (WebException ex)
             {
                 HttpWebResponse response = ex.Response as HttpWebResponse;
-                throw new WebException(ex.InnerException != null && ex.InnerException.Message != null ? string.Format("{0}: Status Description: {1}", ex.InnerException.Message, response.StatusDescription) : string.Format("{0}: Status Description: {1}", ex.Message, response.StatusDescription));
+                throw new WebException(ex.InnerException != null && ex.InnerException.Message != null ? string.Format("{0}: Status Description: {1}", ex.InnerException.Message, response != null ? response.StatusDescription : ex.Status.ToString()) : string.Format("{0}: Status Description: {1}", ex.Message, response != null ? response.StatusDescription : ex.Status.ToString()));
             }
             catch (Exception ex)
             {
@@ -1056,7 +1059,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
             catch (WebException ex)
             {
                 HttpWebResponse response = ex.Response as HttpWebResponse;
-                throw new WebException(ex.InnerException != null && ex.InnerException.Message != null ? string.Format("{0}: Status Description: {1}", ex.InnerException.Message, response.StatusDescription) : string.Format("{0}: Status Description: {1}", ex.Message, response.StatusDescription));
+                throw new WebException(ex.InnerException != null && ex.InnerException.Message != null ? string.Format("{0}: Status Description: {1}", ex.InnerException.Message, response != null ? response.StatusDescription : ex.Status.ToString()) : string.Format("{0}: Status Description: {1}", ex.Message, response != null ? response.StatusDescription : ex.Status.ToString()));
             }
             catch (Exception ex)
             {
@@ -1098,7 +1101,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
             catch (WebException ex)
             {
                 HttpWebResponse response = ex.Response as HttpWebResponse;
-                throw new WebException(ex.InnerException != null && ex.InnerException.Message != null ? string.Format("{0}: Status Description: {1}", ex.InnerException.Message, response.StatusDescription) : string.Format("{0}: Status Description: {1}", ex.Message, response.StatusDescription));
+                throw new WebException(ex.InnerException != null && ex.InnerException.Message != null ? string.Format("{0}: Status Description: {1}", ex.InnerException.Message, response != null ? response.StatusDescription : ex.Status.ToString()) : string.Format("{0}: Status Description: {1}", ex.Message, response != null ? response.StatusDescription : ex.Status.ToString()));
             }
             catch (Exception ex)
             {
@@ -2686,7 +2689,7 @@ namespace Solralia.SharePointSecuritySync.Plugins.Helper
 
                 string redirectURL = _crmUrl + "://" + Utility.ReadLicenseRecords(config) + "/WebResources/lorleza_/Attach2Dynamics/Callback.html";
                 config.Tracing.Trace(string.Format("redirectURL {0}.", redirectURL));
-                string tokenParams = "client_id=" + clientId + "&refresh_token=" + _refreshToken + "&client_secret=" + _secret +
+                string tokenParams = "client_id=" + WebUtility.UrlEncode(clientId) + "&refresh_token=" + WebUtility.UrlEncode(_refreshToken) + "&client_secret=" + WebUtility.UrlEncode(_secret) +
                        "&grant_type=refresh_token&redirect_uri=" + WebUtility.UrlEncode(redirectURL);
                 byte[] data = Encoding.UTF8.GetBytes(tokenParams);
                 Uri fileCreationUri = new Uri(Hosts.Login + "/" + GetTenantId(connector.absolute_url, config) + "/oauth2/token");
