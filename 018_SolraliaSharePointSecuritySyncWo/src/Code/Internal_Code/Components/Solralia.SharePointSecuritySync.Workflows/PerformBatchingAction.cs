@@ -294,6 +294,10 @@ namespace Solralia.SharePointSecuritySync.Workflows
                 Utility.SetTrace(string.Format("userJson {0}", userJson), config, ref traceLog);
                 userList = userJson.Deserialize<List<UserList>>();
                 userEntityColl = RetrieveUser(Convert.ToString(userId), config, ref traceLog);
+                if (userEntityColl == null)
+                {
+                    return;
+                }
                 userEmailId = userEntityColl.Entities[0].Attributes.Contains("domainname") ? Convert.ToString(userEntityColl.Entities[0].Attributes["domainname"]) : string.Empty;
                 Utility.SetTrace(string.Format("userEmailId {0}", userEmailId), config, ref traceLog);
                 for (int i = 0; i < userList.Count; i++)
