@@ -370,7 +370,7 @@ namespace Solralia.SharePointSecuritySync.Workflows
                 syncStatusParent = syncStatusColl.Entities[0].Contains("lorleza_syncstatus") ? syncStatusColl.Entities[0].GetAttributeValue<EntityReference>("lorleza_syncstatus") : null;
                 Utility.SetTrace("syncStatusParent", config, ref traceLog);
                 message = syncStatusColl.Entities[0].Attributes.Contains("lorleza_message") ? syncStatusColl.Entities[0].GetAttributeValue<OptionSetValue>("lorleza_message") : null;
-                Utility.SetTrace($"Inside {logMethodName}: Message : {message} {message.Value}", config, ref traceLog);
+                Utility.SetTrace($"Inside {logMethodName}: Message : {message} {message?.Value}", config, ref traceLog);
 
             }
             catch (FaultException<OrganizationServiceFault> exc)
@@ -544,14 +544,14 @@ namespace Solralia.SharePointSecuritySync.Workflows
                     {
                         _batchingAction.CreateGroupForBusinessUnit(businessUnits.Entities[i].Id, entityConfiguration.Id, proccessedRecords, connectorId, i, config, ref traceLog);
                     }
-                    if (proccessedRecords == 1 && businessUnits.Entities.Count == 3)
+                    if (proccessedRecords == 1 && businessUnits.Entities.Count == 3 && HasMoreRecords.Get(executionContext))
                     {
                         recordCountProcessed = proccessedRecords + 1;
                         Utility.SetTrace($"numberofRecordProcessed : {numberofRecordProcessed}", config, ref traceLog);
                         Utility.SetTrace($"recordCountProcessed : {recordCountProcessed}", config, ref traceLog);
                         OutParProccessRecords.Set(executionContext, recordCountProcessed);
                     }
-                    else if (proccessedRecords != 1 && businessUnits.Entities.Count == 3)
+                    else if (proccessedRecords != 1 && businessUnits.Entities.Count == 3 && HasMoreRecords.Get(executionContext))
                     {
                         recordCountProcessed = proccessedRecords + 1;
                         Utility.SetTrace($"numberofRecordProcessed : {numberofRecordProcessed}", config, ref traceLog);
