@@ -289,11 +289,11 @@ namespace Solralia.SharePointSecuritySync.Workflows
                         if (_connectorsCollection != null && _connectorsCollection.Entities.Count > 0)
                         {
                             connector.absolute_url = _connectorsCollection.Entities[0].Attributes["aq.absoluteurl"] != null ? ((AliasedValue)_connectorsCollection.Entities[0].Attributes["aq.absoluteurl"]).Value.ToString() : null;
-                            connector.auth_type_value = (AuthType)((_connectorsCollection.Entities[0].Attributes["lorleza_authtype"] != null) ? ((OptionSetValue)_connectorsCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
-                            connector.id = _connectorsCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)_connectorsCollection.Entities[0].Attributes["lorleza_id"] : null;
-                            connector.secret = _connectorsCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)_connectorsCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
+                            connector.auth_type_value = (AuthType)((_connectorsCollection.Entities[0].Attributes.Contains("lorleza_authtype") && _connectorsCollection.Entities[0].Attributes["lorleza_authtype"] != null) ? ((OptionSetValue)_connectorsCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
+                            connector.id = _connectorsCollection.Entities[0].Attributes.Contains("lorleza_id") && _connectorsCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)_connectorsCollection.Entities[0].Attributes["lorleza_id"] : null;
+                            connector.secret = _connectorsCollection.Entities[0].Attributes.Contains("lorleza_passwordsecret") && _connectorsCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)_connectorsCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
                             connector.connector_id = _connectorsCollection.Entities[0].Id.ToString();
-                            connector.authenticatedby = _connectorsCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)_connectorsCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                            connector.authenticatedby = _connectorsCollection.Entities[0].Attributes.Contains("lorleza_authenticatedby") && _connectorsCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)_connectorsCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
 
                             if (message == (int)ActionName.Remove)
                             {
