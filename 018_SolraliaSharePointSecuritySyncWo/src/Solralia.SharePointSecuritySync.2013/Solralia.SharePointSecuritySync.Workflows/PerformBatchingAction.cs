@@ -217,16 +217,16 @@ namespace Solralia.SharePointSecuritySync.Workflows
 
                 if (connCollection != null && connCollection.Entities.Count > 0)
                 {
-                    connDetails.absolute_url = connCollection.Entities[0].Attributes["aq.absoluteurl"] != null ? ((AliasedValue)connCollection.Entities[0].Attributes["aq.absoluteurl"]).Value.ToString() : null;
+                    connDetails.absolute_url = connCollection.Entities[0].Contains("aq.absoluteurl") && connCollection.Entities[0].Attributes["aq.absoluteurl"] != null ? ((AliasedValue)connCollection.Entities[0].Attributes["aq.absoluteurl"]).Value.ToString() : null;
                     Utility.SetTrace("Got absolute Url", config, ref traceLog);
-                    connDetails.auth_type_value = (AuthType)(connCollection.Entities[0].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)connCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
+                    connDetails.auth_type_value = (AuthType)(connCollection.Entities[0].Contains("lorleza_authtype") && connCollection.Entities[0].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)connCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
                     Utility.SetTrace("Got auth type", config, ref traceLog);
-                    connDetails.id = connCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)connCollection.Entities[0].Attributes["lorleza_id"] : null;
+                    connDetails.id = connCollection.Entities[0].Contains("lorleza_id") && connCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)connCollection.Entities[0].Attributes["lorleza_id"] : null;
                     Utility.SetTrace("Got sharepoint id ", config, ref traceLog);
-                    connDetails.secret = connCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
+                    connDetails.secret = connCollection.Entities[0].Contains("lorleza_passwordsecret") && connCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
                     Utility.SetTrace("Got password ", config, ref traceLog);
                     connDetails.connector_id = connCollection.Entities[0].Id.ToString();
-                    connDetails.authenticatedby = connCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)connCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                    connDetails.authenticatedby = connCollection.Entities[0].Contains("lorleza_authenticatedby") && connCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)connCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
                     Utility.SetTrace("Got connector id ", config, ref traceLog);
 
 
@@ -324,16 +324,16 @@ namespace Solralia.SharePointSecuritySync.Workflows
                 {                  
 
                     string userEmail = connCollection.Entities[0].Contains("lorleza_name") ? connCollection.Entities[0].Attributes["lorleza_name"].ToString() : string.Empty;
-                    connDetails.absolute_url = connCollection.Entities[0].Attributes["aq.absoluteurl"] != null ? ((AliasedValue)connCollection.Entities[0].Attributes["aq.absoluteurl"]).Value.ToString() : null;
+                    connDetails.absolute_url = connCollection.Entities[0].Contains("aq.absoluteurl") && connCollection.Entities[0].Attributes["aq.absoluteurl"] != null ? ((AliasedValue)connCollection.Entities[0].Attributes["aq.absoluteurl"]).Value.ToString() : null;
                     Utility.SetTrace("Got absolute Url", config, ref traceLog);
-                    connDetails.auth_type_value = (AuthType)(connCollection.Entities[0].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)connCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
+                    connDetails.auth_type_value = (AuthType)(connCollection.Entities[0].Contains("lorleza_authtype") && connCollection.Entities[0].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)connCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
                     Utility.SetTrace("Got auth type", config, ref traceLog);
-                    connDetails.id = connCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)connCollection.Entities[0].Attributes["lorleza_id"] : null;
+                    connDetails.id = connCollection.Entities[0].Contains("lorleza_id") && connCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)connCollection.Entities[0].Attributes["lorleza_id"] : null;
                     Utility.SetTrace("Got sharepoint id ", config, ref traceLog);
-                    connDetails.secret = connCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
+                    connDetails.secret = connCollection.Entities[0].Contains("lorleza_passwordsecret") && connCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
                     Utility.SetTrace("Got password ", config, ref traceLog);
                     connDetails.connector_id = connCollection.Entities[0].Id.ToString();
-                    connDetails.authenticatedby = connCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)connCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                    connDetails.authenticatedby = connCollection.Entities[0].Contains("lorleza_authenticatedby") && connCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)connCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
                     Utility.SetTrace("Got connector id ", config, ref traceLog);
 
                     string addUserResponse = objCore.AddUserToGroup(connDetails, Convert.ToInt32(actionDetailsJson.entityAndRoles.EntityRoles[0].userList[0].GroupId), actionDetailsJson.entityAndRoles.EntityRoles[0].userList, config, ref traceLog);
