@@ -384,10 +384,11 @@ namespace Solralia.SharePointSecuritySync.Workflows
         {
             string func = "AddUserToGroup";
             string jsonresult = string.Empty;
+            config.Tracing.Trace("Inside " + func + ": ");
+            for (var i = 0; i < userEmail.Count(); i++)
+            {
             try
             {
-                config.Tracing.Trace("Inside " + func + ": ");
-                for (var i = 0; i < userEmail.Count(); i++)
                 {
                     string odataQuery = "_api/web/sitegroups(" + grpId + ")/users";
 
@@ -440,6 +441,7 @@ namespace Solralia.SharePointSecuritySync.Workflows
                 ErrorRootObject json = ex.Message.Deserialize<ErrorRootObject>();
                 if (!json.error.code.Equals("-2130575293, Microsoft.SharePoint.SPException"))
                     throw new Exception(json.error.message.value);
+            }
             }
             return jsonresult;
         }
@@ -1754,7 +1756,7 @@ namespace Solralia.SharePointSecuritySync.Workflows
                 string client_id = connector.id;
                 string redirectURL = _crmUrl + "://" + Utility.ReadLicenseRecords(config) + "/WebResources/lorleza_/Attach2Dynamics/Callback.html";
                 config.Tracing.Trace($"redirectURL {redirectURL}.");
-                string formData = "client_id=" + client_id + "&refresh_token=" + _refreshToken + "&client_secret=" + _secret +
+                string formData = "client_id=" + WebUtility.UrlEncode(client_id) + "&refresh_token=" + WebUtility.UrlEncode(_refreshToken) + "&client_secret=" + WebUtility.UrlEncode(_secret) +
                                   "&grant_type=refresh_token&redirect_uri=" + WebUtility.UrlEncode(redirectURL);
 
                 Byte[] postData = Encoding.UTF8.GetBytes(formData);
