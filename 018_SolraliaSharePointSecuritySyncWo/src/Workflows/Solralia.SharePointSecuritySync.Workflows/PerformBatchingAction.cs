@@ -135,12 +135,12 @@ namespace Solralia.SharePointSecuritySync.Workflows
             string[] oids = new string[0];
             try
             {
-                connector.absolute_url = connectorCollection.Entities[0].Attributes["aq.absoluteurl"] != null ? ((AliasedValue)connectorCollection.Entities[0].Attributes["aq.absoluteurl"]).Value.ToString() : null;
-                connector.auth_type_value = (AuthType)((connectorCollection.Entities[0].Attributes["lorleza_authtype"] != null) ? ((OptionSetValue)connectorCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
-                connector.id = connectorCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_id"] : null;
-                connector.secret = connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
+                connector.absolute_url = connectorCollection.Entities[0].Contains("aq.absoluteurl") && connectorCollection.Entities[0].Attributes["aq.absoluteurl"] != null ? ((AliasedValue)connectorCollection.Entities[0].Attributes["aq.absoluteurl"]).Value.ToString() : null;
+                connector.auth_type_value = (AuthType)((connectorCollection.Entities[0].Contains("lorleza_authtype") && connectorCollection.Entities[0].Attributes["lorleza_authtype"] != null) ? ((OptionSetValue)connectorCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
+                connector.id = connectorCollection.Entities[0].Contains("lorleza_id") && connectorCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_id"] : null;
+                connector.secret = connectorCollection.Entities[0].Contains("lorleza_passwordsecret") && connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
                 connector.connector_id = connectorCollection.Entities[0].Id.ToString();
-                connector.authenticatedby = (connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null) ? ((EntityReference)connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                connector.authenticatedby = (connectorCollection.Entities[0].Contains("lorleza_authenticatedby") && connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null) ? ((EntityReference)connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
                 primaryEntityAttribute = Helper.WorkFlowExtensions.Deserialize<PrimaryEntityAttributes>(primaryFieldName);
                 ownerCollection = getDetailsOfOwner(prvData, regardingId, entityName, primaryEntityAttribute.Id, connector.connector_id, config, ref traceLog);
                 if (ownerCollection != null)
