@@ -144,7 +144,7 @@ namespace Solralia.SharePointSecuritySync.Plugins
 
                         connector.absolute_url = sharepointurl;
 
-                        connector.auth_type_value = (AuthType)(connectorCollection.Entities[0].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)connectorCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
+                        connector.auth_type_value = (AuthType)(connectorCollection.Entities[0].Attributes.Contains("lorleza_authtype") && connectorCollection.Entities[0].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)connectorCollection.Entities[0].Attributes["lorleza_authtype"]).Value : 0);
 
                         connector.id = username;
 
@@ -154,7 +154,7 @@ namespace Solralia.SharePointSecuritySync.Plugins
                         //To Get the Authenticated By Id
                         if (connector.auth_type_value == AuthType.App)
                         {
-                            connector.authenticatedby = connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
+                            connector.authenticatedby = connectorCollection.Entities[0].Attributes.Contains("lorleza_authenticatedby") && connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"]).Id.ToString() : null;
                         }
                         //If authenticate is successful.
                         if (status.Value == Convert.ToInt32(BusinessEntity.StatusReason.Authenticate))

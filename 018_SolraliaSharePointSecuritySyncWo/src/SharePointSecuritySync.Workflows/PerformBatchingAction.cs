@@ -116,9 +116,9 @@ namespace Solralia.SharePointSecuritySync.Workflows
                 if (connectorCollection != null && connectorCollection.Entities.Count > 0)
                 {
                     Utility.SetTrace(string.Format("Inside {0}", connectorCollection.Entities.Count), config, ref traceLog);
-                    clientId = connectorCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_id"] : null;
+                    clientId = connectorCollection.Entities[0].Attributes.Contains("lorleza_id") && connectorCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_id"] : null;
                     Utility.SetTrace(string.Format("Inside {0}: SharePoint ID {1}", functionName, clientId), config, ref traceLog);
-                    clientSecretKey = connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
+                    clientSecretKey = connectorCollection.Entities[0].Attributes.Contains("lorleza_passwordsecret") && connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
                     Utility.SetTrace(string.Format("Inside {0}: password retrieved", functionName), config, ref traceLog);
                     aliasName = connectorCollection.Entities[0].Attributes["aq.absoluteurl"] != null ? (AliasedValue)connectorCollection.Entities[0].Attributes["aq.absoluteurl"] : null;
                     siteUrl = Convert.ToString(aliasName.Value);

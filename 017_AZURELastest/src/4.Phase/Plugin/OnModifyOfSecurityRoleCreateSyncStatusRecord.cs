@@ -274,10 +274,10 @@ namespace Solralia.SharePointSecuritySync.Plugins
                 {
                     Utility.SetTrace("Inside " + entityConfigCollection.Entities.Count, config, ref traceLog);
 
-                    sharepointID = entityConfigCollection.Entities[0].Attributes["connector.lorleza_id"] != null ? ((AliasedValue)entityConfigCollection.Entities[0].Attributes["connector.lorleza_id"]).Value.ToString() : string.Empty;
+                    sharepointID = entityConfigCollection.Entities[0].Attributes.Contains("connector.lorleza_id") ? ((AliasedValue)entityConfigCollection.Entities[0].Attributes["connector.lorleza_id"]).Value.ToString() : string.Empty;
                     Utility.SetTrace(string.Format("Inside {0}: SharePoint ID {1}", methodName, sharepointID), config, ref traceLog);
 
-                    passwordSecret = entityConfigCollection.Entities[0].Attributes["connector.lorleza_passwordsecret"] != null ? ((AliasedValue)entityConfigCollection.Entities[0].Attributes["connector.lorleza_passwordsecret"]).Value.ToString() : string.Empty;
+                    passwordSecret = entityConfigCollection.Entities[0].Attributes.Contains("connector.lorleza_passwordsecret") ? ((AliasedValue)entityConfigCollection.Entities[0].Attributes["connector.lorleza_passwordsecret"]).Value.ToString() : string.Empty;
                     Utility.SetTrace(string.Format("Inside {0}: password retrieved", methodName), config, ref traceLog);
 
                     aliasValue = entityConfigCollection.Entities[0].Attributes["sharepoint.absoluteurl"] != null ? (AliasedValue)entityConfigCollection.Entities[0].Attributes["sharepoint.absoluteurl"] : null;

@@ -34,11 +34,11 @@ namespace Solralia.SharePointSecuritySync.Workflows
             {
                 Utility.SetTrace(string.Format("Inside {0}", ss), config, ref traceLog);
                 connectorEntity.absolute_url = connectorCollection.Entities[0].Attributes["aq.absoluteurl"] != null ? ((AliasedValue)(connectorCollection.Entities[0].Attributes["aq.absoluteurl"])).Value.ToString() : null;
-                connectorEntity.auth_type_value = (AuthType)(connectorCollection.Entities[0].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)(connectorCollection.Entities[0].Attributes["lorleza_authtype"])).Value : 0);
-                connectorEntity.id = connectorCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_id"] : string.Empty;
-                connectorEntity.secret = connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
+                connectorEntity.auth_type_value = (AuthType)(connectorCollection.Entities[0].Attributes.Contains("lorleza_authtype") && connectorCollection.Entities[0].Attributes["lorleza_authtype"] != null ? ((OptionSetValue)(connectorCollection.Entities[0].Attributes["lorleza_authtype"])).Value : 0);
+                connectorEntity.id = connectorCollection.Entities[0].Attributes.Contains("lorleza_id") && connectorCollection.Entities[0].Attributes["lorleza_id"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_id"] : string.Empty;
+                connectorEntity.secret = connectorCollection.Entities[0].Attributes.Contains("lorleza_passwordsecret") && connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] != null ? (string)connectorCollection.Entities[0].Attributes["lorleza_passwordsecret"] : null;
                 connectorEntity.connector_id = connectorCollection.Entities[0].Id.ToString();
-                connectorEntity.authenticatedby = connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)(connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"])).Id.ToString() : null;
+                connectorEntity.authenticatedby = connectorCollection.Entities[0].Attributes.Contains("lorleza_authenticatedby") && connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"] != null ? ((EntityReference)(connectorCollection.Entities[0].Attributes["lorleza_authenticatedby"])).Id.ToString() : null;
                 connectorEntity.grpids = connectorCollection.Entities[0].Attributes.Contains("lorleza_groupid") ? (string)connectorCollection.Entities[0].Attributes["lorleza_groupid"] : string.Empty;
                 connectorEntity.userids = connectorCollection.Entities[0].Attributes.Contains("lorleza_userid") ? (string)connectorCollection.Entities[0].Attributes["lorleza_userid"] : string.Empty;
 
