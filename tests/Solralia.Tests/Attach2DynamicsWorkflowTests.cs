@@ -76,6 +76,17 @@ namespace Solralia.Tests
             Assert.Equal(("contact", ContosoFolder, Contoso), ((string)entity["relativeurl"], (string)account["relativeurl"], ((EntityReference)account["regardingobjectid"]).Id));
             var note = result.Record("annotation", new Guid("ae000000-0000-0000-0000-000000000002"));
             Assert.Equal(("", ""), ((string)note["documentbody"], (string)note["filename"]));
+
+            // Ada's newer connection to another connector is not the one this connector's upload uses.
+            var other = sharePoint.Run("j21-note-app-hierarchy.json", organization => organization.Service.Create(new Entity("lorleza_connectiondetail")
+            {
+                ["lorleza_user"] = new EntityReference("systemuser", new Guid("50000000-0000-0000-0000-000000000001")),
+                ["lorleza_connector"] = new EntityReference("lorleza_connector", new Guid("d0000000-0000-0000-0000-000000000011")),
+                ["lorleza_accesstoken"] = new Encryption().EncryptKey("another-connectors-token"),
+                ["lorleza_refreshtoken"] = new Encryption().EncryptKey("another-connectors-refresh"),
+                ["statecode"] = new OptionSetValue(0)
+            }), part: "attach2dynamics");
+            Assert.Equal("Success", JobStatus(other, "Contract v2.txt")["lorleza_reason"]);
         }
 
         [Fact]

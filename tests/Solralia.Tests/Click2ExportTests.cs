@@ -114,6 +114,18 @@ namespace Solralia.Tests
                 Assert.Equal(new[] { "account", "systemuser", "systemuser", "systemuser", "contact", "systemuser" }, built.Entities.Select(p => ((EntityReference)p["partyid"]).LogicalName));
                 Assert.Equal(new[] { Account, Ann, Lea, Tom, Contact, Mia }, built.Entities.Select(p => ((EntityReference)p["partyid"]).Id));
             }
+
+            // A team-owned record: the owner field gives each member once, another lookup its own party.
+            record.Entities[0]["owningteam"] = new EntityReference("team", new Guid("7e000000-0000-0000-0000-000000000001"));
+            string owned = "[{\"entitytype\":\"dynamic\",\"entityname\":\"account\",\"value\":\"ownerid\"},"
+                + "{\"entitytype\":\"dynamic\",\"entityname\":\"account\",\"value\":\"primarycontactid\"}]";
+            var ownedTemplate = new Entity("lorleza_click2exporttemplate") { ["lorleza_to"] = owned, ["lorleza_cc"] = owned, ["lorleza_bcc"] = owned };
+            foreach (string builder in new[] { "ToActivityParty", "CcActivityParty", "BccActivityParty" })
+            {
+                var method = typeof(ExportWord2PDF).GetMethod(builder, BindingFlags.Instance | BindingFlags.NonPublic);
+                var built = (EntityCollection)method.Invoke(activity, new object[] { tracing, organization.Service, Account, context, new EntityCollection { Entities = { ownedTemplate } }, record, "account" });
+                Assert.Equal(new[] { Lea, Tom, Contact }, built.Entities.Select(p => ((EntityReference)p["partyid"]).Id));
+            }
         }
     }
 }

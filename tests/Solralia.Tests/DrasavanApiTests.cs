@@ -95,6 +95,15 @@ namespace Solralia.Tests
             Assert.Equal(1.0, records.Single(e => e.Id == Account(2))["distanceZone"]);
             Assert.Equal(5.0, records.Single(e => e.Id == Account(3))["distanceZone"]);
             Assert.InRange((double)records.Single(e => e.Id == Account(3))["distanceInfoLabel"], 4.5, 4.8);
+
+            // A view without records does not end the search before the next one.
+            var contactsOnly = Scenarios.Run("drasavan-api/search-proximity.json", s =>
+            {
+                s["records"] = JsonNode.Parse("[{\"logicalName\":\"savedquery\",\"id\":\"6f000000-0000-0000-0000-000000000003\",\"name\":\"Inactive Accounts\",\"returnedtypecode\":1,"
+                    + "\"fetchxml\":\"<fetch><entity name='account'><attribute name='accountid' /><filter><condition attribute='statecode' operator='eq' value='1' /></filter></entity></fetch>\"}]");
+                s["entryArgs"]["parameterColl"]["viewName"] = "Inactive Accounts,Active Contacts";
+            });
+            Assert.Equal(new[] { Contact(1), Contact(2) }, Found(contactsOnly));
         }
 
         [Fact]
@@ -207,6 +216,11 @@ namespace Solralia.Tests
             parameters["gridFilterDetails"] = "{'logic':'and','filters':[{'field':'name','operator':'contains','value':'e'},{'field':'address1_city','operator':'neq','value':'Bellevue'}]}";
             var byGrid = (List<Entity>)Call("FilterRecords", parameters, records);
             Assert.Equal(new[] { "Pike Market Supplies", "Space Needle Cafe", "Lakeside Books" }, byGrid.Select(e => (string)e["name"]));
+
+            // A comparison on a currency column that only one record holds.
+            records[1]["revenue"] = new Money(5000m);
+            parameters["gridFilterDetails"] = "{'logic':'and','filters':[{'field':'revenue','operator':'gt','value':'1000'}]}";
+            Assert.Equal(new[] { "Space Needle Cafe" }, ((List<Entity>)Call("FilterRecords", parameters, records)).Select(e => (string)e["name"]));
         }
 
         [Fact]
@@ -220,6 +234,7 @@ namespace Solralia.Tests
             Assert.Equal("9.20", Call("CalculateHours", 9d, 17d));
             Assert.Equal("10.20", Call("CalculateHours", 9.5, 28d));
             Assert.Equal("10.0", Call("CalculateHours", 9.3, 28d));
+            Assert.Equal("9.05", Call("CalculateHours", 9d, 3d));
             Assert.Equal(15d, Call("calculateNextFivevalue", 12d));
         }
 

@@ -96,6 +96,9 @@ namespace Solralia.Tests
 
             Assert.Null(result.Error);
             Assert.Equal(new[] { 12, UserId("/sites/crm", "cy@solralia.test") }, Site("/sites/crm").Groups.Single(g => g.Id == 21).Users.OrderBy(u => u));
+            // A credential connector that no one authenticated: the empty field is not read.
+            Assert.Null(sharePoint.Run("j10-members.json", organization => organization.Service.Update(new Entity("lorleza_connector", new Guid("c0000000-0000-0000-0000-000000000001"))
+                { ["lorleza_authenticatedby"] = null })).Error);
         }
 
         [Theory]

@@ -51,10 +51,11 @@ namespace Solralia.Tests
         /// Runs the activity again, as the batching workflow does, while it has more records: each run gets the
         /// records processed and the page cookie the last one handed out.
         /// </summary>
-        private static List<ScenarioResult> RunBatching(string name)
+        private static List<ScenarioResult> RunBatching(string name, Action<JsonNode> change = null)
         {
             string path = Path.Combine(Scenarios.Root, "stubs", "Crm", "scenarios", "sharepointsync", name);
             var scenario = JsonNode.Parse(File.ReadAllText(path));
+            change?.Invoke(scenario);
             var organization = Organization.Load(Path.Combine(Path.GetDirectoryName(path), (string)scenario["seed"]));
             organization.Seed(new JsonObject { ["records"] = scenario["records"].DeepClone() }, Path.GetDirectoryName(path));
             var runs = new List<ScenarioResult>();
@@ -138,6 +139,11 @@ namespace Solralia.Tests
             Assert.Equal(new[] { "ada" }, Members(last, OrgRead));
             Assert.Equal(new[] { "ana", "ben" }, Members(last, SalesRead));
             Assert.Equal(Completed, Status(last, "5b000000-0000-0000-0000-000000000031"));
+
+            // Three business units, one page exactly: the sync still ends completed.
+            var three = RunBatching("j15-entityconfiguration.json", s => s["inputs"]["FetchXml"] = ((string)s["inputs"]["FetchXml"])
+                .Replace("</filter>", "<condition attribute='businessunitid' operator='ne' value='b0000000-0000-0000-0000-000000000004' /></filter>"));
+            Assert.Equal(Completed, Status(Assert.Single(three), "5b000000-0000-0000-0000-000000000031"));
         }
 
         [Fact]
