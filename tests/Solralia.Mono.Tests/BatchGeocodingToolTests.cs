@@ -18,7 +18,7 @@ using Label = System.Windows.Forms.Label;
 
 namespace Solralia.Mono.Tests
 {
-    /// <summary>J40-J44, the batch geocoding tool, as a window under Mono and Xvfb against the CRM and Bing Maps stand-ins.</summary>
+    /// <summary>The batch geocoding tool, as a window under Mono and Xvfb against the CRM and Bing Maps stand-ins.</summary>
     public class BatchGeocodingToolTests
     {
         private const string Seed = "batchgeocoding/seed.json";

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Solralia.Mono.Tests
 {
-    /// <summary>J39, the TerritoryDistribution service, on Mono against the CRM stand-in.</summary>
+    /// <summary>The TerritoryDistribution service, on Mono against the CRM stand-in.</summary>
     public class TerritoryDistributionTests
     {
         private static readonly Guid PacificNorthwest = new Guid("7e000000-0000-0000-0000-000000000001");

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Solralia.Tests
 {
-    /// <summary>J16–J20, the Attach2Dynamics plug-ins (002), through their scenarios.</summary>
+    /// <summary>The Attach2Dynamics plug-ins (002), through their scenarios.</summary>
     public class Attach2DynamicsPluginTests
     {
         private const string JobRunning = "A bulk migration job for these attachments is in progress. Wait until it has completed, or cancel it.";

@@ -10,7 +10,7 @@ using Xunit;
 namespace Solralia.Tests
 {
     /// <summary>
-    /// J21-J24: the Attach2Dynamics workflows (004) from their start, MoveAttachments against the SharePoint stand-in
+    /// The Attach2Dynamics workflows (004) from their start, MoveAttachments against the SharePoint stand-in
     /// (which also answers Dropbox's upload and Azure Blob storage).
     /// </summary>
     [Collection("SharePoint")]
@@ -42,9 +42,9 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J21_NoteToSharePointWithCredentials_MovesTheFileIntoANewRecordFolderAndKeepsTheNote()
+        public void NoteToSharePointWithCredentials_MovesTheFileIntoANewRecordFolderAndKeepsTheNote()
         {
-            var result = Run("j21-note-credential.json");
+            var result = Run("move-note-credential.json");
 
             Assert.Null(result.Error);
             var file = sharePoint.Server.State.Files.Single();
@@ -62,9 +62,9 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J21_NoteToSharePointWithAppTokens_FollowsTheAccountHierarchyAndClearsTheNote()
+        public void NoteToSharePointWithAppTokens_FollowsTheAccountHierarchyAndClearsTheNote()
         {
-            var result = Run("j21-note-app-hierarchy.json");
+            var result = Run("move-note-app-hierarchy.json");
 
             Assert.Null(result.Error);
             string contactFolder = "/sites/a2dapps/account/" + ContosoFolder + "/contact/Ada Lovelace_CC000000000000000000000000000001";
@@ -78,7 +78,7 @@ namespace Solralia.Tests
             Assert.Equal(("", ""), ((string)note["documentbody"], (string)note["filename"]));
 
             // Ada's newer connection to another connector is not the one this connector's upload uses.
-            var other = sharePoint.Run("j21-note-app-hierarchy.json", organization => organization.Service.Create(new Entity("lorleza_connectiondetail")
+            var other = sharePoint.Run("move-note-app-hierarchy.json", organization => organization.Service.Create(new Entity("lorleza_connectiondetail")
             {
                 ["lorleza_user"] = new EntityReference("systemuser", new Guid("50000000-0000-0000-0000-000000000001")),
                 ["lorleza_connector"] = new EntityReference("lorleza_connector", new Guid("d0000000-0000-0000-0000-000000000011")),
@@ -90,10 +90,10 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J21_AnExpiredAppToken_IsRefreshedAndTheFileStillMoves()
+        public void AnExpiredAppToken_IsRefreshedAndTheFileStillMoves()
         {
             int tokens = 0;
-            var result = sharePoint.Run("j21-app-refresh.json", organization => tokens = sharePoint.Server.State.Tokens.Count, part: "attach2dynamics");
+            var result = sharePoint.Run("move-app-refresh.json", organization => tokens = sharePoint.Server.State.Tokens.Count, part: "attach2dynamics");
 
             Assert.Null(result.Error);
             Assert.Equal(tokens + 1, sharePoint.Server.State.Tokens.Count);
@@ -102,9 +102,9 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J21_EmailAttachments_GoToTheRecordsEmailsFolderAndAreDeleted_TheBlockedOneIsIgnored()
+        public void EmailAttachments_GoToTheRecordsEmailsFolderAndAreDeleted_TheBlockedOneIsIgnored()
         {
-            var result = Run("j21-email-credential.json");
+            var result = Run("move-email-credential.json");
 
             Assert.Null(result.Error);
             var file = sharePoint.Server.State.Files.Single();
@@ -120,9 +120,9 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J21_AnEmailRegardingNothing_GoesToTheEmailAttachmentsLibraryItCreates()
+        public void AnEmailRegardingNothing_GoesToTheEmailAttachmentsLibraryItCreates()
         {
-            var result = Run("j21-email-app-library.json");
+            var result = Run("move-email-app-library.json");
 
             Assert.Null(result.Error);
             Assert.Contains(sharePoint.Server.State.Sites.Single(s => s.Url == "/sites/a2dapps").Lists, l => l.Url == "/sites/a2dapps/Email Attachments");
@@ -131,9 +131,9 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J21_SalesLiteratureToDropbox_UploadsTheFileClearsTheItemAndLinksTheLiterature()
+        public void SalesLiteratureToDropbox_UploadsTheFileClearsTheItemAndLinksTheLiterature()
         {
-            var result = Run("j21-literature-dropbox.json");
+            var result = Run("move-literature-dropbox.json");
 
             Assert.Null(result.Error);
             var file = sharePoint.Server.State.Dropbox.Single();
@@ -145,9 +145,9 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J21_NoteToAzureBlob_CreatesTheContainerAndPutsTheSignedBlob()
+        public void NoteToAzureBlob_CreatesTheContainerAndPutsTheSignedBlob()
         {
-            var result = Run("j21-note-blob.json");
+            var result = Run("move-note-blob.json");
 
             Assert.Null(result.Error);
             var account = sharePoint.Server.State.StorageAccounts.Single();
@@ -159,9 +159,9 @@ namespace Solralia.Tests
         }
 
         [Theory]
-        [InlineData("j21-note-oversize.json", "Board pack.zip", "This file is ignored because the file size is greater than configured file size.")]
-        [InlineData("j21-note-blocked-nojob.json", "setup.exe", "This file is ignored because file is blocked in configured blocked extension.")]
-        public void J21_AFileTheConnectorRefuses_IsNotMovedAndTheReasonIsRecorded(string scenario, string fileName, string reason)
+        [InlineData("move-note-oversize.json", "Board pack.zip", "This file is ignored because the file size is greater than configured file size.")]
+        [InlineData("move-note-blocked-nojob.json", "setup.exe", "This file is ignored because file is blocked in configured blocked extension.")]
+        public void AFileTheConnectorRefuses_IsNotMovedAndTheReasonIsRecorded(string scenario, string fileName, string reason)
         {
             var result = Run(scenario);
 
@@ -174,9 +174,9 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J21_FromTheStart_AnUnlicensedOrganizationIsRefused_TheJobCancelledAndNothingMoved()
+        public void FromTheStart_AnUnlicensedOrganizationIsRefused_TheJobCancelledAndNothingMoved()
         {
-            var result = Run("j21-licence.json");
+            var result = Run("move-licence.json");
 
             Assert.Equal("License missing for product [SharePointSecuritySync] and org [solralia]", result.Records("lorleza_errorlog").Single()["lorleza_error"]);
             var job = result.Record("lorleza_bulkmigrationjob", new Guid("bb000000-0000-0000-0000-000000000001"));
@@ -186,9 +186,9 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J22_ReadBulkMigrationJob_PagesThroughTheNotes_StartingTheMoveForEachAndLocatingTheirRecordsOnce()
+        public void ReadBulkMigrationJob_PagesThroughTheNotes_StartingTheMoveForEachAndLocatingTheirRecordsOnce()
         {
-            var first = Scenarios.Run("attach2dynamics/j22-notes-page1.json");
+            var first = Scenarios.Run("attach2dynamics/readjob-notes-page1.json");
 
             Assert.Null(first.Error);
             Assert.Equal((true, 2), ((bool)first.Outputs["HasMoreRecords"], (int)first.Outputs["noOfRecordsProcessed"]));
@@ -200,7 +200,7 @@ namespace Solralia.Tests
             Assert.Equal(new[] { "Ada Lovelace_CC000000000000000000000000000001", ContosoFolder, "contact" },
                 first.Created.Where(e => e.LogicalName == "sharepointdocumentlocation").Select(l => (string)l["relativeurl"]).OrderBy(u => u, StringComparer.Ordinal));
 
-            var second = Scenarios.Run("attach2dynamics/j22-notes-page2.json", scenario => scenario["inputs"]["PageCookies"] = cookie);
+            var second = Scenarios.Run("attach2dynamics/readjob-notes-page2.json", scenario => scenario["inputs"]["PageCookies"] = cookie);
 
             Assert.Equal((false, 4), ((bool)second.Outputs["HasMoreRecords"], (int)second.Outputs["noOfRecordsProcessed"]));
             Assert.Equal(new[] { "ae000000-0000-0000-0000-000000000003", "ae000000-0000-0000-0000-000000000004" },
@@ -209,9 +209,9 @@ namespace Solralia.Tests
         }
 
         [Theory]
-        [InlineData("j22-emails.json", "email", "3d60af44-9787-47ba-899b-22cd56897c07", "ea000000-0000-0000-0000-000000000001", "ea000000-0000-0000-0000-000000000002")]
-        [InlineData("j22-literature.json", "salesliteratureitem", "09cd5661-c92e-4f20-a53d-ee66b0b6efbd", "52000000-0000-0000-0000-000000000001")]
-        public void J22_ReadBulkMigrationJob_StartsTheMoveWorkflowOfItsKindForEachRecord(string scenario, string entity, string workflow, params string[] records)
+        [InlineData("readjob-emails.json", "email", "3d60af44-9787-47ba-899b-22cd56897c07", "ea000000-0000-0000-0000-000000000001", "ea000000-0000-0000-0000-000000000002")]
+        [InlineData("readjob-literature.json", "salesliteratureitem", "09cd5661-c92e-4f20-a53d-ee66b0b6efbd", "52000000-0000-0000-0000-000000000001")]
+        public void ReadBulkMigrationJob_StartsTheMoveWorkflowOfItsKindForEachRecord(string scenario, string entity, string workflow, params string[] records)
         {
             var result = Scenarios.Run("attach2dynamics/" + scenario);
 
@@ -223,18 +223,18 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J23_RetrieveBulkMigrationJob_GivesTheLastChangedJobForTheRecordsKind()
+        public void RetrieveBulkMigrationJob_GivesTheLastChangedJobForTheRecordsKind()
         {
-            var result = Scenarios.Run("attach2dynamics/j23-email.json");
+            var result = Scenarios.Run("attach2dynamics/retrievejob-email.json");
 
             Assert.Null(result.Error);
             Assert.Equal(new EntityReference("lorleza_bulkmigrationjob", new Guid("bb000000-0000-0000-0000-000000000022")), result.Outputs["BMJId"]);
         }
 
         [Fact]
-        public void J24_GetTimeZoneBias_IsTheInitiatingUsersOffsetInMinutes()
+        public void GetTimeZoneBias_IsTheInitiatingUsersOffsetInMinutes()
         {
-            var result = Scenarios.Run("attach2dynamics/j24-india.json");
+            var result = Scenarios.Run("attach2dynamics/timezone-india.json");
 
             Assert.Null(result.Error);
             Assert.Equal(-330m, result.Outputs["TimeZoneBias"]);

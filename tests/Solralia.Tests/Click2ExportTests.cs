@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Solralia.Tests
 {
-    /// <summary>J25 ExportWord2PDF.</summary>
+    /// <summary>ExportWord2PDF.</summary>
     public class Click2ExportTests
     {
         private static readonly Guid Account = new Guid("a0000000-0000-0000-0000-000000000001");

@@ -57,7 +57,7 @@ namespace Solralia.Tests
     {
     }
 
-    /// <summary>J26 search, J27 directions, J28 time zone and J29 auto-schedule of the Drasavan API plug-in (006).</summary>
+    /// <summary>Search, directions, time zone and auto-schedule of the Drasavan API plug-in (006).</summary>
     [Collection(BingMapsStandIn.Collection)]
     public class DrasavanApiTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Solralia.Tests
 {
-    /// <summary>J34 GeoCodeAddress workflow (011) and J35 GeoCodeAddress plug-in (012), against stubs/BingMaps.</summary>
+    /// <summary>The GeoCodeAddress workflow (011) and the GeoCodeAddress plug-in (012), against stubs/BingMaps.</summary>
     [Collection(BingMapsStandIn.Collection)]
     public class DrasavanGeocodingTests
     {

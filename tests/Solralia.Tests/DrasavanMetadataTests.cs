@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Solralia.Tests
 {
-    /// <summary>J33 EntityHandler, J37 CreateEntityRelationship and J38 DeleteEntityRelatioship.</summary>
+    /// <summary>EntityHandler, CreateEntityRelationship and DeleteEntityRelatioship.</summary>
     public class DrasavanMetadataTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Solralia.Tests
 {
-    /// <summary>J30 AssignTerritory (007), J31 Clustering (008) and J32 CreateConfigRecord (009).</summary>
+    /// <summary>AssignTerritory (007), Clustering (008) and CreateConfigRecord (009).</summary>
     public class DrasavanTerritoryTests
     {
         private static Guid Account(int n) { return new Guid("a7000000-0000-0000-0000-00000000000" + n); }

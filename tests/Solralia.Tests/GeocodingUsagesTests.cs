@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Solralia.Tests
 {
-    /// <summary>J36 GeocodingUsages.</summary>
+    /// <summary>GeocodingUsages.</summary>
     public class GeocodingUsagesTests
     {
         private static readonly Guid Usage = new Guid("d0000000-0000-0000-0000-000000000001");

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Solralia.Tests
 {
-    /// <summary>J3, J9-J14: the SharePoint Security Sync plug-ins that call SharePoint, against the SharePoint stand-in.</summary>
+    /// <summary>The SharePoint Security Sync plug-ins that call SharePoint, against the SharePoint stand-in.</summary>
     [Collection("SharePoint")]
     public class SharePointSyncPluginTests
     {
@@ -32,11 +32,11 @@ namespace Solralia.Tests
         }
 
         [Theory]
-        [InlineData("j3-licence.json")]
-        [InlineData("j9-licence.json")]
-        [InlineData("j10-licence.json")]
-        [InlineData("j11-licence.json")]
-        [InlineData("j12-licence.json")]
+        [InlineData("levels-licence.json")]
+        [InlineData("share-licence.json")]
+        [InlineData("members-licence.json")]
+        [InlineData("group-licence.json")]
+        [InlineData("user-licence.json")]
         public void FromTheStart_TheLicenceIsRefusedAndLoggedBeforeSharePointIsTouched(string scenario)
         {
             string before = null;
@@ -47,9 +47,9 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J3_AppConnector_CreatesThePermissionLevelsRecordsThemAndWritesTheDirectAccessIdsBack()
+        public void AppConnector_CreatesThePermissionLevelsRecordsThemAndWritesTheDirectAccessIdsBack()
         {
-            var result = sharePoint.Run("j3-app.json");
+            var result = sharePoint.Run("levels-app.json");
 
             Assert.Null(result.Error);
             var levels = Site("/sites/apps").RoleDefinitions.Where(r => r.Name.StartsWith("lorleza_")).ToDictionary(r => r.Name, r => r.Id.ToString());
@@ -63,10 +63,10 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J3_CredentialConnectorOnASubsite_RecordsTheLevelsItInheritsInsteadOfCreatingThem()
+        public void CredentialConnectorOnASubsite_RecordsTheLevelsItInheritsInsteadOfCreatingThem()
         {
             int levels = Site("/sites/crm").RoleDefinitions.Count;
-            var result = sharePoint.Run("j3-credential.json");
+            var result = sharePoint.Run("levels-credential.json");
 
             Assert.Null(result.Error);
             Assert.Equal(levels, Site("/sites/crm").RoleDefinitions.Count);
@@ -74,11 +74,11 @@ namespace Solralia.Tests
         }
 
         [Theory]
-        [InlineData("j9-grant.json", "Contoso_A0000000000000000000000000000001", 12, 8, new[] { Read })]
-        [InlineData("j9-grant-team.json", "Fabrikam_A0000000000000000000000000000002", 12, 8, new[] { Write })]
-        [InlineData("j9-modify.json", "Fabrikam_A0000000000000000000000000000002", 13, 3, new[] { Read })]
-        [InlineData("j9-revoke.json", "Contoso_A0000000000000000000000000000001", 13, 11, new int[0])]
-        public void J9_Sharing_SetsThePrincipalsLevelsOnTheRecordsFolderAndQueuesTheCascade(string scenario, string folder, int principal, int message, int[] levels)
+        [InlineData("share-grant.json", "Contoso_A0000000000000000000000000000001", 12, 8, new[] { Read })]
+        [InlineData("share-grant-team.json", "Fabrikam_A0000000000000000000000000000002", 12, 8, new[] { Write })]
+        [InlineData("share-modify.json", "Fabrikam_A0000000000000000000000000000002", 13, 3, new[] { Read })]
+        [InlineData("share-revoke.json", "Contoso_A0000000000000000000000000000001", 13, 11, new int[0])]
+        public void Sharing_SetsThePrincipalsLevelsOnTheRecordsFolderAndQueuesTheCascade(string scenario, string folder, int principal, int message, int[] levels)
         {
             var result = sharePoint.Run(scenario);
 
@@ -90,21 +90,21 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J10_TheGroupsMembersEndEqualToTheUserList()
+        public void TheGroupsMembersEndEqualToTheUserList()
         {
-            var result = sharePoint.Run("j10-members.json");
+            var result = sharePoint.Run("members.json");
 
             Assert.Null(result.Error);
             Assert.Equal(new[] { 12, UserId("/sites/crm", "cy@solralia.test") }, Site("/sites/crm").Groups.Single(g => g.Id == 21).Users.OrderBy(u => u));
             // A credential connector that no one authenticated: the empty field is not read.
-            Assert.Null(sharePoint.Run("j10-members.json", organization => organization.Service.Update(new Entity("lorleza_connector", new Guid("c0000000-0000-0000-0000-000000000001"))
+            Assert.Null(sharePoint.Run("members.json", organization => organization.Service.Update(new Entity("lorleza_connector", new Guid("c0000000-0000-0000-0000-000000000001"))
                 { ["lorleza_authenticatedby"] = null })).Error);
         }
 
         [Theory]
-        [InlineData("j11-create.json", "/sites/crm", "Sales_write", "1073741925")]
-        [InlineData("j11-existing.json", "/sites/apps", "Apps_read", "")]
-        public void J11_CreatesOrReusesTheGroupAndWritesItsIdBack(string scenario, string site, string title, string permission)
+        [InlineData("group-create.json", "/sites/crm", "Sales_write", "1073741925")]
+        [InlineData("group-existing.json", "/sites/apps", "Apps_read", "")]
+        public void CreatesOrReusesTheGroupAndWritesItsIdBack(string scenario, string site, string title, string permission)
         {
             var result = sharePoint.Run(scenario);
 
@@ -115,9 +115,9 @@ namespace Solralia.Tests
         }
 
         [Fact]
-        public void J12_TheNewUserJoinsEachConnectorsAuthenticatedGroupAndGetsAConnectionDetailForIt()
+        public void TheNewUserJoinsEachConnectorsAuthenticatedGroupAndGetsAConnectionDetailForIt()
         {
-            var result = sharePoint.Run("j12-user.json");
+            var result = sharePoint.Run("user.json");
 
             Assert.Null(result.Error);
             var details = result.Created.Where(e => e.LogicalName == "lorleza_connectiondetail").ToList();
@@ -136,10 +136,10 @@ namespace Solralia.Tests
         }
 
         [Theory]
-        [InlineData("j13-root-kept.json", false)]
-        [InlineData("j13-subsite.json", false)]
-        [InlineData("j13-root-deletes.json", true)]
-        public void J13_ThePermissionLevelGoesOnlyWhenNoConnectorOnTheSiteOrItsParentOrSubsitesStillUsesIt(string scenario, bool deleted)
+        [InlineData("leveldelete-root-kept.json", false)]
+        [InlineData("leveldelete-subsite.json", false)]
+        [InlineData("leveldelete-root-deletes.json", true)]
+        public void ThePermissionLevelGoesOnlyWhenNoConnectorOnTheSiteOrItsParentOrSubsitesStillUsesIt(string scenario, bool deleted)
         {
             var result = sharePoint.Run(scenario);
 
@@ -149,10 +149,10 @@ namespace Solralia.Tests
         }
 
         [Theory]
-        [InlineData("j14-subsite.json", "/sites/crm", false)]
-        [InlineData("j14-root-deletes.json", "/sites/crm", true)]
-        [InlineData("j14-app.json", "/sites/apps", true)]
-        public void J14_TheGroupGoesOnlyWhenNoConnectorOnTheSiteOrItsParentOrSubsitesStillUsesIt(string scenario, string site, bool deleted)
+        [InlineData("groupdelete-subsite.json", "/sites/crm", false)]
+        [InlineData("groupdelete-root-deletes.json", "/sites/crm", true)]
+        [InlineData("groupdelete-app.json", "/sites/apps", true)]
+        public void TheGroupGoesOnlyWhenNoConnectorOnTheSiteOrItsParentOrSubsitesStillUsesIt(string scenario, string site, bool deleted)
         {
             var result = sharePoint.Run(scenario);
 
@@ -164,7 +164,7 @@ namespace Solralia.Tests
         [Fact]
         public void App_AnExpiredTokenIsRefreshedAndTheNewPairIsSaved()
         {
-            var result = sharePoint.Run("j10-app.json", organization => sharePoint.Server.State.Tokens.ForEach(t => t.Expired = true));
+            var result = sharePoint.Run("members-app.json", organization => sharePoint.Server.State.Tokens.ForEach(t => t.Expired = true));
 
             Assert.Null(result.Error);
             Assert.Equal(new[] { UserId("/sites/apps", "ana@solralia.test") }, Site("/sites/apps").Groups.Single(g => g.Id == 21).Users);
@@ -177,7 +177,7 @@ namespace Solralia.Tests
         [Fact]
         public void Credential_AWrongPasswordIsRefusedAtSignInAndNothingIsCreated()
         {
-            var result = sharePoint.Run("j11-create.json", organization => organization.Service.Update(new Entity("lorleza_connector", new Guid("c0000000-0000-0000-0000-000000000001"))
+            var result = sharePoint.Run("group-create.json", organization => organization.Service.Update(new Entity("lorleza_connector", new Guid("c0000000-0000-0000-0000-000000000001"))
                 { ["lorleza_passwordsecret"] = new Encryption().EncryptKey("not-the-password") }));
 
             Assert.Contains("Authentication Failure", result.Error.Message);

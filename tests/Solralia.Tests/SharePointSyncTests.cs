@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Solralia.Tests
 {
-    /// <summary>The SharePoint Security Sync plug-ins that touch only CRM: J1, J2, J4–J8.</summary>
+    /// <summary>The SharePoint Security Sync plug-ins that touch only CRM.</summary>
     public class SharePointSyncTests
     {
         private const string Folder = "sharepointsync/";

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Solralia.Tests
 {
-    /// <summary>J15: ReadBatchingProcess with PerformBatchingAction, each branch on the batching 017's plug-ins leave.</summary>
+    /// <summary>ReadBatchingProcess with PerformBatchingAction, each branch on the batching 017's plug-ins leave.</summary>
     [Collection("SharePoint")]
     public class SharePointSyncWorkflowTests
     {
@@ -73,7 +73,7 @@ namespace Solralia.Tests
         [Fact]
         public void FromTheStart_TheLicenceIsRefusedAsAnErrorLogAndAUserWithoutASyncRoleIsLeftAlone()
         {
-            var result = sharePoint.Run("j15-licence.json");
+            var result = sharePoint.Run("readbatching-licence.json");
 
             Assert.Null(result.Error);
             var log = Assert.Single(result.Records("lorleza_errorlog"));
@@ -81,7 +81,7 @@ namespace Solralia.Tests
             Assert.Equal(2, log.GetAttributeValue<OptionSetValue>("lorleza_source").Value);
             Assert.Single(result.Created);
 
-            var withoutRole = sharePoint.Run("j15-licence.json", edit: scenario => scenario["userId"] = "50000000-0000-0000-0000-000000000004");
+            var withoutRole = sharePoint.Run("readbatching-licence.json", edit: scenario => scenario["userId"] = "50000000-0000-0000-0000-000000000004");
             Assert.Empty(withoutRole.Created);
             Assert.Empty(withoutRole.Updated);
         }
@@ -89,7 +89,7 @@ namespace Solralia.Tests
         [Fact]
         public void DocumentLocation_TheFolderGetsItsOwnPermissionsThenThoseOfEachParentBusinessUnitUpToTheRoot()
         {
-            var first = sharePoint.Run("j15-documentlocation.json");
+            var first = sharePoint.Run("readbatching-documentlocation.json");
 
             Assert.Null(first.Error);
             var folder = Folder("account/Contoso_A0000000000000000000000000000001");
@@ -103,7 +103,7 @@ namespace Solralia.Tests
             string next = (string)first.Record("lorleza_sss_batching", new Guid("ba000000-0000-0000-0000-000000000021"))["lorleza_fetchxml"];
             Assert.Contains("value='b0000000-0000-0000-0000-000000000001'", next);
 
-            var root = sharePoint.Run("j15-documentlocation-parent.json", keepState: true);
+            var root = sharePoint.Run("readbatching-documentlocation-parent.json", keepState: true);
 
             Assert.Null(root.Error);
             Assert.Equal(new[] { Read }, Levels(folder, 26));
@@ -116,7 +116,7 @@ namespace Solralia.Tests
         public void DocumentLocation_WaitsWhileTheEntityConfigurationSyncIsUnfinished()
         {
             string before = null;
-            var result = sharePoint.Run("j15-documentlocation.json", organization => before = JsonConvert.SerializeObject(sharePoint.Server.State),
+            var result = sharePoint.Run("readbatching-documentlocation.json", organization => before = JsonConvert.SerializeObject(sharePoint.Server.State),
                 scenario => scenario["records"][0]["lorleza_syncstatus"]["id"] = "55000000-0000-0000-0000-000000000001");
 
             Assert.Null(result.Error);
@@ -127,7 +127,7 @@ namespace Solralia.Tests
         [Fact]
         public void EntityConfiguration_PagesThroughTheBusinessUnitsAndGivesEachItsGroups()
         {
-            var runs = RunBatching("j15-entityconfiguration.json");
+            var runs = RunBatching("readbatching-entityconfiguration.json");
 
             Assert.Equal(2, runs.Count);
             Assert.NotNull(runs[0].Outputs["PageCookies"]);
@@ -141,7 +141,7 @@ namespace Solralia.Tests
             Assert.Equal(Completed, Status(last, "5b000000-0000-0000-0000-000000000031"));
 
             // Three business units, one page exactly: the sync still ends completed.
-            var three = RunBatching("j15-entityconfiguration.json", s => s["inputs"]["FetchXml"] = ((string)s["inputs"]["FetchXml"])
+            var three = RunBatching("readbatching-entityconfiguration.json", s => s["inputs"]["FetchXml"] = ((string)s["inputs"]["FetchXml"])
                 .Replace("</filter>", "<condition attribute='businessunitid' operator='ne' value='b0000000-0000-0000-0000-000000000004' /></filter>"));
             Assert.Equal(Completed, Status(Assert.Single(three), "5b000000-0000-0000-0000-000000000031"));
         }
@@ -149,7 +149,7 @@ namespace Solralia.Tests
         [Fact]
         public void ModifyRole_PagesThroughTheBusinessUnitsOfEachEntityInTurn()
         {
-            var runs = RunBatching("j15-modifyrole.json");
+            var runs = RunBatching("readbatching-modifyrole.json");
 
             Assert.Equal(new[] { 1, 2, 2, 0 }, runs.Select(r => (int)r.Outputs["OutParProccessRecords"]));
             var groups = runs.Last().Records("lorleza_sssgroup").Select(g => (string)g["lorleza_name"]).ToList();
@@ -159,10 +159,10 @@ namespace Solralia.Tests
         }
 
         [Theory]
-        [InlineData("j15-role-delete.json", new[] { "ada" }, new[] { "ana", "ben" }, new[] { "ana", "ben" })]
-        [InlineData("j15-role-assign.json", new[] { "ada", "ben", "ana" }, new[] { "ben" }, new[] { "ana", "ben" })]
-        [InlineData("j15-systemuser.json", new[] { "ada", "ben" }, new[] { "ben" }, new[] { "ben" })]
-        [InlineData("j15-team.json", new[] { "ada", "ben" }, new[] { "ana", "ben", "cy" }, new[] { "ana", "ben", "cy" })]
+        [InlineData("readbatching-role-delete.json", new[] { "ada" }, new[] { "ana", "ben" }, new[] { "ana", "ben" })]
+        [InlineData("readbatching-role-assign.json", new[] { "ada", "ben", "ana" }, new[] { "ben" }, new[] { "ana", "ben" })]
+        [InlineData("readbatching-systemuser.json", new[] { "ada", "ben" }, new[] { "ben" }, new[] { "ben" })]
+        [InlineData("readbatching-team.json", new[] { "ada", "ben" }, new[] { "ana", "ben", "cy" }, new[] { "ana", "ben", "cy" })]
         public void RolesOfUsers_MoveTheUserToTheGroupOfTheDeepestDepthAtWhichTheirRolesGrantThePrivilege(string scenario, string[] orgRead, string[] salesRead, string[] salesWrite)
         {
             var result = Scenarios.Run("sharepointsync/" + scenario);
@@ -177,7 +177,7 @@ namespace Solralia.Tests
         [Fact]
         public void UpdateUsers_MakesTheAuthenticatedUsersGroupAndASyncStatusPerUserThenAUserJoinsIt()
         {
-            var users = sharePoint.Run("j15-updateusers.json");
+            var users = sharePoint.Run("readbatching-updateusers.json");
 
             Assert.Null(users.Error);
             var site = sharePoint.Server.State.Sites.Single(s => s.Url == "/sites/crm");
@@ -188,7 +188,7 @@ namespace Solralia.Tests
             Assert.All(statuses, s => Assert.Equal("updateusersconndetails", s["lorleza_entityname"]));
             Assert.All(statuses, s => Assert.Contains("\"GroupId\":\"" + group.Id + "\"", (string)s["lorleza_actiondetails"]));
 
-            var detail = sharePoint.Run("j15-updateusersconndetails.json", keepState: true,
+            var detail = sharePoint.Run("readbatching-updateusersconndetails.json", keepState: true,
                 edit: scenario => scenario["inputs"]["ActionDetails"] = ((string)scenario["inputs"]["ActionDetails"]).Replace("\"GroupId\":\"28\"", "\"GroupId\":\"" + group.Id + "\""));
 
             Assert.Null(detail.Error);
@@ -202,7 +202,7 @@ namespace Solralia.Tests
         [Fact]
         public void UpdateUsers_AFullPageOfUsersAsksForTheNext()
         {
-            var result = sharePoint.Run("j15-updateusers.json", organization =>
+            var result = sharePoint.Run("readbatching-updateusers.json", organization =>
             {
                 for (int i = 0; i < 200; i++)
                     organization.Service.Create(new Entity("systemuser") { ["fullname"] = "User " + i, ["domainname"] = "user" + i + "@solralia.test", ["accessmode"] = new OptionSetValue(0),
@@ -223,7 +223,7 @@ namespace Solralia.Tests
         [InlineData(11, "13", Read, new int[0])]
         public void ShareRecord_GrantsUpdatesOrRevokesTheUsersLevelOnEachRelatedRecordsFolder(int message, string spUser, int permission, int[] levels)
         {
-            var result = sharePoint.Run("j15-sharerecord.json", organization => organization.Service.Update(new Entity("lorleza_sss_syncstatus", new Guid("5b000000-0000-0000-0000-000000000061"))
+            var result = sharePoint.Run("readbatching-sharerecord.json", organization => organization.Service.Update(new Entity("lorleza_sss_syncstatus", new Guid("5b000000-0000-0000-0000-000000000061"))
                 { ["lorleza_message"] = new OptionSetValue(message) }),
                 scenario => scenario["inputs"]["ActionDetails"] = ((string)scenario["inputs"]["ActionDetails"]).Replace("\"spUserId\":\"12\"", "\"spUserId\":\"" + spUser + "\"")
                     .Replace("\"permissionId\":\"" + Read + "\"", "\"permissionId\":\"" + permission + "\""));
