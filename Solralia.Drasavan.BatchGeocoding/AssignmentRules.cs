@@ -934,7 +934,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                                         {
                                             foreach (var lgeo in listGeo)
                                             {
-                                                lCheckWithinBoundaries = lCheckWithinBoundaries || _crmHandler.polygonSearch(lgeo, Convert.ToDouble(item[recEntityMap["Latitude"].ToString()]), Convert.ToDouble(item[recEntityMap["Longitude"].ToString()]));
+                                                lCheckWithinBoundaries = _crmHandler.polygonSearch(lgeo, Convert.ToDouble(item[recEntityMap["Latitude"].ToString()]), Convert.ToDouble(item[recEntityMap["Longitude"].ToString()]));
                                                 if (lCheckWithinBoundaries)
                                                 {
                                                     break;
@@ -945,6 +945,7 @@ namespace Solralia.Drasavan.BatchGeocoding
                                 }
 
                             }
+                            if (lCheckWithinBoundaries) { break; }
                         }
 
                     }
