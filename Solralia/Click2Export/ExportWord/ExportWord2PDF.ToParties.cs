@@ -118,13 +118,13 @@ namespace Solralia.Click2Export.ExportWord
                                 {
                                     toRecId = allAttributesColl.Entities[0].Contains(key.ToLower()) && allAttributesColl.Entities[0][key.ToLower()] != null ? ((EntityReference)allAttributesColl.Entities[0][key.ToLower()]).Id : Guid.Empty;
                                     targetEntityName = allAttributesColl.Entities[0].Contains(key.ToLower()) && allAttributesColl.Entities[0][key.ToLower()] != null ? ((EntityReference)allAttributesColl.Entities[0][key.ToLower()]).LogicalName : string.Empty;
-                                }
 
-                                if (toRecId != Guid.Empty && !(key.ToLower() == "ownerid" && allAttributesColl.Entities[0].Contains("owningteam") && allAttributesColl.Entities[0]["owningteam"] != null))
-                                {
-                                    Entity activityParty = new Entity("activityparty");
-                                    activityParty["partyid"] = new EntityReference(targetEntityName, toRecId);
-                                    partyColl.Entities.Add(activityParty);
+                                    if (toRecId != Guid.Empty)
+                                    {
+                                        Entity activityParty = new Entity("activityparty");
+                                        activityParty["partyid"] = new EntityReference(targetEntityName, toRecId);
+                                        partyColl.Entities.Add(activityParty);
+                                    }
                                 }
                             }
                         }
