@@ -168,6 +168,11 @@ namespace Solralia.Tests
             Assert.All(starts, s => Assert.True(s.TimeOfDay >= new TimeSpan(9, 0, 0), s + " is before the start time"));
             Assert.All(ends, e => Assert.True(e.TimeOfDay <= new TimeSpan(14, 0, 0), e + " is after the end time"));
             Assert.Equal(Account(4).ToString(), (string)appointments[3]["EntityId"]);
+
+            // A period given as a bare number is a number of days.
+            var bare = Scenarios.Run("drasavan-api/schedule-five.json", scenario => scenario["entryArgs"]["parameterColl"]["Period"] = "2");
+            Assert.Null(bare.Error);
+            Assert.Equal(result.Outputs["ProcessAutoSchedule"], bare.Outputs["ProcessAutoSchedule"]);
         }
 
         [Fact]

@@ -171,6 +171,10 @@ namespace Solralia.Drasavan.API
                         {
                             scheduleParam["maxScheduleDays"] = Convert.ToInt16(parameterColl["Period"].ToString().ToLowerInvariant().Replace("days", "").Replace("day", "").Trim());
                         }
+                        else
+                        {
+                            scheduleParam["maxScheduleDays"] = Convert.ToInt16(parameterColl["Period"]);
+                        }
                         scheduleParam["lunchTime"] = Convert.ToString(parameterColl["Break"]);
 
 
