@@ -173,6 +173,11 @@ namespace Solralia.Tests
             var bare = Scenarios.Run("drasavan-api/schedule-five.json", scenario => scenario["entryArgs"]["parameterColl"]["Period"] = "2");
             Assert.Null(bare.Error);
             Assert.Equal(result.Outputs["ProcessAutoSchedule"], bare.Outputs["ProcessAutoSchedule"]);
+
+            // A break given as a whole hour starts on that hour.
+            var hour = Scenarios.Run("drasavan-api/schedule-five.json", scenario => scenario["entryArgs"]["parameterColl"]["Break"] = "11");
+            Assert.Null(hour.Error);
+            Assert.Equal(result.Outputs["ProcessAutoSchedule"], hour.Outputs["ProcessAutoSchedule"]);
         }
 
         [Fact]

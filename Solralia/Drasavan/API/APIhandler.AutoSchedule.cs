@@ -188,7 +188,7 @@ namespace Solralia.Drasavan.API
                                 duration = 5;
                             }
 
-                            int min = Convert.ToInt16(Convert.ToInt16(lunchTimeCalc[1]) + Convert.ToDouble(duration));
+                            int min = Convert.ToInt16((lunchTimeCalc.Length > 1 ? Convert.ToInt16(lunchTimeCalc[1]) : 0) + Convert.ToDouble(duration));
                             int temp1 = Convert.ToInt16(Convert.ToInt16(lunchTimeCalc[0]) + Convert.ToInt16(min / 60));
                             int temp1_1 = Convert.ToInt16(min % 60);
 
